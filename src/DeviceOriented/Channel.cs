@@ -361,7 +361,7 @@ namespace Entities.DeviceOriented
             {
                 switch (deviceStatus)
                 {
-                    case DeviceStatuses.Destroyed:
+                    case DeviceStatuses.IsRemoved:
                         break;
                     case DeviceStatuses.Connected:
                         break;
@@ -394,7 +394,7 @@ namespace Entities.DeviceOriented
             {
                 switch (deviceStatus)
                 {
-                    case DeviceStatuses.Destroyed:
+                    case DeviceStatuses.IsRemoved:
                         break;
                     case DeviceStatuses.Connected:
                         break;
@@ -475,7 +475,7 @@ namespace Entities.DeviceOriented
 
                 switch (deviceStatus)
                 {
-                    case DeviceStatuses.Destroyed:
+                    case DeviceStatuses.IsRemoved:
                         break;
                     case DeviceStatuses.Connected:
                         break;

@@ -7,7 +7,6 @@ using System.Runtime.Serialization;
 using System.Threading;
 using System.Timers;
 using Entities.Annotations;
-using Entities.DTO;
 using GalaSoft.MvvmLight.Threading;
 using Timer = System.Timers.Timer;
 
@@ -602,7 +601,7 @@ namespace Entities.DeviceOriented
             for (var i = 0; i < ChannelNum; i++)
             {
                 if (!ChannelIsEnabled(i)) continue;
-                var channel = (Channel)Factory.CreateChannel(this, GetChannelNumberBySuccessionOrder(i));
+                var channel = (Channel)Factory.CreateChannel(this, GetChannelNumberBySuccessionOrder(i), Guid.Empty, StreamTypes.MainStream);
                 // The collection is changed on the UI thread, but Init runs at once on the calling
                 // thread, possibly before the channel appears in the collection.
                 DispatcherHelper.CheckBeginInvokeOnUI(() => _channels.Add(channel));

@@ -4,9 +4,7 @@ using System.Linq;
 using Entities.DeviceOriented.Dahua;
 using Entities.DeviceOriented.HikVision;
 using Entities.DeviceOriented.Sunell;
-using Interfaces;
 using SdkWrapper;
-using Singleton;
 
 namespace Entities.DeviceOriented
 {

@@ -224,7 +224,7 @@ namespace Entities.DeviceOriented.Dahua
             {
                 _dhProductionDefinition = ((DahuaSdkImplementor)Imp).QueryProductionDefinition(dahuaConnection);
             }
-            catch (JalteVikSdkWrapperException)
+            catch (GarvolixVssSdkWrapperException)
             {
                 Logger.Error("Возникла ошибка при вызове QueryProductionDefinition() для {0} {1}", DeviceType, IP);
             }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using GalaSoft.MvvmLight.Messaging;
 using SdkWrapper.Dahua;
 using SdkWrapper.Dahua.StreamAnalyzer;
 

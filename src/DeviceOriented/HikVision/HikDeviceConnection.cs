@@ -100,7 +100,7 @@ namespace Entities.DeviceOriented.HikVision
 
         /// <summary>
         /// Set only by the background login thread: true after a successful login, false after a
-        /// JalteVikSdkWrapperException.
+        /// GarvolixVssSdkWrapperException.
         /// </summary>
         public override bool IsOnline
         {
@@ -131,7 +131,7 @@ namespace Entities.DeviceOriented.HikVision
         ///     Attempt to login to device.
         /// </summary>
         /// <returns> Device info </returns>
-        /// <exception cref="JalteVikSdkWrapperException" />
+        /// <exception cref="GarvolixVssSdkWrapperException" />
         internal override dynamic Login()
         {
             DeviceInfoV30 deviceInfo;
@@ -184,7 +184,7 @@ namespace Entities.DeviceOriented.HikVision
                     _deviceInfo = deviceInfo;
                     _isOnline = true;
                 }
-                catch (JalteVikSdkWrapperException exception)
+                catch (GarvolixVssSdkWrapperException exception)
                 {
                     _errorMessage = exception.Message;
                     _error = exception.ErrorNumber;

@@ -2,6 +2,7 @@ namespace Entities.DeviceOriented.HikVision
 {
     using System;
     using SdkWrapper;
+    using SdkWrapper.Hik;
 
     /// <summary>
     ///     Singleton class to create objects related to Hik device.

@@ -4,10 +4,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using Interfaces;
 using NLog;
 using SdkWrapper.Sunell;
-using Singleton;
 
 namespace Entities.DeviceOriented.Sunell
 {

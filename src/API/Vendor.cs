@@ -1,0 +1,12 @@
+namespace API
+{
+    /// <summary>
+    /// Производитель устройства
+    /// </summary>
+    public enum Vendor
+    {
+        Dahua,
+        HikVision,
+        Sunell
+    }
+}
