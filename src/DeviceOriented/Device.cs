@@ -609,10 +609,12 @@ namespace Entities.DeviceOriented
             }
 
             // Queued after the channel adds, so ChannelNum is overwritten with the number of
-            // enabled channels actually added, then success is reported.
+            // enabled channels actually added, the timeout timer is stopped, then success is
+            // reported.
             DispatcherHelper.CheckBeginInvokeOnUI(() =>
             {
                 ChannelNum = (byte)_channels.Count;
+                _channelInitializationTimeoutTimer.Stop();
                 OnInitializationCompleted(new InitializationCompletedEventArgs(true));
             });
         }
