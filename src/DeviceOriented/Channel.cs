@@ -437,8 +437,8 @@ namespace Entities.DeviceOriented
             /// Fault is left only when the device reports Connected. The new status is then worked
             /// out from the streams. For {Active, VideoTimeoutFault} it becomes
             /// AttemptingToGetVideo. For {Active, Inactive} it becomes Active. For {Inactive,
-            /// Inactive}, with no streams, or with only Disconnected streams, it stays Fault, and
-            /// the ChangeState call does nothing.
+            /// Inactive} or with no streams it becomes Inactive. With only Disconnected streams it
+            /// stays Fault, and the ChangeState call does nothing.
             /// </summary>
             internal override void CoupledDeviceOnStateChanged(DeviceStatuses deviceStatus)
             {
@@ -447,7 +447,7 @@ namespace Entities.DeviceOriented
                 if (ParentChannel.Streams.Any(stream => stream.Status == StreamStatuses.AttemptingToGetVideo || stream.Status==StreamStatuses.VideoTimeoutFault))newChannelStatus = ChannelStatuses.AttemptingToGetVideo;
                 if (ParentChannel.Streams.All(stream => stream.Status == StreamStatuses.Active || stream.Status == StreamStatuses.Inactive))
                 {
-                    if (ParentChannel.Streams.Any(stream => stream.Status == StreamStatuses.Active)) newChannelStatus = ChannelStatuses.Active;
+                    newChannelStatus = ParentChannel.Streams.Any(stream => stream.Status == StreamStatuses.Active) ? ChannelStatuses.Active : ChannelStatuses.Inactive;
                 }
                 ChangeState(newChannelStatus);
                 
