@@ -121,7 +121,6 @@ namespace SdkWrapper.Dahua
                 serial = Bytes(device.Serial, 48),
                 alarmInPortNum = (byte)device.AlarmInputs,
                 alarmOutPortNum = (byte)device.AlarmOutputs,
-                diskNum = 1,
                 dvrType = (byte)TypeOf(device),
                 channelNum = (byte)device.Channels.Count
             };
@@ -145,7 +144,6 @@ namespace SdkWrapper.Dahua
                         serial = Bytes(device.Serial, 48),
                         alarmInPortNum = device.AlarmInputs,
                         alarmOutPortNum = device.AlarmOutputs,
-                        diskNum = 1,
                         dvrType = (int)TypeOf(device),
                         channelNum = device.Channels.Count
                     };
@@ -423,9 +421,7 @@ namespace SdkWrapper.Dahua
             SimulatedDevice device = Get(loginId).Device;
             return new DhProductionDefinition
             {
-                bPtz = device.Channels.Any(c => c.Ptz) ? 1 : 0,
-                nVideoInChannel = device.Channels.Count,
-                nAlarmInChannel = device.AlarmInputs
+                bPtz = device.Channels.Any(c => c.Ptz) ? 1 : 0
             };
         }
 
@@ -532,21 +528,15 @@ namespace SdkWrapper.Dahua
                         {
                             EncodeModeMask = SupportedEncodeModes.H264 | SupportedEncodeModes.Mjpg,
                             ImageSizeMask = SupportedImageSizes.D1 | SupportedImageSizes.Cif | SupportedImageSizes.Hd720 | SupportedImageSizes.Hd1080,
-                            MaxEncodePower = 25u * 1920 * 1080 * (uint)device.Channels.Count,
-                            ChannelMaxSetSync = 1,
                             StreamCap = streams,
                             ImageSizeMaskAssi = new[] { SupportedImageSizes.Cif | SupportedImageSizes.Qcif, SupportedImageSizes.Qcif, SupportedImageSizes.Qcif }
                         },
-                        VideoInCaps = (byte)device.Channels.Count,
-                        AlarmInCaps = (byte)device.AlarmInputs,
-                        AlarmOutCaps = (byte)device.AlarmOutputs,
                         netDeviceType = TypeOf(device),
-                        DevModelType = Bytes(device.Model, 32),
-                        DevSerialNo = Bytes(device.Serial, 48)
+                        DevModelType = Bytes(device.Model, 32)
                     };
                 case DevConfigCommand.DevChannelCfg:
-                    var main = new DhVideoencOpt { VideoEnable = 1, FramesPerSec = 25, EncodeMode = 7, ImageSize = 0x12, ImageQlty = 4, LimitStream = 4096, IframeInterval = 50 };
-                    var extra = new DhVideoencOpt { VideoEnable = 1, FramesPerSec = 15, EncodeMode = 7, ImageSize = 0x03, ImageQlty = 3, LimitStream = 512, IframeInterval = 30 };
+                    var main = new DhVideoencOpt { FramesPerSec = 25, EncodeMode = 7, ImageSize = 0x12, LimitStream = 4096, IframeInterval = 50 };
+                    var extra = new DhVideoencOpt { FramesPerSec = 15, EncodeMode = 7, ImageSize = 0x03, LimitStream = 512, IframeInterval = 30 };
                     return new DhdevChannelCfg
                     {
                         ChName = Bytes(device.Channels[channel].Name, 32),
@@ -744,7 +734,6 @@ namespace SdkWrapper.Dahua
             Session session = Get(loginId);
             CheckChannel(session, channel);
             var found = new Queue<DhNetRecordFileInfo>(session.Device.FindRecords(channel, (DateTime)timeStart, (DateTime)timeEnd)
-                .Where(r => fileType == RecordFileTypes.All || r.Kind == (int)fileType)
                 .Select(r => new DhNetRecordFileInfo
                 {
                     ch = (uint)channel,

@@ -63,7 +63,6 @@ namespace SdkWrapper.Dahua.StreamAnalyzer
                 {
                     nType = MediaType.Video,
                     nSubType = keyFrame ? FrameSubType.VIDEO_I_FRAME : FrameSubType.VIDEO_P_FRAME,
-                    nLength = size,
                     nYear = (uint)time.Year,
                     nMonth = (uint)time.Month,
                     nDay = (uint)time.Day,

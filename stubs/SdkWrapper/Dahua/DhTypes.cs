@@ -49,71 +49,43 @@ namespace SdkWrapper.Dahua
     /// <summary>Kinds of device; the numbers are the stand-in's own.</summary>
     public enum NetDeviceType : byte
     {
-        NET_PRODUCT_NONE = 0,
-        NET_DVR_NONREALTIME_MACE,
-        NET_DVR_NONREALTIME,
-        NET_NVS_MPEG1,
-        NET_DVR_MPEG1_2,
-        NET_DVR_MPEG1_8,
-        NET_DVR_MPEG4_8,
-        NET_DVR_MPEG4_16,
-        NET_DVR_MPEG4_SX2,
-        NET_DVR_MEPG4_ST2,
-        NET_DVR_MEPG4_SH2,
-        NET_DVR_MPEG4_GBE,
-        NET_DVR_MPEG4_NVSII,
-        NET_DVR_STD_NEW,
-        NET_DVR_DDNS,
-        NET_DVR_ATM,
-        NET_NB_SERIAL,
-        NET_LN_SERIAL,
-        NET_BAV_SERIAL,
-        NET_SDIP_SERIAL,
-        NET_IPC_SERIAL,
+        NET_PCNVD_SERIAL = 1,
+        NET_PCNVR_SERIAL,
+        NET_PC_NVR,
+        NET_DVR_H,
+        NET_NVD_SERIAL,
+        NET_NVR,
+        NET_SVR,
+        NET_SVR_BS,
         NET_NVS_B,
         NET_NVS_C,
         NET_NVS_S,
         NET_NVS_E,
-        NET_DVR_NEW_PROTOCOL,
-        NET_NVD_SERIAL,
-        NET_DVR_N5,
-        NET_DVR_MIX_DVR,
-        NET_SVR_SERIAL,
-        NET_SVR_BS,
-        NET_NVR_SERIAL,
-        NET_DVR_N51,
-        NET_ITSE_SERIAL,
-        NET_ITC_SERIAL,
-        NET_HWS_SERIAL,
-        NET_PVR_SERIAL,
-        NET_IVS_SERIAL,
-        NET_IVS_B,
-        NET_IVS_F,
-        NET_IVS_V,
-        NET_MATRIX_SERIAL,
-        NET_DVR_N52,
-        NET_DVR_N56,
-        NET_ESS_SERIAL,
-        NET_IVS_PC,
-        NET_PC_NVR,
-        NET_DSCON,
-        NET_EVS,
-        NET_EIVS,
-        NET_DVR_H,
-        NET_NVR,
-        NET_SVR,
-        NET_PCNVD_SERIAL,
-        NET_PCNVR_SERIAL,
         NET_NVS_B_S,
         NET_DVR,
         NET_DVR_MOBILE,
         NET_DVR_DVSATA,
         NET_DVR_N,
         NET_DVR_LOCALE,
+        NET_DVR_MPEG1_2,
+        NET_DVR_MPEG1_8,
+        NET_DVR_MPEG4_8,
         NET_DVR_MPEG4_8_NEW,
+        NET_DVR_MPEG4_16,
+        NET_DVR_MPEG4_SX2,
+        NET_DVR_MEPG4_ST2,
+        NET_DVR_MEPG4_SH2,
         NET_DVR_MEPG4_GB2,
+        NET_DVR_MPEG4_NVSII,
+        NET_DVR_STD_NEW,
+        NET_DVR_DDNS,
         NET_DVR_DDNS_NEW,
-        NET_WEB_CONTROL
+        NET_NB_SERIAL,
+        NET_LN_SERIAL,
+        NET_BAV_SERIAL,
+        NET_SDIP_SERIAL,
+        NET_WEB_CONTROL,
+        NET_EVS
     }
 
     public enum RealplayTypes
@@ -126,15 +98,12 @@ namespace SdkWrapper.Dahua
 
     public enum StreamOpenModes
     {
-        File = 0,
         Stream = 1
     }
 
     public enum RecordFileTypes
     {
-        All = 0,
-        Alarm = 1,
-        MotionDetect = 2
+        All = 0
     }
 
     public enum DhPtzCommands
@@ -145,15 +114,7 @@ namespace SdkWrapper.Dahua
         Right,
         ZoomAdd,
         ZoomDec,
-        FocusAdd,
-        FocusDec,
-        ApertureAdd,
-        ApertureDec,
         PointMove,
-        PointSet,
-        PointDel,
-        PointLoop,
-        LampWaterControl,
         LeftUp,
         RightUp,
         LeftDown,
@@ -172,14 +133,7 @@ namespace SdkWrapper.Dahua
     [Flags]
     public enum SupportedEncodeModes : uint
     {
-        None = 0,
-        DivxMpeg4 = 1 << 0,
-        MsMpeg4 = 1 << 1,
-        Mpeg2 = 1 << 2,
-        Mpeg1 = 1 << 3,
-        H263 = 1 << 4,
         Mjpg = 1 << 5,
-        FccMpeg4 = 1 << 6,
         H264 = 1 << 7
     }
 
@@ -187,12 +141,9 @@ namespace SdkWrapper.Dahua
     [Flags]
     public enum SupportedImageSizes : uint
     {
-        None = 0,
         D1 = 1u << 0x00,
         Cif = 1u << 0x03,
         Qcif = 1u << 0x04,
-        Vga = 1u << 0x05,
-        Qvga = 1u << 0x06,
         Hd720 = 1u << 0x11,
         Hd1080 = 1u << 0x12
     }
@@ -205,10 +156,7 @@ namespace SdkWrapper.Dahua
 
     public enum MediaType
     {
-        Unknown = 0,
-        Video = 1,
-        Audio = 2,
-        Data = 3
+        Video = 1
     }
 
     public enum FrameSubType
@@ -258,7 +206,6 @@ namespace SdkWrapper.Dahua
         public byte[] serial;
         public byte alarmInPortNum;
         public byte alarmOutPortNum;
-        public byte diskNum;
         public byte dvrType;
         public byte channelNum;
     }
@@ -271,7 +218,6 @@ namespace SdkWrapper.Dahua
         public byte[] serial;
         public int alarmInPortNum;
         public int alarmOutPortNum;
-        public int diskNum;
         public int dvrType;
         public int channelNum;
     }
@@ -332,17 +278,14 @@ namespace SdkWrapper.Dahua
     [StructLayout(LayoutKind.Sequential)]
     public struct DhVideoencOpt
     {
-        public byte VideoEnable;
         public byte BitRateControl;
         public byte FramesPerSec;
         public byte EncodeMode;
         public byte ImageSize;
-        public byte ImageQlty;
         public ushort LimitStream;
         public byte IframeInterval;
         public byte AudioEnable;
         public byte FormatTag;
-        public byte Reserved;
     }
 
     /// <summary>Settings of one channel: its name and the encoding of each stream.</summary>
@@ -363,8 +306,6 @@ namespace SdkWrapper.Dahua
     {
         public SupportedEncodeModes EncodeModeMask;
         public SupportedImageSizes ImageSizeMask;
-        public uint MaxEncodePower;
-        public ushort ChannelMaxSetSync;
         public ushort StreamCap;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
         public SupportedImageSizes[] ImageSizeMaskAssi;
@@ -375,14 +316,9 @@ namespace SdkWrapper.Dahua
     public struct DhdevSystemAttrCfg
     {
         public DhDspEncodecap DspEncodeCap;
-        public byte VideoInCaps;
-        public byte AlarmInCaps;
-        public byte AlarmOutCaps;
         public NetDeviceType netDeviceType;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
         public byte[] DevModelType;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 48)]
-        public byte[] DevSerialNo;
     }
 
     /// <summary>The device's function list: slot i is 1 when function i is there.</summary>
@@ -404,7 +340,6 @@ namespace SdkWrapper.Dahua
     public struct DhdevWatermarkCfg
     {
         public int Enable;
-        public int Stream;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
         public byte[] LetterData;
     }
@@ -486,10 +421,6 @@ namespace SdkWrapper.Dahua
     public class DhProductionDefinition
     {
         public int bPtz;
-
-        public int nVideoInChannel;
-
-        public int nAlarmInChannel;
     }
 }
 
@@ -503,7 +434,6 @@ namespace SdkWrapper.Dahua.StreamAnalyzer
     {
         public MediaType nType;
         public FrameSubType nSubType;
-        public int nLength;
         public uint nYear;
         public uint nMonth;
         public uint nDay;
