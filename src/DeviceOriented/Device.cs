@@ -578,13 +578,13 @@ namespace Entities.DeviceOriented
         }
 
         /// <summary>
-        /// Logout is called without removal, so the connection made here stays in the list unless
-        /// it is still connecting.
+        /// The connection made here is logged out and removed, so a later authorization starts
+        /// with no connections.
         /// </summary>
         public void TestConnection()
         {
-            Login();
-            Logout();
+            Login().Logout();
+            Logout(true);
         }
 
         private void StartFillChannels()
@@ -709,8 +709,10 @@ namespace Entities.DeviceOriented
         /// </summary>
         public void Logout(bool whetherRemoveConnections = false)
         {
-            // Works on a copy so the list can be cleared while iterating.
-            var connections = DeviceConnections.ToList();
+            // Works on a copy so the list can be cleared while iterating. The copy runs from the
+            // last connection to the first, so the first, whose status drives the device's, is
+            // logged out once the reserve connections already are.
+            var connections = DeviceConnections.Reverse().ToList();
             var removeConnections = whetherRemoveConnections;
             // чтобы не было конфликтов при выполнении Login\Logout в разных потоках
             lock (_deviceInitializationLockObject)

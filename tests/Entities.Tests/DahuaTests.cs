@@ -106,8 +106,9 @@ namespace Entities.Tests
             Assert.Equal(StreamTypes.MainStream | StreamTypes.ExtraStream1, device.ExtraStreamNum);
             Assert.Equal(4, device.Channels.Count());
             Assert.All(device.Channels, c => Assert.Equal(new[] { StreamTypes.MainStream, StreamTypes.ExtraStream1 }, c.Streams.Select(s => s.StreamType).ToArray()));
-            // One reserve connection for the extra stream beside the first.
-            WaitFor(() => ((Device)device).DeviceConnections.Count(c => c.IsOnline) == 2, "the reserve connection");
+            // The first connection and one reserve connection for the extra stream, both logged in.
+            WaitFor(() => ((Device)device).DeviceConnections.Count(c => c.IsOnline && c.Status == DeviceStatuses.Connected) == 2, "the reserve connection");
+            Assert.Equal(2, ((Device)device).DeviceConnections.Count());
 
             device.Close();
             Assert.Equal(DeviceStatuses.Disconnected, device.Status);
