@@ -563,6 +563,8 @@ namespace Entities.Tests
             try
             {
                 SimulatedDevice camera = Simulated(Address);
+                // The repeated start is reported once.
+                camera.SetMotion(2, true);
                 camera.SetMotion(2, true);
                 camera.SetMotion(1, true);
                 camera.SetMotion(2, false);
