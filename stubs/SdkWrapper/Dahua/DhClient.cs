@@ -814,6 +814,8 @@ namespace SdkWrapper.Dahua
                 int frames = transfer.Data.Length / SimulatedFrame.RecordedFrameSize;
                 while (!transfer.Stopped && transfer.Sent < frames)
                 {
+                    // The device answers a tick after the call, as over a network.
+                    Thread.Sleep(40);
                     int count = 0;
                     lock (transfer)
                     {
@@ -848,7 +850,6 @@ namespace SdkWrapper.Dahua
                             cbDownloadPos(transfer.Id, (uint)transfer.Data.Length, (uint)(transfer.Sent * SimulatedFrame.RecordedFrameSize), IntPtr.Zero);
                         }
                     }
-                    Thread.Sleep(40);
                 }
                 if (!transfer.Stopped && cbDownloadPos != null)
                 {
@@ -938,6 +939,7 @@ namespace SdkWrapper.Dahua
                 {
                     while (!transfer.Stopped && transfer.Sent < total)
                     {
+                        Thread.Sleep(20);
                         int count = Math.Min(part, total - transfer.Sent);
                         file.Write(transfer.Data, transfer.Sent, count);
                         transfer.Sent += count;
@@ -945,7 +947,6 @@ namespace SdkWrapper.Dahua
                         {
                             cbDownloadPos(transfer.Id, (uint)total, (uint)transfer.Sent, 0, transfer.Info, IntPtr.Zero);
                         }
-                        Thread.Sleep(20);
                     }
                 }
                 if (!transfer.Stopped && cbDownloadPos != null)
