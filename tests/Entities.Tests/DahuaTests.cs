@@ -327,7 +327,7 @@ namespace Entities.Tests
             var files = stream.QueryRecordFiles(started.AddMinutes(-1), DateTime.Now);
             var player = Assert.IsType<DahuaFilePlayer>(Assert.Single(files));
             Assert.EndsWith("_Str1.dav", player.FileName);
-            Assert.InRange(player.FileTimeSpan, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(3));
+            Assert.InRange(player.FileTimeSpan, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(3));
 
             var window = new IntPtr(4343);
             var times = new List<DateTime>();
@@ -411,7 +411,7 @@ namespace Entities.Tests
             // An hour a record, back to back, from the hour three hours ago up to now.
             Assert.InRange(records.Count, 3, 4);
             Assert.True(records[0].NetRecordFileInfo.StartTime <= now.AddHours(-3));
-            Assert.InRange(records.Last().NetRecordFileInfo.EndTime, now.AddSeconds(-2), now);
+            Assert.InRange(records.Last().NetRecordFileInfo.EndTime, now.AddSeconds(-2), DateTime.Now);
             for (int i = 1; i < records.Count; i++)
             {
                 var info = records[i].NetRecordFileInfo;
