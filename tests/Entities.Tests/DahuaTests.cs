@@ -203,8 +203,12 @@ namespace Entities.Tests
                 if (Marshal.ReadByte(e.Buffer, 4) == 1 && Marshal.ReadByte(e.Buffer, 5) == 1) Interlocked.Increment(ref frames);
             };
 
+            var statuses = new List<StreamStatuses>();
+            stream.StreamStatusChanged += (sender, e) => { lock (statuses) statuses.Add(e.StreamStatus); };
+
             stream.NewFrameData += onFrame;
             WaitFor(() => stream.Status == StreamStatuses.Active && frames > 5, "live frames");
+            Assert.Equal(new[] { StreamStatuses.AttemptingToGetVideo, StreamStatuses.Active }, statuses.ToArray());
             Assert.Equal(ChannelStatuses.Active, channel.Status);
 
             stream.AbortGettingFrameData();
