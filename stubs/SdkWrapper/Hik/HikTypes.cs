@@ -190,9 +190,6 @@ namespace SdkWrapper.Hik
 
         public uint dwRecycleRecord;
 
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 48)]
-        public byte[] sSerialNumber;
-
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 24)]
         public byte[] byDevTypeName;
     }
@@ -207,9 +204,6 @@ namespace SdkWrapper.Hik
 
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
         public string sIpMask;
-
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
-        public string sGateway;
 
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6)]
         public byte[] byMacAddr;
@@ -238,14 +232,6 @@ namespace SdkWrapper.Hik
     public struct NetDvrIpDevInfoV31
     {
         public byte Enable;
-        public byte ProtoType;
-        public ushort Reserved;
-
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
-        public string Ipv4Address;
-
-        public ushort DvrPort;
-        public ushort Reserved2;
     }
 
     [StructLayout(LayoutKind.Sequential)]

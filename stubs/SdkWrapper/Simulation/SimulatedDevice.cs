@@ -12,6 +12,9 @@ namespace SdkWrapper.Simulation
         public string Name { get; set; }
 
         public bool Ptz { get; set; }
+
+        /// <summary>False for a channel the device has switched off.</summary>
+        public bool Enabled { get; set; }
     }
 
     /// <summary>PTZ state of one channel, changed by the commands the device receives.</summary>
@@ -91,6 +94,9 @@ namespace SdkWrapper.Simulation
         public int AlarmOutputs { get; set; }
 
         public int ExtraStreams { get; set; }
+
+        /// <summary>How many of the channels, counted first, are analog inputs; the rest are IP channels.</summary>
+        public int AnalogChannels { get; set; }
 
         /// <summary>The device records every channel continuously from this moment on.</summary>
         public DateTime RecordingStart { get; set; }

@@ -63,8 +63,10 @@ namespace SdkWrapper.Simulation
                 device.Channels.AddRange(e.Elements("Channel").Select(c => new SimulatedChannel
                 {
                     Name = (string)c.Attribute("Name"),
-                    Ptz = (bool?)c.Attribute("Ptz") ?? false
+                    Ptz = (bool?)c.Attribute("Ptz") ?? false,
+                    Enabled = (bool?)c.Attribute("Enabled") ?? true
                 }));
+                device.AnalogChannels = (int?)e.Attribute("AnalogChannels") ?? device.Channels.Count;
                 return device;
             }).ToList();
         }

@@ -3,6 +3,8 @@
 namespace SdkWrapper.Hik.Sadp
 {
     using System;
+    using System.Threading;
+    using SdkWrapper.Simulation;
 
     /// <summary>A device as the search announces it.</summary>
     public class SadpDeviceInfo
@@ -22,10 +24,72 @@ namespace SdkWrapper.Hik.Sadp
 
     public delegate void FDeviceSearch(SadpDeviceInfo deviceInfo, IntPtr userData);
 
+    /// <summary>
+    /// The search: each simulated HikVision device that is on line answers once when the search
+    /// starts, and again when it comes back on line while the search runs.
+    /// </summary>
     public static class SadpClient
     {
-        public static void Start(FDeviceSearch callBack) { throw new NotImplementedException(); }
+        private static readonly object Sync = new object();
+        private static FDeviceSearch _callBack;
 
-        public static void Stop() { throw new NotImplementedException(); }
+        public static void Start(FDeviceSearch callBack)
+        {
+            lock (Sync)
+            {
+                if (_callBack != null)
+                {
+                    throw new GarvolixVssSdkWrapperException("The search is already running", 0);
+                }
+                _callBack = callBack;
+            }
+            foreach (SimulatedDevice device in SimulatedDevices.OfVendor(Hik.HikClient.Vendor))
+            {
+                device.OnlineChanged += OnDeviceOnlineChanged;
+                SimulatedDevice answering = device;
+                ThreadPool.QueueUserWorkItem(state => Announce(answering));
+            }
+        }
+
+        public static void Stop()
+        {
+            foreach (SimulatedDevice device in SimulatedDevices.OfVendor(Hik.HikClient.Vendor))
+            {
+                device.OnlineChanged -= OnDeviceOnlineChanged;
+            }
+            lock (Sync)
+            {
+                _callBack = null;
+            }
+        }
+
+        private static void OnDeviceOnlineChanged(SimulatedDevice device, bool online)
+        {
+            if (online)
+            {
+                ThreadPool.QueueUserWorkItem(state => Announce(device));
+            }
+        }
+
+        /// <summary>Announces the device; no announcement reaches the callback after Stop returns.</summary>
+        private static void Announce(SimulatedDevice device)
+        {
+            lock (Sync)
+            {
+                if (_callBack == null || !device.Online)
+                {
+                    return;
+                }
+                _callBack(new SadpDeviceInfo
+                {
+                    Ipv4Address = device.Address,
+                    Port = (ushort)device.Port,
+                    DevDesc = device.Model,
+                    SerialNo = device.Serial,
+                    NumberOfEncoders = (uint)device.Channels.Count,
+                    Mac = device.Mac
+                }, IntPtr.Zero);
+            }
+        }
     }
 }
