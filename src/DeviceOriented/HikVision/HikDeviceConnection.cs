@@ -99,8 +99,8 @@ namespace Entities.DeviceOriented.HikVision
         }
 
         /// <summary>
-        /// Set only by the background login thread: true after a successful login, false after a
-        /// GarvolixVssSdkWrapperException.
+        /// True after a successful login (synchronous or background), false after a
+        /// GarvolixVssSdkWrapperException in the background login.
         /// </summary>
         public override bool IsOnline
         {
@@ -135,10 +135,12 @@ namespace Entities.DeviceOriented.HikVision
         internal override dynamic Login()
         {
             DeviceInfoV30 deviceInfo;
-            // Blocking login on the calling thread. Unlike StartLoginAttempt, it sets neither
-            // _deviceInfo nor _isOnline and only returns the device info.
+            // Blocking login on the calling thread. Like StartLoginAttempt, a successful login keeps
+            // the device info and marks the connection online.
             _loginId = ((HikSdkImplementor)Imp).Login(CoupledDevice.IP, (ushort)CoupledDevice.Port,
                 CoupledDevice.UserName, CoupledDevice.Password, out deviceInfo);
+            _deviceInfo = deviceInfo;
+            _isOnline = true;
             return deviceInfo;
         }
 

@@ -128,7 +128,7 @@ namespace Entities.DeviceOriented.HikVision
         {
             // Runs on an SDK callback thread. DeviceException handlers must return quickly and
             // must not throw back into native code.
-            OnDeviceException(new HikDeviceExceptionEventArgs(messageType, userId, handle));
+            OnDeviceException(new HikDeviceExceptionEventArgs(messageType, handle, userId));
         }
 
         /// <summary>
