@@ -40,7 +40,7 @@ namespace SdkWrapper.Simulation
 
         private static List<SimulatedDevice> Load()
         {
-            string path = Path.Combine(Path.GetDirectoryName(new Uri(typeof(SimulatedDevices).Assembly.CodeBase).LocalPath), SettingsFileName);
+            string path = Path.Combine(Path.GetDirectoryName(typeof(SimulatedDevices).Assembly.Location), SettingsFileName);
             DateTime now = DateTime.Now;
             return XDocument.Load(path).Root.Elements("Device").Select(e =>
             {
