@@ -35,12 +35,10 @@ namespace SdkWrapper.Hik.Sadp
 
         public static void Start(FDeviceSearch callBack)
         {
+            // A search started again goes on with the new callback.
+            Stop();
             lock (Sync)
             {
-                if (_callBack != null)
-                {
-                    throw new GarvolixVssSdkWrapperException("The search is already running", 0);
-                }
                 _callBack = callBack;
             }
             foreach (SimulatedDevice device in SimulatedDevices.OfVendor(Hik.HikClient.Vendor))
