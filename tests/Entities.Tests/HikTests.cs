@@ -74,7 +74,7 @@ namespace Entities.Tests
             IDevice device = AddDevice();
             AuthorizationCompletedEventArgs result = StartAuthorize(device);
             Assert.True(result.IsOnline, result.Message);
-            WaitFor(() => device.Channels.Count() == 3 && device.DeviceConnections.Count(c => c.IsOnline) >= 2, "the channels and the reserve connection");
+            WaitFor(() => device.Channels.Count() == 3 && device.DeviceConnections.Count(c => c.IsOnline) >= 2, "the channels and two online connections");
             return device;
         }
 
