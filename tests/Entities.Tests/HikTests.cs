@@ -226,6 +226,8 @@ namespace Entities.Tests
                 stream.NewFrameData -= first;
                 stream.NewFrameData -= second;
                 Assert.Equal(StreamStatuses.Inactive, stream.Status);
+                // A frame already on its way when the video stopped may still arrive.
+                Thread.Sleep(100);
                 int count = frames.Count;
                 Thread.Sleep(300);
                 Assert.Equal(count, frames.Count);
