@@ -125,8 +125,7 @@ namespace Entities.Tests
             Assert.StartsWith("DS-7604NI-E10420140101CCWR000001", Encoding.ASCII.GetString(device.Serial));
             Assert.Equal("DS-7604NI-E1", device.ModelName);
             Assert.Equal(StreamTypes.MainStream | StreamTypes.ExtraStream1, device.ExtraStreamNum);
-            // One online connection for each stream type: the test login kept by GetDevice stands
-            // for the reserve one.
+            // One online connection for each stream type.
             Assert.Equal(2, device.DeviceConnections.Count(c => c.IsOnline));
             // Two analog channels (1, 2) and the enabled one of the two IP channels (33).
             Assert.Equal(new[] { 1, 2, 33 }, device.Channels.Select(c => c.ChannelNumber).OrderBy(n => n));
