@@ -207,7 +207,7 @@ namespace SdkWrapper.Hik
             }
         }
 
-        /// <summary>The next recording found, or NoFile (none at all) / NoMoreFiles once all are read.</summary>
+        /// <summary>The next recording found, or NoMoreFiles once all are read.</summary>
         public static FindNextFileResult FindNextFile_V30(int findHandle, ref NetDvrFindDataV30 findData)
         {
             lock (Sync)
@@ -324,9 +324,6 @@ namespace SdkWrapper.Hik
                     break;
                 case PlayBackCode.EnumPbSlow:
                     playback.Speed = Math.Max(playback.Speed / 2, 1.0 / 16);
-                    break;
-                case PlayBackCode.EnumPbNormal:
-                    playback.Speed = 1;
                     break;
                 case PlayBackCode.EnumPbGetPos:
                     outValue = playback.Position;

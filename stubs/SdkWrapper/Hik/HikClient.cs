@@ -298,7 +298,6 @@ namespace SdkWrapper.Hik
                 dwSize = (uint)Marshal.SizeOf(typeof(NetDvrDeviceCfgV40)),
                 sDVRName = ToBytes(device.Model, 32),
                 dwDVRID = 0,
-                dwRecycleRecord = 1,
                 byDevTypeName = ToBytes(device.Model, 24)
             };
         }
@@ -309,8 +308,6 @@ namespace SdkWrapper.Hik
             {
                 dwSize = (uint)Marshal.SizeOf(typeof(NetDvrNetCfgV30)),
                 sIpV4 = device.Address,
-                sIpMask = "255.0.0.0",
-                byMacAddr = (device.Mac ?? "00:00:00:00:00:00").Split(':').Select(b => Convert.ToByte(b, 16)).ToArray(),
                 wDvrPort = (ushort)device.Port,
                 wHttpPortNo = 80
             };

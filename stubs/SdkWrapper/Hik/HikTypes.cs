@@ -61,14 +61,13 @@ namespace SdkWrapper.Hik
 
     /// <summary>
     /// Answer of FindNextFile_V30. A file found is one value under both names the callers read
-    /// (Success and Found). Next means "still searching, ask again"; SuccessWithFilter is never
-    /// answered by the simulated device.
+    /// (Success and Found). Next means "still searching, ask again"; the simulated device answers
+    /// neither Next nor SuccessWithFilter.
     /// </summary>
     public enum FindNextFileResult
     {
         Success = 1000,
         Found = Success,
-        NoFile = 1001,
         Next = 1002,
         NoMoreFiles = 1003,
         SuccessWithFilter = 1004
@@ -83,12 +82,10 @@ namespace SdkWrapper.Hik
     public enum PlayBackCode
     {
         EnumPbStart = 1,
-        EnumPbStop = 2,
         EnumPbPause = 3,
         EnumPbRestart = 4,
         EnumPbFast = 5,
         EnumPbSlow = 6,
-        EnumPbNormal = 7,
         EnumPbGetPos = 13
     }
 
@@ -188,8 +185,6 @@ namespace SdkWrapper.Hik
 
         public uint dwDVRID;
 
-        public uint dwRecycleRecord;
-
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 24)]
         public byte[] byDevTypeName;
     }
@@ -201,12 +196,6 @@ namespace SdkWrapper.Hik
 
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
         public string sIpV4;
-
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
-        public string sIpMask;
-
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6)]
-        public byte[] byMacAddr;
 
         public ushort wDvrPort;
 
@@ -278,9 +267,7 @@ namespace SdkWrapper.Hik
         public NetDvrTime struStartTime;
         public NetDvrTime struStopTime;
         public uint dwFileSize;
-        public byte byLocked;
         public byte byFileType;
-        public ushort wReserved;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -311,10 +298,6 @@ namespace SdkWrapper.Hik
     public struct NetDvrStreamInfo
     {
         public uint dwSize;
-
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
-        public byte[] byID;
-
         public uint dwChannel;
     }
 
