@@ -75,6 +75,7 @@ namespace Entities.DeviceOriented.Sunell
         internal override object Login()
         {
             _nHandle = ((SunellSdkImplementor) Imp).Login(CoupledDevice.IP, (ushort)CoupledDevice.Port, CoupledDevice.UserName, CoupledDevice.Password);
+            _isOnline = true;
             return null;
         }
 

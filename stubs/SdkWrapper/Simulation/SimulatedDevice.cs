@@ -97,6 +97,9 @@ namespace SdkWrapper.Simulation
 
         public List<SimulatedChannel> Channels { get; private set; }
 
+        /// <summary>The device's element in the settings file, for what only one vendor describes.</summary>
+        public System.Xml.Linq.XElement Description { get; set; }
+
         public bool Online
         {
             get { return _online; }

@@ -58,7 +58,8 @@ namespace SdkWrapper.Simulation
                     AlarmInputs = (int?)e.Attribute("AlarmInputs") ?? 0,
                     AlarmOutputs = (int?)e.Attribute("AlarmOutputs") ?? 0,
                     ExtraStreams = (int?)e.Attribute("ExtraStreams") ?? 0,
-                    RecordingStart = now.AddHours(-((double?)e.Attribute("RecordingHours") ?? 0))
+                    RecordingStart = now.AddHours(-((double?)e.Attribute("RecordingHours") ?? 0)),
+                    Description = e
                 };
                 device.Channels.AddRange(e.Elements("Channel").Select(c => new SimulatedChannel
                 {
