@@ -18,6 +18,7 @@ namespace SdkWrapper.Sunell
         /// <summary>Error numbers of the Sunell SDK.</summary>
         public const int NetworkError = -503;
         public const int InvalidHandleError = -504;
+        public const int InvalidParameterError = -505;
         public const int NoSuchUserError = -507;
         public const int WrongPasswordError = -508;
         public const int AccountLockedError = -515;
@@ -201,7 +202,7 @@ namespace SdkWrapper.Sunell
             Session session = GetOpenSession(nHandle);
             if (streamId < 1 || streamId > GetAvStreams(session.Device).StreamNum)
             {
-                throw new GarvolixVssSdkWrapperException(string.Format("The camera has no stream {0}", streamId), InvalidHandleError);
+                throw new GarvolixVssSdkWrapperException(string.Format("The camera has no stream {0}", streamId), InvalidParameterError);
             }
             session.StreamId = streamId;
         }

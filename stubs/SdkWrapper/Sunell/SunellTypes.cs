@@ -7,8 +7,7 @@ namespace SdkWrapper.Sunell
 
     public enum IpProtoVersions
     {
-        IpProtoIp4 = 0,
-        IpProtoIp6 = 1
+        IpProtoIp4 = 0
     }
 
     /// <summary>Which devices the searcher reports.</summary>
