@@ -40,8 +40,7 @@ namespace SdkWrapper.Simulation
 
         private static List<SimulatedDevice> Load()
         {
-            // CodeBase, not Location: a test runner may run a shadow copy of the assembly, without the file.
-            string path = Path.Combine(Path.GetDirectoryName(new Uri(typeof(SimulatedDevices).Assembly.CodeBase).LocalPath), SettingsFileName);
+            string path = Path.Combine(Path.GetDirectoryName(typeof(SimulatedDevices).Assembly.Location), SettingsFileName);
             DateTime now = DateTime.Now;
             return XDocument.Load(path).Root.Elements("Device").Select(e =>
             {
