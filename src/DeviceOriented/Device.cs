@@ -578,13 +578,13 @@ namespace Entities.DeviceOriented
         }
 
         /// <summary>
-        /// The connection made here is logged out and removed, so a later authorization starts
-        /// with no connections.
+        /// Logout is called without removal, so the connection made here stays in the list unless
+        /// it is still connecting.
         /// </summary>
         public void TestConnection()
         {
-            Login().Logout();
-            Logout(true);
+            Login();
+            Logout();
         }
 
         private void StartFillChannels()

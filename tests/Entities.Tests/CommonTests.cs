@@ -45,6 +45,7 @@ namespace Entities.Tests
             byte[] bytes = Encoding.GetEncoding("windows-1251").GetBytes("Камера 1\0\0");
 
             Assert.Equal("Камера 1", SdkImplementor.DefaultBytesToString(bytes));
+            Assert.Equal("Камера 1", DahuaSdkImplementor.Instance.BytesToString(bytes));
             Assert.Null(SdkImplementor.DefaultBytesToString(null));
         }
 

@@ -87,7 +87,8 @@ namespace Entities.Tests
         [Fact]
         public void AuthorizationFillsDeviceChannelsStreamsAndReserveConnections()
         {
-            IDevice device = NewDevice();
+            // Added with its factory: no test login, so the reserve connection is opened here.
+            IDevice device = DeviceManager.Instance.GetDevice(new DeviceSearchInfo(DahuaFactory.Instance, Address, Port, null, null, 0, 0, 0, 0, 0, null));
             var statuses = new List<DeviceStatuses>();
             device.DeviceStatusChanged += (sender, e) => { lock (statuses) statuses.Add(e.DeviceStatus); };
 
