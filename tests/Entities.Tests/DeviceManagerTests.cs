@@ -1,7 +1,11 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Entities.DeviceOriented;
 using Entities.DeviceOriented.Fakes;
+using Entities.DeviceOriented.Sunell;
+using SdkWrapper.Simulation;
 using Xunit;
 
 namespace Entities.Tests
@@ -11,6 +15,50 @@ namespace Entities.Tests
     /// </summary>
     public class DeviceManagerTests
     {
+        [Fact]
+        public void DeviceOnAPortNoVendorClaimsIsFoundByTryingEveryVendor()
+        {
+            // A Sunell camera on port 9000: Dahua and HikVision are tried first and do not answer.
+            IDevice device = DeviceManager.Instance.GetDevice(new DeviceSearchInfo("127.0.0.33", 9000));
+            Assert.IsType<SunellDevice>(device);
+
+            Assert.Throws<EntitiesDeviceAuthenticationException>(() => DeviceManager.Instance.GetDevice(new DeviceSearchInfo("127.0.0.33", 9000, "admin", "wrong")));
+            var missing = Assert.Throws<EntitiesDeviceNotExistException>(() => DeviceManager.Instance.GetDevice(new DeviceSearchInfo("127.0.0.99", 37777)));
+            Assert.Equal("127.0.0.99", missing.Address);
+        }
+
+        [Fact]
+        public void SearchAnnouncesEverySimulatedDeviceUntilStopped()
+        {
+            var found = new HashSet<string>();
+            int afterStop = 0;
+            bool stopped = false;
+            System.EventHandler<SearchDevicesEventArgs> onNewDevice = (sender, e) =>
+            {
+                lock (found)
+                {
+                    found.Add(e.DeviceSearchInfo.IpAddress + ":" + e.DeviceSearchInfo.Port);
+                    if (stopped) afterStop++;
+                }
+            };
+            DeviceManager.Instance.NewDevice += onNewDevice;
+            try
+            {
+                DeviceManager.Instance.StartSearchDevices();
+                Thread.Sleep(3000);
+                DeviceManager.Instance.StopSearchDevices();
+                lock (found) stopped = true;
+                Thread.Sleep(1500);
+            }
+            finally
+            {
+                DeviceManager.Instance.NewDevice -= onNewDevice;
+            }
+
+            Assert.Equal(SimulatedDevices.All.Select(d => d.Address + ":" + d.Port).OrderBy(a => a), found.OrderBy(a => a));
+            Assert.Equal(0, afterStop);
+        }
+
         [Fact]
         public void GetMacAnswersFromTheArpTable()
         {

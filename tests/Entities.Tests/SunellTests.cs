@@ -287,7 +287,7 @@ namespace Entities.Tests
             try
             {
                 DeviceManager.Instance.StartSearchDevices();
-                Assert.True(WaitFor(() => { lock (found) return found.Select(d => d.IpAddress).Distinct().Count() == 2; }, Timeout));
+                Assert.True(WaitFor(() => { lock (found) return found.Any(d => d.IpAddress == Address) && found.Any(d => d.IpAddress == LockedAddress); }, Timeout));
                 DeviceManager.Instance.StopSearchDevices();
             }
             finally
@@ -297,7 +297,6 @@ namespace Entities.Tests
             DeviceSearchInfo camera = found.First(d => d.IpAddress == Address);
             Assert.Equal(Port, camera.Port);
             Assert.Equal("SN-IPR57-000031", camera.SerialNo);
-            Assert.Contains(found, d => d.IpAddress == LockedAddress);
 
             int stopped = found.Count;
             DeviceManager.Instance.NewDevice += handler;
