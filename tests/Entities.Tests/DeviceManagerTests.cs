@@ -76,13 +76,16 @@ namespace Entities.Tests
         }
 
         [Fact]
-        public void FakeDeviceHasThreeNamedFakeChannels()
+        public void FakeDeviceHasThreeNamedFakeChannelsWithAFakeMainStream()
         {
             IDevice device = new FakeDevice();
             device.IP = "10.1.1.1";
 
             Assert.Equal(new[] { "Ch #1", "Ch #2", "Ch #3" }, device.Channels.Select(c => c.Name));
             Assert.All(device.Channels, c => Assert.IsType<FakeChannel>(c));
+            IStream stream = Assert.Single(device.Channels.First().Streams);
+            Assert.IsType<FakeStream>(stream);
+            Assert.Equal("Основной поток", stream.StreamType.GetTitleString());
             Assert.Equal("127.0.0.1", device.IP);
             Assert.Equal(DeviceStatuses.Connected, device.Status);
         }

@@ -10,12 +10,14 @@ namespace Entities.DeviceOriented.Fakes
     /// </summary>
     public class FakeChannel : IChannel
     {
+        private readonly IStream[] _streams = { new FakeStream() };
+
         #region Implementation of IChannel
 
         public Guid ChannelGuid { get; private set; }
         public int ChannelNumber { get; private set; }
         public string Name { get; set; }
-        public IEnumerable<IStream> Streams { get { throw new NotImplementedException(); } }
+        public IEnumerable<IStream> Streams { get { return _streams; } }
         public bool WatermarkEnabled { get; set; }
         public string WatermarkText { get; set; }
         public bool WatermarkAbility { get; private set; }
