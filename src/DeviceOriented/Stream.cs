@@ -102,6 +102,7 @@ namespace Entities.DeviceOriented
         public int ReconnectTimeout = 100;
 
         private readonly object _eventHandlerLockObject = new object();
+        private bool _videoLost;
 
         protected Stream(Channel channel, StreamTypes streamType)
         {
@@ -140,6 +141,17 @@ namespace Entities.DeviceOriented
             // ChangeStreamState and move further.
             _streamState = _streamStatesDict[streamStatus];
             OnStreamStatusChanged(new StreamStatusChangedEventArgs(streamStatus, oldStatus, message));
+            // The device is told once when the video is lost, and once when it is back.
+            if (streamStatus == StreamStatuses.VideoTimeoutFault && !_videoLost)
+            {
+                _videoLost = true;
+                ((Device)_channel.CoupledDevice).OnVideoStreamLost(this);
+            }
+            else if (streamStatus == StreamStatuses.Active && _videoLost)
+            {
+                _videoLost = false;
+                ((Device)_channel.CoupledDevice).OnVideoStreamRecovery(this);
+            }
             // Activate runs after subscribers are told, so a state that moves on at once (for
             // example Inactive to AttemptingToGetVideo to VideoTimeoutFault) raises the events in
             // the order the moves happen.

@@ -227,6 +227,40 @@ namespace Entities.Tests
         }
 
         [Fact]
+        public void StreamWhoseVideoStopsIsReportedLostOnceThenRecoveredOnce()
+        {
+            IDevice device = AuthorizedDevice();
+            IStream stream = device.Channels.ElementAt(2).Streams.First();
+            var events = new List<Tuple<string, object>>();
+            device.VideoStreamLost += (sender, e) => { lock (events) events.Add(Tuple.Create("lost", sender)); };
+            device.VideoStreamRecovery += (sender, e) => { lock (events) events.Add(Tuple.Create("recovered", sender)); };
+            EventHandler<FrameDataEventArgs> onFrame = (sender, e) => { };
+            stream.NewFrameData += onFrame;
+            WaitFor(() => stream.Status == StreamStatuses.Active, "live video");
+
+            // Each retry gives up sooner, so the stream falls into the fault more than once.
+            ((Entities.DeviceOriented.Stream)stream).VideoTimeoutWhenAttemptingToGetVideo = 300;
+            var faults = 0;
+            stream.StreamStatusChanged += (sender, e) => { if (e.StreamStatus == StreamStatuses.VideoTimeoutFault) Interlocked.Increment(ref faults); };
+
+            Simulated(Address).SetVideo(2, false);
+            try
+            {
+                WaitFor(() => faults >= 2, "the lost video and a failed retry");
+            }
+            finally
+            {
+                Simulated(Address).SetVideo(2, true);
+            }
+            WaitFor(() => stream.Status == StreamStatuses.Active, "the video back");
+
+            Assert.Equal(new[] { "lost", "recovered" }, events.Select(e => e.Item1).ToArray());
+            Assert.All(events, e => Assert.Same(stream, e.Item2));
+            stream.NewFrameData -= onFrame;
+            device.Close();
+        }
+
+        [Fact]
         public void WindowCallsShowThePictureThroughDhPlay()
         {
             IDevice device = AuthorizedDevice();

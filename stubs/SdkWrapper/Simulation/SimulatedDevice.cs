@@ -64,6 +64,7 @@ namespace SdkWrapper.Simulation
         private readonly Dictionary<string, object> _settings = new Dictionary<string, object>();
         private readonly Dictionary<int, PtzState> _ptz = new Dictionary<int, PtzState>();
         private volatile bool _online = true;
+        private readonly HashSet<int> _videoStopped = new HashSet<int>();
 
         public SimulatedDevice()
         {
@@ -131,6 +132,16 @@ namespace SdkWrapper.Simulation
         {
             var handler = Motion;
             if (handler != null) handler(this, channel, active);
+        }
+
+        /// <summary>The camera stops or resumes sending a channel's (number from 0) live video; its link stays up.</summary>
+        public void SetVideo(int channel, bool sending)
+        {
+            lock (_videoStopped)
+            {
+                if (sending) _videoStopped.Remove(channel);
+                else _videoStopped.Add(channel);
+            }
         }
 
         public void SetAlarmInput(int input, bool active)
@@ -249,7 +260,9 @@ namespace SdkWrapper.Simulation
             {
                 _timer = new Timer(state =>
                 {
-                    if (device.Online)
+                    bool stopped;
+                    lock (device._videoStopped) stopped = device._videoStopped.Contains(channel);
+                    if (device.Online && !stopped)
                     {
                         onFrame(SimulatedFrame.Build(channel, stream, Interlocked.Increment(ref _sequence) - 1, DateTime.Now, SimulatedFrame.LiveFrameSize));
                     }
