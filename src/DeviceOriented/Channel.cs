@@ -425,12 +425,12 @@ namespace Entities.DeviceOriented
             }
 
             /// <summary>
-            /// While in Fault, stream status changes are ignored. Only a device status change can
-            /// move the channel out.
+            /// The streams follow the device's Connected after the channel does, so a stream's
+            /// move works the status out again while the device is Connected.
             /// </summary>
             public override void ChildStreamStatusChanged(object sender, StreamStatusChangedEventArgs streamStatusChangedEventArgs)
             {
-              
+                CoupledDeviceOnStateChanged(ParentChannel.CoupledDevice.Status);
             }
 
             /// <summary>
@@ -438,7 +438,7 @@ namespace Entities.DeviceOriented
             /// out from the streams. For {Active, VideoTimeoutFault} it becomes
             /// AttemptingToGetVideo. For {Active, Inactive} it becomes Active. For {Inactive,
             /// Inactive} or with no streams it becomes Inactive. With only Disconnected streams it
-            /// stays Fault, and the ChangeState call does nothing.
+            /// stays Fault until they move.
             /// </summary>
             internal override void CoupledDeviceOnStateChanged(DeviceStatuses deviceStatus)
             {

@@ -375,7 +375,8 @@ namespace Entities.DeviceOriented
 
         public void StartAuthorize(bool performOnlyOneAttempt = false)
         {
-            Logout();
+            // The connections logged out here are dropped, so the new login is the first one.
+            Logout(true);
             // Removing before adding keeps a single subscription across repeated calls.
             InitializationCompleted -= DeviceOnInitializationCompleted;
             InitializationCompleted += DeviceOnInitializationCompleted;
@@ -709,10 +710,8 @@ namespace Entities.DeviceOriented
         /// </summary>
         public void Logout(bool whetherRemoveConnections = false)
         {
-            // Works on a copy so the list can be cleared while iterating. The copy runs from the
-            // last connection to the first, so the first, whose status drives the device's, is
-            // logged out once the reserve connections already are.
-            var connections = DeviceConnections.Reverse().ToList();
+            // Works on a copy so the list can be cleared while iterating.
+            var connections = DeviceConnections.ToList();
             var removeConnections = whetherRemoveConnections;
             // чтобы не было конфликтов при выполнении Login\Logout в разных потоках
             lock (_deviceInitializationLockObject)
@@ -730,7 +729,12 @@ namespace Entities.DeviceOriented
                     if (deviceConnection.Status == DeviceStatuses.Connecting)
                         removeConnections = true;
                     else if (deviceConnection.Status == DeviceStatuses.Connected && deviceConnection.IsOnline)
+                    {
                         deviceConnection.Logout();
+                        // Reserve and test connections are not subscribed, so each one logged out
+                        // drives the device status here, and the last one leaves it Disconnected.
+                        ConnectionOnPropertyChanged(deviceConnection, new PropertyChangedEventArgs("Status"));
+                    }
                     deviceConnection.PropertyChanged -= ConnectionOnPropertyChanged;
                 }
                 if (removeConnections) _deviceConnections.Clear();

@@ -138,10 +138,17 @@ namespace Entities.DeviceOriented
         /// </summary>
         internal void Logout()
         {
-            // Alarm listening is stopped before logging out of the device.
+            // Alarm listening is stopped before logging out of the device. A login the device
+            // has already dropped refuses this too, and the logout still goes on.
             if (_isListenActive)
             {
-                UnSubscribeFromAlarm();
+                try
+                {
+                    UnSubscribeFromAlarm();
+                }
+                catch (Exception)
+                {
+                }
             }
 
             try

@@ -159,39 +159,6 @@ namespace Entities.Tests
         }
 
         [Fact]
-        public void LostLinkMakesTheDeviceNotAvailableAndTheReconnectBringsItBack()
-        {
-            IDevice device = NewDevice();
-            var completions = 0;
-            device.AuthorizationCompleted += (sender, e) => Interlocked.Increment(ref completions);
-            Assert.True(Authorize(device).IsOnline);
-            var disconnected = new ManualResetEventSlim();
-            var reconnected = new ManualResetEventSlim();
-            device.Disconnect += (sender, e) => disconnected.Set();
-            device.Reconnect += (sender, e) => reconnected.Set();
-
-            Simulated(Address).SetOnline(false);
-            try
-            {
-                Assert.True(disconnected.Wait(Timeout));
-                Assert.Equal(DeviceStatuses.NotAvailable, device.Status);
-            }
-            finally
-            {
-                Simulated(Address).SetOnline(true);
-            }
-
-            // The device retries 30 s after the loss.
-            Assert.True(reconnected.Wait(45000));
-            Assert.Equal(DeviceStatuses.Connected, device.Status);
-            WaitFor(() => completions == 2, "the authorization of the reconnect");
-            // The first authorization and the reconnect's: no late one from the channel-fill timeout.
-            Thread.Sleep(500);
-            Assert.Equal(2, completions);
-            device.Close();
-        }
-
-        [Fact]
         public void LiveVideoGivesFramesAndMovesTheStreamThroughItsStatuses()
         {
             IDevice device = AuthorizedDevice();

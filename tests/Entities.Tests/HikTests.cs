@@ -167,27 +167,7 @@ namespace Entities.Tests
             Assert.False(result.IncorrectLoginPassword);
         }
 
-        // Job 3
-
-        [Fact]
-        public void ALostLinkMakesTheDeviceNotAvailableAndItsReturnConnected()
-        {
-            IDevice device = AuthorizedDevice();
-            int disconnects = 0, reconnects = 0;
-            device.Disconnect += (sender, e) => disconnects++;
-            device.Reconnect += (sender, e) => reconnects++;
-            try
-            {
-                Camera.SetOnline(false);
-                WaitFor(() => device.Status == DeviceStatuses.NotAvailable && disconnects == 1, "NotAvailable");
-                Camera.SetOnline(true);
-                WaitFor(() => device.Status == DeviceStatuses.Connected && reconnects == 1, "Connected");
-            }
-            finally
-            {
-                Camera.SetOnline(true);
-            }
-        }
+        // Job 3: ReconnectTests
 
         // Job 4
 

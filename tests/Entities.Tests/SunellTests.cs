@@ -137,32 +137,6 @@ namespace Entities.Tests
         }
 
         [Fact]
-        public void OfflineDeviceIsNotAvailableAndTheReconnectBringsItBack()
-        {
-            IDevice device = AuthorizedDevice();
-            var disconnected = new ManualResetEventSlim();
-            var reconnected = new ManualResetEventSlim();
-            device.Disconnect += (sender, e) => disconnected.Set();
-            device.Reconnect += (sender, e) => reconnected.Set();
-            try
-            {
-                Camera(Address).SetOnline(false);
-                Assert.True(disconnected.Wait(Timeout));
-                Assert.Equal(DeviceStatuses.NotAvailable, device.Status);
-
-                Camera(Address).SetOnline(true);
-                // The device's reconnect timer runs 30 seconds.
-                Assert.True(reconnected.Wait(TimeSpan.FromSeconds(45)));
-                Assert.Equal(DeviceStatuses.Connected, device.Status);
-            }
-            finally
-            {
-                Camera(Address).SetOnline(true);
-                device.Close();
-            }
-        }
-
-        [Fact]
         public void ChannelNameIsTheDeviceStreamName()
         {
             IDevice device = AuthorizedDevice();

@@ -101,6 +101,7 @@ namespace Entities.DeviceOriented.Dahua
         /// <exception cref="Exception">Неожиданная ошибка при попытке выхода из сессии.</exception>
         protected override void LogoutAttempt()
         {
+            _bOnline = 0;
             try
             {
                 Imp.Logout(LoginId);

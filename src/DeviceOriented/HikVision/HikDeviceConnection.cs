@@ -100,7 +100,7 @@ namespace Entities.DeviceOriented.HikVision
 
         /// <summary>
         /// True after a successful login (synchronous or background), false after a
-        /// GarvolixVssSdkWrapperException in the background login.
+        /// GarvolixVssSdkWrapperException in the background login, and after a logout.
         /// </summary>
         public override bool IsOnline
         {
@@ -152,6 +152,7 @@ namespace Entities.DeviceOriented.HikVision
             // If logout throws, the login id is dropped before the exception is rethrown, so a
             // failed logout is never retried with the old id. After a successful logout the id is
             // kept.
+            _isOnline = false;
             try
             {
                 ((HikSdkImplementor)Imp).Logout(LoginId);

@@ -81,6 +81,7 @@ namespace Entities.DeviceOriented.Sunell
 
         protected override void LogoutAttempt()
         {
+            _isOnline = false;
             try
             {
                 Imp.Logout(NHandle);

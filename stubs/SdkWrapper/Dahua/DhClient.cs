@@ -63,6 +63,7 @@ namespace SdkWrapper.Dahua
         private sealed class Transfer
         {
             public int Id;
+            public Session Session;
             public byte[] Data;
             public NetRecordFileInfo Info;
             public volatile bool Stopped;
@@ -187,6 +188,10 @@ namespace SdkWrapper.Dahua
                     StopLive(pair.Value);
                     Plays.Remove(pair.Key);
                 }
+                foreach (Transfer transfer in Transfers.Values.Where(t => t.Session.LoginId == loginId))
+                {
+                    transfer.Stopped = true;
+                }
             }
         }
 
@@ -262,6 +267,8 @@ namespace SdkWrapper.Dahua
             lock (Sync)
             {
                 loginIds = Sessions.Values.Where(s => s.Device == device).Select(s => s.LoginId).ToList();
+                // The device's logins end with the link, with their plays and transfers.
+                loginIds.ForEach(Logout);
             }
             FDisConnect handler = _disConnect;
             if (handler == null)
@@ -979,6 +986,7 @@ namespace SdkWrapper.Dahua
             var transfer = new Transfer
             {
                 Id = NewHandle(),
+                Session = session,
                 Data = session.Device.ReadRecorded(channel, from, to),
                 Info = new NetRecordFileInfo { ch = (uint)channel, startTime = (NetTime)from, endTime = (NetTime)to }
             };

@@ -466,7 +466,7 @@ namespace SdkWrapper.Hik
             {
                 throw new GarvolixVssSdkWrapperException("The device has no recording in that range", ErrorNoFile);
             }
-            return OpenDownload(device.ReadRecorded(channelIndex, from, to), fileNameToSave);
+            return OpenDownload(device, device.ReadRecorded(channelIndex, from, to), fileNameToSave);
         }
 
         /// <summary>Opens a download of the recording with the device's file name into the file.</summary>
@@ -487,12 +487,12 @@ namespace SdkWrapper.Hik
             {
                 throw new GarvolixVssSdkWrapperException("No such file", ErrorNoFile);
             }
-            return OpenDownload(device.ReadRecorded(channelIndex - 1, record.Start, record.End), fileNameToSave);
+            return OpenDownload(device, device.ReadRecorded(channelIndex - 1, record.Start, record.End), fileNameToSave);
         }
 
-        private static int OpenDownload(byte[] data, string fileNameToSave)
+        private static int OpenDownload(SimulatedDevice device, byte[] data, string fileNameToSave)
         {
-            var download = new Download(data, fileNameToSave);
+            var download = new Download(device, data, fileNameToSave);
             lock (Sync)
             {
                 int fileHandle = NextHandle();
@@ -532,6 +532,7 @@ namespace SdkWrapper.Hik
         /// <summary>Writes the recorded data into the file, a twentieth at each step.</summary>
         private sealed class Download : IDisposable
         {
+            private readonly SimulatedDevice _device;
             private readonly byte[] _data;
             private readonly string _fileName;
             private readonly Timer _timer;
@@ -539,8 +540,9 @@ namespace SdkWrapper.Hik
             private int _written;
             private bool _finished;
 
-            public Download(byte[] data, string fileName)
+            public Download(SimulatedDevice device, byte[] data, string fileName)
             {
+                _device = device;
                 _data = data;
                 _fileName = fileName;
                 _timer = new Timer(state => Step(), null, Timeout.Infinite, Timeout.Infinite);
@@ -574,7 +576,7 @@ namespace SdkWrapper.Hik
             {
                 lock (this)
                 {
-                    if (_file == null || _finished)
+                    if (_file == null || _finished || !_device.Online)
                     {
                         return;
                     }

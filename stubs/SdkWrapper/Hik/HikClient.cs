@@ -514,6 +514,16 @@ namespace SdkWrapper.Hik
         /// <summary>The alarm channels lose and regain their link with the device.</summary>
         private static void OnDeviceOnlineChanged(SimulatedDevice device, bool online)
         {
+            // The logins and their alarm channels stay; the live videos end with the link.
+            if (!online)
+            {
+                List<int> loginIds;
+                lock (Sync)
+                {
+                    loginIds = Logins.Where(login => login.Value == device).Select(login => login.Key).ToList();
+                }
+                loginIds.ForEach(StopLiveVideo);
+            }
             var messageType = online ? HikExceptionMessageTypes.AlarmChannelReconnected : HikExceptionMessageTypes.AlarmChannelReconnecting;
             foreach (KeyValuePair<int, int> alarmChannel in AlarmChannelsOf(device))
             {

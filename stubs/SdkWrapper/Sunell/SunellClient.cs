@@ -282,6 +282,15 @@ namespace SdkWrapper.Sunell
 
         private static void OnOnlineChanged(SimulatedDevice device, bool online)
         {
+            // The device's logins end with the link, with their streams.
+            lock (Sync)
+            {
+                foreach (Session session in Sessions.Values.Where(s => s.Device == device && !online).ToList())
+                {
+                    session.StopFrames();
+                    Sessions.Remove(session.Handle);
+                }
+            }
             foreach (Cms cms in AllCms().Where(c => c.OnlineServiceStarted))
             {
                 FDeviceStateCallBack callback = cms.DeviceStateCallback;
@@ -337,6 +346,10 @@ namespace SdkWrapper.Sunell
         /// </summary>
         private static void RaiseAlarm(SimulatedDevice device, SunellSecurityAlarmMinorType minorType, int source, bool active)
         {
+            if (!device.Online)
+            {
+                return;
+            }
             foreach (Cms cms in AllCms().Where(c => c.AlarmCenterOpen))
             {
                 FAlarmCallback callback = cms.AlarmCallback;
