@@ -398,22 +398,31 @@ namespace SdkWrapper.Dahua
             }
         }
 
+        /// <summary>
+        /// What the device can do, as its description says: function 30 is the JSON configuration
+        /// (attribute JsonConfig), the key flag tells the watermark (attribute Watermark); both by default.
+        /// </summary>
         public static int QuerySystemInfo(int loginId, SystemAbilityTypes abilityType, IntPtr buffer, int bufferSize, int waitTime)
         {
-            Get(loginId);
+            SimulatedDevice device = Get(loginId).Device;
             object ability;
             switch (abilityType)
             {
                 case SystemAbilityTypes.DevAll:
                     var functions = new uint[64];
-                    functions[30] = 1;
+                    functions[30] = Can(device, "JsonConfig") ? 1u : 0u;
                     ability = new DhDevEnableInfo { IsFuncEnabled = functions };
                     break;
                 default:
-                    ability = new DhWatermarkCap { isSupportWM = 1 };
+                    ability = new DhWatermarkCap { isSupportWM = Can(device, "Watermark") ? 1 : 0 };
                     break;
             }
             return (int)Write(ability, buffer, (uint)bufferSize);
+        }
+
+        private static bool Can(SimulatedDevice device, string ability)
+        {
+            return (bool?)device.Description.Attribute(ability) ?? true;
         }
 
         public static DhProductionDefinition QueryProductionDefinition(int loginId)

@@ -151,12 +151,17 @@ namespace SdkWrapper.Sunell
             GetOpenDevice(nHandle).SetSetting(DevicePortKey, devicePortParam);
         }
 
-        /// <summary>The main stream and each extra stream of the device's camera.</summary>
+        /// <summary>The main stream and each extra stream of the device's camera, named as its channel is now.</summary>
         public static void GetGetAllAvStreamParam(int nHandle, ref AllAvStreamParam allAvStreamParam)
         {
-            AllAvStreamParam kept = GetAvStreams(GetOpenDevice(nHandle));
+            SimulatedDevice device = GetOpenDevice(nHandle);
+            AllAvStreamParam kept = GetAvStreams(device);
             allAvStreamParam.StreamNum = kept.StreamNum;
             allAvStreamParam.AvStreamParams = (AvStreamParam[])kept.AvStreamParams.Clone();
+            for (int i = 0; i < kept.StreamNum; i++)
+            {
+                allAvStreamParam.AvStreamParams[i].szStreamName = device.Channels.Count > 0 ? device.Channels[0].Name : string.Empty;
+            }
         }
 
         private static AllAvStreamParam GetAvStreams(SimulatedDevice device)
@@ -175,7 +180,6 @@ namespace SdkWrapper.Sunell
                         streams.AvStreamParams[i] = new AvStreamParam
                         {
                             nStreamId = i + 1,
-                            szStreamName = device.Channels.Count > 0 ? device.Channels[0].Name : string.Empty,
                             nVideoEncoderType = (SunellEncoderType)Enum.Parse(typeof(SunellEncoderType), (string)e.Attribute("Encoder") ?? "SdkEncoderTypeH264"),
                             nVideoWidth = (int?)e.Attribute("Width") ?? 1920,
                             nVideoHeight = (int?)e.Attribute("Height") ?? 1080,
