@@ -17,15 +17,16 @@ namespace SdkWrapper.Hik
         /// <summary>Vendor name of the HikVision devices in the simulated devices' settings.</summary>
         public const string Vendor = "HikVision";
 
-        // Error numbers of the simulated devices.
+        // Error numbers of the simulated devices: the stand-in's own, but for 1 (bad account) and
+        // 46 (locked account), which HikDevice compares.
         public const int ErrorBadAccount = 1;
-        public const int ErrorChannel = 4;
-        public const int ErrorNetwork = 7;
-        public const int ErrorParameter = 17;
-        public const int ErrorNotSupported = 23;
-        public const int ErrorNoFile = 33;
+        public const int ErrorNetwork = 2;
+        public const int ErrorChannel = 3;
+        public const int ErrorParameter = 4;
+        public const int ErrorNotSupported = 5;
+        public const int ErrorNoFile = 6;
+        public const int ErrorNotLoggedIn = 7;
         public const int ErrorLocked = 46;
-        public const int ErrorNotLoggedIn = 47;
 
         /// <summary>Device channel number of the first analog channel and of the first IP channel.</summary>
         public const int StartChan = 1;

@@ -1,5 +1,7 @@
 // Stand-in for the HikVision part of the wrapper assembly SdkWrapper: the structures, enums and
 // callback delegates that the Hik client passes between the device layer and the simulated device.
+// The numbers of the enums are the stand-in's own, but for the two exception messages, which the
+// device layer compares with literals.
 namespace SdkWrapper.Hik
 {
     using System;
@@ -15,48 +17,48 @@ namespace SdkWrapper.Hik
     /// <summary>Kinds of message that the message callback passes on.</summary>
     public enum HikAlarmCommands
     {
-        CommAlarm = 0x1100
+        CommAlarm = 1
     }
 
     /// <summary>Kind of alarm a CommAlarm message carries.</summary>
     public enum HikAlarmTypes : uint
     {
-        Alarm = 0,
-        MotionDetect = 3
+        Alarm = 1,
+        MotionDetect = 2
     }
 
     /// <summary>Settings blocks read and written with GetDvrConfig / SetDvrConfig.</summary>
     public enum DvrConfigCommands : uint
     {
-        NetDvrGetDeviceCfgV40 = 1100,
-        NetDvrSetDeviceCfgV40 = 1101,
-        NetDvrGetNetCfgV30 = 1000,
-        NetDvrSetNetCfgV30 = 1001,
-        NetDvrGetPiccfgV30 = 1002,
-        NetDvrGetCompressCfgV30 = 1040,
-        NetDvrGetIpparaCfgV40 = 1062
+        NetDvrGetDeviceCfgV40 = 1,
+        NetDvrSetDeviceCfgV40,
+        NetDvrGetNetCfgV30,
+        NetDvrSetNetCfgV30,
+        NetDvrGetPiccfgV30,
+        NetDvrGetCompressCfgV30,
+        NetDvrGetIpparaCfgV40
     }
 
     public enum HikPtzCommand : uint
     {
-        ZoomTele = 11,
-        ZoomWide = 12,
-        FocusNear = 13,
-        FocusFar = 14,
-        IrisOpen = 15,
-        IrisClose = 16,
-        TiltUp = 21,
-        TiltDown = 22,
-        PanLeft = 23,
-        PanRight = 24,
-        UpLeft = 25,
-        UpRight = 26,
-        DownLeft = 27,
-        DownRight = 28,
-        PanAuto = 29,
-        GotoPreset = 39,
-        RunCruise = 37,
-        StopCruise = 38
+        ZoomTele = 1,
+        ZoomWide,
+        FocusNear,
+        FocusFar,
+        IrisOpen,
+        IrisClose,
+        TiltUp,
+        TiltDown,
+        PanLeft,
+        PanRight,
+        UpLeft,
+        UpRight,
+        DownLeft,
+        DownRight,
+        PanAuto,
+        GotoPreset,
+        RunCruise,
+        StopCruise
     }
 
     /// <summary>
@@ -66,11 +68,11 @@ namespace SdkWrapper.Hik
     /// </summary>
     public enum FindNextFileResult
     {
-        Success = 1000,
+        Success = 1,
         Found = Success,
-        Next = 1002,
-        NoMoreFiles = 1003,
-        SuccessWithFilter = 1004
+        Next,
+        NoMoreFiles,
+        SuccessWithFilter
     }
 
     public enum RawDataType
@@ -82,11 +84,11 @@ namespace SdkWrapper.Hik
     public enum PlayBackCode
     {
         EnumPbStart = 1,
-        EnumPbPause = 3,
-        EnumPbRestart = 4,
-        EnumPbFast = 5,
-        EnumPbSlow = 6,
-        EnumPbGetPos = 13
+        EnumPbPause,
+        EnumPbRestart,
+        EnumPbFast,
+        EnumPbSlow,
+        EnumPbGetPos
     }
 
     public delegate void FExceptionCallBack(HikExceptionMessageTypes messageType, int userId, int handle, IntPtr pUser);
