@@ -555,24 +555,13 @@ namespace SdkWrapper.Dahua
                 case DevConfigCommand.DevWatermarkCfg:
                     return new DhdevWatermarkCfg { LetterData = new byte[64] };
                 case DevConfigCommand.DevMachineCfg:
-                    return new DhdevMachineCfg { MachineName = Bytes(device.Model, 32), MachineNo = 1, OverWrite = 1 };
+                    return new DhdevMachineCfg { MachineName = Bytes(device.Model, 32) };
                 case DevConfigCommand.DevNetCfg:
-                    return new DhdevNetCfg
-                    {
-                        DeviceName = Bytes(device.Model, 32),
-                        TcpPort = (ushort)device.Port,
-                        UdpPort = (ushort)(device.Port + 1),
-                        HttpPort = 80,
-                        HttpsPort = 443,
-                        MaxConnections = 10,
-                        IpAddress = Bytes(device.Address, 16),
-                        SubnetMask = Bytes("255.0.0.0", 16),
-                        Gateway = Bytes("127.0.0.1", 16)
-                    };
+                    return new DhdevNetCfg { TcpPort = (ushort)device.Port, HttpPort = 80 };
                 case DevConfigCommand.DevDnsCfg:
-                    return new DhdevDnsCfg { PrimaryDns = Bytes("127.0.0.1", 16), SecondaryDns = new byte[16] };
+                    return new DhdevDnsCfg { PrimaryDns = Bytes("127.0.0.1", 16) };
                 case DevConfigCommand.DevRtspPort:
-                    return new DhdevRtspCfg { Enable = 1, Port = 554, RtpStartPort = 20000, RtpEndPort = 40000 };
+                    return new DhdevRtspCfg { Port = 554 };
                 default:
                     return new DhdevDownloadStrategy();
             }
@@ -583,10 +572,7 @@ namespace SdkWrapper.Dahua
             return new CfgNetworkInfo
             {
                 HostName = device.Model,
-                Domain = string.Empty,
                 IpAddress = device.Address,
-                SubnetMask = "255.0.0.0",
-                DefaultGateway = "127.0.0.1",
                 Mtu = 1500
             };
         }

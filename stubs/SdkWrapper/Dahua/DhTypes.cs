@@ -344,34 +344,20 @@ namespace SdkWrapper.Dahua
         public byte[] LetterData;
     }
 
-    /// <summary>Machine block: the device's name and number, video standard and disk policy.</summary>
+    /// <summary>Machine block: the device's name.</summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct DhdevMachineCfg
     {
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
         public byte[] MachineName;
-        public ushort MachineNo;
-        public byte VideoStandard;
-        public byte OverWrite;
     }
 
-    /// <summary>Network block: ports and the address of the device.</summary>
+    /// <summary>Network block: the ports of the device.</summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct DhdevNetCfg
     {
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
-        public byte[] DeviceName;
         public ushort TcpPort;
-        public ushort UdpPort;
         public ushort HttpPort;
-        public ushort HttpsPort;
-        public ushort MaxConnections;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
-        public byte[] IpAddress;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
-        public byte[] SubnetMask;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
-        public byte[] Gateway;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -379,24 +365,18 @@ namespace SdkWrapper.Dahua
     {
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
         public byte[] PrimaryDns;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
-        public byte[] SecondaryDns;
     }
 
     [StructLayout(LayoutKind.Sequential)]
     public struct DhdevRtspCfg
     {
-        public int Enable;
         public ushort Port;
-        public ushort RtpStartPort;
-        public ushort RtpEndPort;
     }
 
     [StructLayout(LayoutKind.Sequential)]
     public struct DhdevDownloadStrategy
     {
         public int Enable;
-        public int Mode;
     }
 
     /// <summary>The JSON "Network" settings, parsed into a structure.</summary>
@@ -405,16 +385,9 @@ namespace SdkWrapper.Dahua
     {
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
         public string HostName;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
-        public string Domain;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 40)]
         public string IpAddress;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 40)]
-        public string SubnetMask;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 40)]
-        public string DefaultGateway;
         public int Mtu;
-        public int DhcpEnable;
     }
 
     /// <summary>What the product is: here only whether it drives a PTZ head.</summary>

@@ -46,9 +46,6 @@ namespace SdkWrapper.Hik
         private static FMsgCallBack _messageCallBack;
         private static FExceptionCallBack _exceptionCallBack;
 
-        /// <summary>Connect timeout (ms) set by SetConnectTime.</summary>
-        public static uint ConnectTime { get; private set; }
-
         public static void Init()
         {
             lock (Sync)
@@ -93,7 +90,6 @@ namespace SdkWrapper.Hik
 
         public static void SetConnectTime(uint waitTime, uint tryTimes)
         {
-            ConnectTime = waitTime;
         }
 
         public static void SetDVRMessageCallBack_V30(FMsgCallBack callBack)
@@ -133,9 +129,10 @@ namespace SdkWrapper.Hik
             }
         }
 
+        /// <summary>The login info names no device: no device answers.</summary>
         public static int StartLogin(UserLoginInfo loginInfo, DeviceInfoV30 deviceInfo)
         {
-            return Login(loginInfo.sDeviceAddress, loginInfo.wPort, loginInfo.sUserName, loginInfo.sPassword, deviceInfo);
+            throw new GarvolixVssSdkWrapperNetworkException("The login info names no device", ErrorNetwork);
         }
 
         public static void Logout(int loginId)
@@ -309,7 +306,6 @@ namespace SdkWrapper.Hik
             {
                 dwSize = (uint)Marshal.SizeOf(typeof(NetDvrNetCfgV30)),
                 sIpV4 = device.Address,
-                wDvrPort = (ushort)device.Port,
                 wHttpPortNo = 80
             };
         }

@@ -122,13 +122,9 @@ namespace SdkWrapper.Hik
         public byte MultiStream { get; set; }
     }
 
-    /// <summary>Account and address for StartLogin.</summary>
+    /// <summary>Login info for StartLogin, which its caller passes through without filling it.</summary>
     public class UserLoginInfo
     {
-        public string sDeviceAddress;
-        public ushort wPort;
-        public string sUserName;
-        public string sPassword;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -165,7 +161,6 @@ namespace SdkWrapper.Hik
     {
         public byte byResolution;
         public byte byVideoEncType;
-        public ushort wReserved;
         public uint dwVideoFrameRate;
     }
 
@@ -198,8 +193,6 @@ namespace SdkWrapper.Hik
 
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
         public string sIpV4;
-
-        public ushort wDvrPort;
 
         public ushort wHttpPortNo;
     }
@@ -281,7 +274,6 @@ namespace SdkWrapper.Hik
         public string sDeviceIP;
 
         public ushort wLinkPort;
-        public ushort wReserved;
     }
 
     [StructLayout(LayoutKind.Sequential)]

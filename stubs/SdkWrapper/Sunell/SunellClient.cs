@@ -129,9 +129,7 @@ namespace SdkWrapper.Sunell
             hostNetworkParam = device.GetSetting(HostNetworkKey, new HostNetworkParam
             {
                 szIpAddress = device.Address,
-                szSubnetMask = "255.0.0.0",
-                szGateway = string.Empty,
-                szMacAddress = device.Mac
+                szGateway = string.Empty
             });
         }
 
@@ -143,7 +141,7 @@ namespace SdkWrapper.Sunell
         public static void GetDevicePort(int nHandle, ref DevicePortParam devicePortParam)
         {
             SimulatedDevice device = GetOpenDevice(nHandle);
-            devicePortParam = device.GetSetting(DevicePortKey, new DevicePortParam { nHttpPort = 80, nControlPort = device.Port, nRtspPort = 554 });
+            devicePortParam = device.GetSetting(DevicePortKey, new DevicePortParam { nHttpPort = 80, nControlPort = device.Port });
         }
 
         public static void SetDevicePort(int nHandle, DevicePortParam devicePortParam)
@@ -198,7 +196,7 @@ namespace SdkWrapper.Sunell
 
         public static void RemoteCamera3SetStreamFormat(int nHandle, SunellStreamFormat streamFormat)
         {
-            GetOpenSession(nHandle).StreamFormat = streamFormat;
+            GetOpenSession(nHandle);
         }
 
         public static void RemoteCamera3SetDefaultStreamId(int nHandle, uint streamId)
@@ -220,12 +218,12 @@ namespace SdkWrapper.Sunell
 
         public static void RemoteCamera3StartAudio(int nHandle)
         {
-            GetOpenSession(nHandle).Audio = true;
+            GetOpenSession(nHandle);
         }
 
         public static void RemoteCamera3StopAudio(int nHandle)
         {
-            GetOpenSession(nHandle).Audio = false;
+            GetOpenSession(nHandle);
         }
 
         /// <summary>Frames of the open stream go to the callback from now on; null stops them.</summary>
@@ -259,7 +257,7 @@ namespace SdkWrapper.Sunell
 
         public static void DeviceOnlineServiceSetBroadcastListenAddr(int cmsHandle, string listenAddr)
         {
-            GetCms(cmsHandle).OnlineListenAddr = listenAddr;
+            GetCms(cmsHandle);
         }
 
         /// <summary>Announces each device that is online; from now on every change of its link is told.</summary>
@@ -390,7 +388,7 @@ namespace SdkWrapper.Sunell
 
         public static void DeviceSearcherSetListenAddr(int cmsHandle, string listenAddr)
         {
-            GetCms(cmsHandle).SearchListenAddr = listenAddr;
+            GetCms(cmsHandle);
         }
 
         /// <summary>The callback is a function pointer to an FSearchDevices.</summary>
@@ -531,8 +529,6 @@ namespace SdkWrapper.Sunell
 
             public FDeviceStateCallBack DeviceStateCallback { get; set; }
 
-            public string OnlineListenAddr { get; set; }
-
             public bool OnlineServiceStarted { get; set; }
 
             public FAlarmCallback AlarmCallback { get; set; }
@@ -542,8 +538,6 @@ namespace SdkWrapper.Sunell
             public List<DeviceInfoEx> AlarmDevices { get; private set; }
 
             public DeviceFilter SearchFilter { get; set; }
-
-            public string SearchListenAddr { get; set; }
 
             public IntPtr SearchCallback { get; set; }
 
@@ -570,13 +564,9 @@ namespace SdkWrapper.Sunell
 
             public bool SystemOpen { get; set; }
 
-            public SunellStreamFormat StreamFormat { get; set; }
-
             public uint StreamId { get; set; }
 
             public bool CameraOpen { get; set; }
-
-            public bool Audio { get; set; }
 
             public FAvData AvDataCallback { get; set; }
 

@@ -13,7 +13,6 @@ namespace SdkWrapper.Sunell
     /// <summary>Which devices the searcher reports.</summary>
     public enum DeviceFilter : byte
     {
-        DeviceAll = 0,
         DeviceIpNC = 1
     }
 
@@ -132,11 +131,7 @@ namespace SdkWrapper.Sunell
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
         public string szIpAddress;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
-        public string szSubnetMask;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
         public string szGateway;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
-        public string szMacAddress;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -144,7 +139,6 @@ namespace SdkWrapper.Sunell
     {
         public int nHttpPort;
         public int nControlPort;
-        public int nRtspPort;
     }
 
     /// <summary>One audio-video stream of the camera.</summary>
