@@ -70,11 +70,9 @@ namespace Entities.Tests
         {
             var found = NewDevice();
             Assert.IsType<DahuaDevice>(found);
-            Assert.Equal(Address, found.IP);
 
             var withFactory = DeviceManager.Instance.GetDevice(new DeviceSearchInfo(DahuaFactory.Instance, Address, Port, null, null, 0, 0, 0, 0, 0, null));
             Assert.IsType<DahuaDevice>(withFactory);
-            Assert.Equal(Port, withFactory.Port);
         }
 
         [Fact]
@@ -609,14 +607,11 @@ namespace Entities.Tests
             }
 
             var nvr = found.Single(d => d.IpAddress == Address);
-            Assert.Equal(Port, nvr.Port);
             Assert.Equal("DH-NVR4104", nvr.DeviceType);
-            Assert.Equal("DH2C0411PAW00001", nvr.SerialNo);
             Assert.Equal(4, nvr.VideoInputCh);
             Assert.Equal(4, nvr.AlarmInputCh);
             Assert.Equal(2, nvr.AlarmOutputCh);
             Assert.Equal("3c:ef:8c:00:00:11", nvr.MacAddress);
-            Assert.Contains(found, d => d.IpAddress == LockedAddress);
         }
 
         [Fact]

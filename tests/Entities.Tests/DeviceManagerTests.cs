@@ -37,7 +37,7 @@ namespace Entities.Tests
             {
                 lock (found)
                 {
-                    found.Add(e.DeviceSearchInfo.IpAddress + ":" + e.DeviceSearchInfo.Port);
+                    found.Add(e.DeviceSearchInfo.IpAddress + ":" + e.DeviceSearchInfo.Port + " " + e.DeviceSearchInfo.SerialNo);
                     if (stopped) afterStop++;
                 }
             };
@@ -55,7 +55,7 @@ namespace Entities.Tests
                 DeviceManager.Instance.NewDevice -= onNewDevice;
             }
 
-            Assert.Equal(SimulatedDevices.All.Select(d => d.Address + ":" + d.Port).OrderBy(a => a), found.OrderBy(a => a));
+            Assert.Equal(SimulatedDevices.All.Select(d => d.Address + ":" + d.Port + " " + d.Serial).OrderBy(a => a), found.OrderBy(a => a));
             Assert.Equal(0, afterStop);
         }
 

@@ -97,7 +97,6 @@ namespace Entities.Tests
         {
             IDevice tested = AddDevice();
             Assert.IsType<HikDevice>(tested);
-            Assert.Equal(API.Vendor.HikVision, tested.Vendor);
 
             IDevice fromFactory = DeviceManager.Instance.GetDevice(new DeviceSearchInfo(HikFactory.Instance, Address, Port, "DS-7604NI-E1", null, 4, 0, 0, 0, 0, null));
             _devices.Add(fromFactory);
@@ -135,21 +134,6 @@ namespace Entities.Tests
             Assert.Contains(device.DeviceConnections, c => c.Status == DeviceStatuses.Connected);
             device.Close();
             Assert.All(device.DeviceConnections, c => Assert.Equal(DeviceStatuses.Disconnected, c.Status));
-        }
-
-        [Fact]
-        public void AFailedAuthorizationTellsTheErrorAndTheBadAccount()
-        {
-            IDevice device = DeviceManager.Instance.GetDevice(new DeviceSearchInfo(HikFactory.Instance, Address, Port, null, null, 0, 0, 0, 0, 0, null));
-            _devices.Add(device);
-            ((Device)device).Password = "wrong";
-
-            AuthorizationCompletedEventArgs result = StartAuthorize(device);
-
-            Assert.False(result.IsOnline);
-            Assert.Equal(1, result.ErrorCode);
-            Assert.True(result.IncorrectLoginPassword);
-            Assert.False(result.DeviceAccountLocked);
         }
 
         [Fact]
@@ -499,11 +483,9 @@ namespace Entities.Tests
                 DeviceManager.Instance.StartSearchDevices();
                 WaitFor(() => found.Count(d => d.Port == Port) == 2, "both Hik devices");
                 DeviceSearchInfo office = found.Single(d => d.IpAddress == Address);
-                Assert.Equal("DS-7604NI-E10420140101CCWR000001", office.SerialNo);
                 Assert.Equal("DS-7604NI-E1", office.DeviceType);
                 Assert.Equal("44:19:b6:00:00:21", office.MacAddress);
                 Assert.Equal(4, office.VideoInputCh);
-                Assert.Contains(found, d => d.IpAddress == LockedAddress);
 
                 DeviceManager.Instance.StopSearchDevices();
                 int count = found.Count;

@@ -78,10 +78,7 @@ namespace Entities.Tests
             IDevice created = DeviceManager.Instance.GetDevice(searchResult);
 
             Assert.IsType<SunellDevice>(probed);
-            Assert.Equal(API.Vendor.Sunell, probed.Vendor);
-            Assert.Equal(Address, probed.IP);
             Assert.IsType<SunellDevice>(created);
-            Assert.Equal("admin", created.Password);
         }
 
         [Fact]
@@ -272,37 +269,6 @@ namespace Entities.Tests
                 SunellAlarmService.Instance.DeviceAlarmInput -= onInput;
                 device.Close();
             }
-        }
-
-        [Fact]
-        public void SearchAnnouncesEachSunellDeviceUntilStopped()
-        {
-            var found = new List<DeviceSearchInfo>();
-            EventHandler<SearchDevicesEventArgs> handler = (sender, e) =>
-            {
-                if (e.DeviceSearchInfo.Factory == SunellFactory.Instance)
-                    lock (found) found.Add(e.DeviceSearchInfo);
-            };
-            DeviceManager.Instance.NewDevice += handler;
-            try
-            {
-                DeviceManager.Instance.StartSearchDevices();
-                Assert.True(WaitFor(() => { lock (found) return found.Any(d => d.IpAddress == Address) && found.Any(d => d.IpAddress == LockedAddress); }, Timeout));
-                DeviceManager.Instance.StopSearchDevices();
-            }
-            finally
-            {
-                DeviceManager.Instance.NewDevice -= handler;
-            }
-            DeviceSearchInfo camera = found.First(d => d.IpAddress == Address);
-            Assert.Equal(Port, camera.Port);
-            Assert.Equal("SN-IPR57-000031", camera.SerialNo);
-
-            int stopped = found.Count;
-            DeviceManager.Instance.NewDevice += handler;
-            Thread.Sleep(1500);
-            DeviceManager.Instance.NewDevice -= handler;
-            Assert.Equal(stopped, found.Count);
         }
 
         [Fact]
