@@ -405,22 +405,31 @@ namespace SdkWrapper.Dahua
             }
         }
 
+        /// <summary>
+        /// What the device can do, as its description says: function 30 is the JSON configuration
+        /// (attribute JsonConfig), the key flag tells the watermark (attribute Watermark); both by default.
+        /// </summary>
         public static int QuerySystemInfo(int loginId, SystemAbilityTypes abilityType, IntPtr buffer, int bufferSize, int waitTime)
         {
-            Get(loginId);
+            SimulatedDevice device = Get(loginId).Device;
             object ability;
             switch (abilityType)
             {
                 case SystemAbilityTypes.DevAll:
                     var functions = new uint[64];
-                    functions[30] = 1;
+                    functions[30] = Can(device, "JsonConfig") ? 1u : 0u;
                     ability = new DhDevEnableInfo { IsFuncEnabled = functions };
                     break;
                 default:
-                    ability = new DhWatermarkCap { isSupportWM = 1 };
+                    ability = new DhWatermarkCap { isSupportWM = Can(device, "Watermark") ? 1 : 0 };
                     break;
             }
             return (int)Write(ability, buffer, (uint)bufferSize);
+        }
+
+        private static bool Can(SimulatedDevice device, string ability)
+        {
+            return (bool?)device.Description.Attribute(ability) ?? true;
         }
 
         public static DhProductionDefinition QueryProductionDefinition(int loginId)
@@ -553,24 +562,13 @@ namespace SdkWrapper.Dahua
                 case DevConfigCommand.DevWatermarkCfg:
                     return new DhdevWatermarkCfg { LetterData = new byte[64] };
                 case DevConfigCommand.DevMachineCfg:
-                    return new DhdevMachineCfg { MachineName = Bytes(device.Model, 32), MachineNo = 1, OverWrite = 1 };
+                    return new DhdevMachineCfg { MachineName = Bytes(device.Model, 32) };
                 case DevConfigCommand.DevNetCfg:
-                    return new DhdevNetCfg
-                    {
-                        DeviceName = Bytes(device.Model, 32),
-                        TcpPort = (ushort)device.Port,
-                        UdpPort = (ushort)(device.Port + 1),
-                        HttpPort = 80,
-                        HttpsPort = 443,
-                        MaxConnections = 10,
-                        IpAddress = Bytes(device.Address, 16),
-                        SubnetMask = Bytes("255.0.0.0", 16),
-                        Gateway = Bytes("127.0.0.1", 16)
-                    };
+                    return new DhdevNetCfg { TcpPort = (ushort)device.Port, HttpPort = 80 };
                 case DevConfigCommand.DevDnsCfg:
-                    return new DhdevDnsCfg { PrimaryDns = Bytes("127.0.0.1", 16), SecondaryDns = new byte[16] };
+                    return new DhdevDnsCfg { PrimaryDns = Bytes("127.0.0.1", 16) };
                 case DevConfigCommand.DevRtspPort:
-                    return new DhdevRtspCfg { Enable = 1, Port = 554, RtpStartPort = 20000, RtpEndPort = 40000 };
+                    return new DhdevRtspCfg { Port = 554 };
                 default:
                     return new DhdevDownloadStrategy();
             }
@@ -581,10 +579,7 @@ namespace SdkWrapper.Dahua
             return new CfgNetworkInfo
             {
                 HostName = device.Model,
-                Domain = string.Empty,
                 IpAddress = device.Address,
-                SubnetMask = "255.0.0.0",
-                DefaultGateway = "127.0.0.1",
                 Mtu = 1500
             };
         }

@@ -17,15 +17,16 @@ namespace SdkWrapper.Hik
         /// <summary>Vendor name of the HikVision devices in the simulated devices' settings.</summary>
         public const string Vendor = "HikVision";
 
-        // Error numbers of the simulated devices.
+        // Error numbers of the simulated devices: the stand-in's own, but for 1 (bad account) and
+        // 46 (locked account), which HikDevice compares.
         public const int ErrorBadAccount = 1;
-        public const int ErrorChannel = 4;
-        public const int ErrorNetwork = 7;
-        public const int ErrorParameter = 17;
-        public const int ErrorNotSupported = 23;
-        public const int ErrorNoFile = 33;
+        public const int ErrorNetwork = 2;
+        public const int ErrorChannel = 3;
+        public const int ErrorParameter = 4;
+        public const int ErrorNotSupported = 5;
+        public const int ErrorNoFile = 6;
+        public const int ErrorNotLoggedIn = 7;
         public const int ErrorLocked = 46;
-        public const int ErrorNotLoggedIn = 47;
 
         /// <summary>Device channel number of the first analog channel and of the first IP channel.</summary>
         public const int StartChan = 1;
@@ -44,9 +45,6 @@ namespace SdkWrapper.Hik
         private static bool _initialized;
         private static FMsgCallBack _messageCallBack;
         private static FExceptionCallBack _exceptionCallBack;
-
-        /// <summary>Connect timeout (ms) set by SetConnectTime.</summary>
-        public static uint ConnectTime { get; private set; }
 
         public static void Init()
         {
@@ -92,7 +90,6 @@ namespace SdkWrapper.Hik
 
         public static void SetConnectTime(uint waitTime, uint tryTimes)
         {
-            ConnectTime = waitTime;
         }
 
         public static void SetDVRMessageCallBack_V30(FMsgCallBack callBack)
@@ -132,9 +129,10 @@ namespace SdkWrapper.Hik
             }
         }
 
+        /// <summary>The login info names no device: no device answers.</summary>
         public static int StartLogin(UserLoginInfo loginInfo, DeviceInfoV30 deviceInfo)
         {
-            return Login(loginInfo.sDeviceAddress, loginInfo.wPort, loginInfo.sUserName, loginInfo.sPassword, deviceInfo);
+            throw new GarvolixVssSdkWrapperNetworkException("The login info names no device", ErrorNetwork);
         }
 
         public static void Logout(int loginId)
@@ -308,7 +306,6 @@ namespace SdkWrapper.Hik
             {
                 dwSize = (uint)Marshal.SizeOf(typeof(NetDvrNetCfgV30)),
                 sIpV4 = device.Address,
-                wDvrPort = (ushort)device.Port,
                 wHttpPortNo = 80
             };
         }

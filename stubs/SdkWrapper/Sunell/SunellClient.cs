@@ -129,9 +129,7 @@ namespace SdkWrapper.Sunell
             hostNetworkParam = device.GetSetting(HostNetworkKey, new HostNetworkParam
             {
                 szIpAddress = device.Address,
-                szSubnetMask = "255.0.0.0",
-                szGateway = string.Empty,
-                szMacAddress = device.Mac
+                szGateway = string.Empty
             });
         }
 
@@ -143,7 +141,7 @@ namespace SdkWrapper.Sunell
         public static void GetDevicePort(int nHandle, ref DevicePortParam devicePortParam)
         {
             SimulatedDevice device = GetOpenDevice(nHandle);
-            devicePortParam = device.GetSetting(DevicePortKey, new DevicePortParam { nHttpPort = 80, nControlPort = device.Port, nRtspPort = 554 });
+            devicePortParam = device.GetSetting(DevicePortKey, new DevicePortParam { nHttpPort = 80, nControlPort = device.Port });
         }
 
         public static void SetDevicePort(int nHandle, DevicePortParam devicePortParam)
@@ -151,12 +149,17 @@ namespace SdkWrapper.Sunell
             GetOpenDevice(nHandle).SetSetting(DevicePortKey, devicePortParam);
         }
 
-        /// <summary>The main stream and each extra stream of the device's camera.</summary>
+        /// <summary>The main stream and each extra stream of the device's camera, named as its channel is now.</summary>
         public static void GetGetAllAvStreamParam(int nHandle, ref AllAvStreamParam allAvStreamParam)
         {
-            AllAvStreamParam kept = GetAvStreams(GetOpenDevice(nHandle));
+            SimulatedDevice device = GetOpenDevice(nHandle);
+            AllAvStreamParam kept = GetAvStreams(device);
             allAvStreamParam.StreamNum = kept.StreamNum;
             allAvStreamParam.AvStreamParams = (AvStreamParam[])kept.AvStreamParams.Clone();
+            for (int i = 0; i < kept.StreamNum; i++)
+            {
+                allAvStreamParam.AvStreamParams[i].szStreamName = device.Channels.Count > 0 ? device.Channels[0].Name : string.Empty;
+            }
         }
 
         private static AllAvStreamParam GetAvStreams(SimulatedDevice device)
@@ -175,7 +178,6 @@ namespace SdkWrapper.Sunell
                         streams.AvStreamParams[i] = new AvStreamParam
                         {
                             nStreamId = i + 1,
-                            szStreamName = device.Channels.Count > 0 ? device.Channels[0].Name : string.Empty,
                             nVideoEncoderType = (SunellEncoderType)Enum.Parse(typeof(SunellEncoderType), (string)e.Attribute("Encoder") ?? "SdkEncoderTypeH264"),
                             nVideoWidth = (int?)e.Attribute("Width") ?? 1920,
                             nVideoHeight = (int?)e.Attribute("Height") ?? 1080,
@@ -194,7 +196,7 @@ namespace SdkWrapper.Sunell
 
         public static void RemoteCamera3SetStreamFormat(int nHandle, SunellStreamFormat streamFormat)
         {
-            GetOpenSession(nHandle).StreamFormat = streamFormat;
+            GetOpenSession(nHandle);
         }
 
         public static void RemoteCamera3SetDefaultStreamId(int nHandle, uint streamId)
@@ -216,12 +218,12 @@ namespace SdkWrapper.Sunell
 
         public static void RemoteCamera3StartAudio(int nHandle)
         {
-            GetOpenSession(nHandle).Audio = true;
+            GetOpenSession(nHandle);
         }
 
         public static void RemoteCamera3StopAudio(int nHandle)
         {
-            GetOpenSession(nHandle).Audio = false;
+            GetOpenSession(nHandle);
         }
 
         /// <summary>Frames of the open stream go to the callback from now on; null stops them.</summary>
@@ -255,7 +257,7 @@ namespace SdkWrapper.Sunell
 
         public static void DeviceOnlineServiceSetBroadcastListenAddr(int cmsHandle, string listenAddr)
         {
-            GetCms(cmsHandle).OnlineListenAddr = listenAddr;
+            GetCms(cmsHandle);
         }
 
         /// <summary>Announces each device that is online; from now on every change of its link is told.</summary>
@@ -399,7 +401,7 @@ namespace SdkWrapper.Sunell
 
         public static void DeviceSearcherSetListenAddr(int cmsHandle, string listenAddr)
         {
-            GetCms(cmsHandle).SearchListenAddr = listenAddr;
+            GetCms(cmsHandle);
         }
 
         /// <summary>The callback is a function pointer to an FSearchDevices.</summary>
@@ -540,8 +542,6 @@ namespace SdkWrapper.Sunell
 
             public FDeviceStateCallBack DeviceStateCallback { get; set; }
 
-            public string OnlineListenAddr { get; set; }
-
             public bool OnlineServiceStarted { get; set; }
 
             public FAlarmCallback AlarmCallback { get; set; }
@@ -551,8 +551,6 @@ namespace SdkWrapper.Sunell
             public List<DeviceInfoEx> AlarmDevices { get; private set; }
 
             public DeviceFilter SearchFilter { get; set; }
-
-            public string SearchListenAddr { get; set; }
 
             public IntPtr SearchCallback { get; set; }
 
@@ -579,13 +577,9 @@ namespace SdkWrapper.Sunell
 
             public bool SystemOpen { get; set; }
 
-            public SunellStreamFormat StreamFormat { get; set; }
-
             public uint StreamId { get; set; }
 
             public bool CameraOpen { get; set; }
-
-            public bool Audio { get; set; }
 
             public FAvData AvDataCallback { get; set; }
 
