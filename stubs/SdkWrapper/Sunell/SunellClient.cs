@@ -285,12 +285,15 @@ namespace SdkWrapper.Sunell
         private static void OnOnlineChanged(SimulatedDevice device, bool online)
         {
             // The device's logins end with the link, with their streams.
-            lock (Sync)
+            if (!online)
             {
-                foreach (Session session in Sessions.Values.Where(s => s.Device == device && !online).ToList())
+                lock (Sync)
                 {
-                    session.StopFrames();
-                    Sessions.Remove(session.Handle);
+                    foreach (Session session in Sessions.Values.Where(s => s.Device == device).ToList())
+                    {
+                        session.StopFrames();
+                        Sessions.Remove(session.Handle);
+                    }
                 }
             }
             foreach (Cms cms in AllCms().Where(c => c.OnlineServiceStarted))
