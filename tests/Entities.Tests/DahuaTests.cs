@@ -607,7 +607,8 @@ namespace Entities.Tests
                 DeviceManager.Instance.NewDevice -= onNewDevice;
             }
 
-            var nvr = found.Single(d => d.IpAddress == Address);
+            DeviceSearchInfo nvr;
+            lock (found) nvr = found.Single(d => d.IpAddress == Address);
             Assert.Equal("DH-NVR4104", nvr.DeviceType);
             Assert.Equal(4, nvr.VideoInputCh);
             Assert.Equal(4, nvr.AlarmInputCh);

@@ -461,18 +461,20 @@ namespace Entities.Tests
             try
             {
                 DeviceManager.Instance.StartSearchDevices();
-                WaitFor(() => found.Count(d => d.Port == Port) == 2, "both Hik devices");
-                DeviceSearchInfo office = found.Single(d => d.IpAddress == Address);
+                WaitFor(() => { lock (found) return found.Count(d => d.Port == Port) == 2; }, "both Hik devices");
+                DeviceSearchInfo office;
+                lock (found) office = found.Single(d => d.IpAddress == Address);
                 Assert.Equal("DS-7604NI-E1", office.DeviceType);
                 Assert.Equal("44:19:b6:00:00:21", office.MacAddress);
                 Assert.Equal(4, office.VideoInputCh);
 
                 DeviceManager.Instance.StopSearchDevices();
-                int count = found.Count;
+                int count;
+                lock (found) count = found.Count;
                 Camera.SetOnline(false);
                 Camera.SetOnline(true);
                 Thread.Sleep(500);
-                Assert.Equal(count, found.Count);
+                lock (found) Assert.Equal(count, found.Count);
             }
             finally
             {
