@@ -948,8 +948,9 @@ namespace Entities.DeviceOriented
             private void CheckAndResumeGettingFrameData()
             {
                 // Playback resumes only when both the device and the selected connection have
-                // reported Connected since this state was entered.
-                if (_deviceIsConnected && _selectedStreamIsConnected)
+                // reported Connected since this state was entered; a selected connection the
+                // device dropped (authorizing again) is not waited for.
+                if (_deviceIsConnected && (_selectedStreamIsConnected || ParentStream.SelectedConnection == null))
                 {
                     ChangeState(StreamStatuses.AttemptingToGetVideo);
                 }

@@ -70,6 +70,10 @@ namespace Entities.Tests
         public void AuthorizingAgainAndAfterCloseGivesNamesAndVideo(string vendor)
         {
             IDevice device = AddDevice(vendor, true);
+            IStream stream = null;
+            int frames = 0;
+            EventHandler<FrameDataEventArgs> onFrame = (sender, e) => Interlocked.Increment(ref frames);
+            // The live view stays open across the three authorizations.
             for (int attempt = 0; attempt < 3; attempt++)
             {
                 if (attempt == 2) device.Close();
@@ -77,13 +81,15 @@ namespace Entities.Tests
 
                 Assert.True(result.IsOnline, result.Message);
                 Assert.All(device.GetChannelNames(), name => Assert.False(string.IsNullOrEmpty(name)));
-                IStream stream = device.Channels.First().Streams.First();
-                int frames = 0;
-                EventHandler<FrameDataEventArgs> onFrame = (sender, e) => Interlocked.Increment(ref frames);
-                stream.NewFrameData += onFrame;
-                WaitFor(() => frames > 5, "live frames");
-                stream.NewFrameData -= onFrame;
+                if (stream == null)
+                {
+                    stream = device.Channels.First().Streams.First();
+                    stream.NewFrameData += onFrame;
+                }
+                int before = frames;
+                WaitFor(() => frames > before + 5, "live frames");
             }
+            stream.NewFrameData -= onFrame;
 
             device.Close();
             Assert.Equal(DeviceStatuses.Disconnected, device.Status);
