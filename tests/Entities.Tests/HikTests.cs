@@ -137,6 +137,24 @@ namespace Entities.Tests
         }
 
         [Fact]
+        public void StartLoginLogsInFromTheLoginInfoAsLoginDoes()
+        {
+            HikSdkImplementor imp = HikSdkImplementor.Instance;
+            var deviceInfo = new SdkWrapper.Hik.DeviceInfoV30();
+            var loginInfo = new SdkWrapper.Hik.UserLoginInfo { DeviceAddress = Address, Port = Port, UserName = "admin", Password = Password };
+            int loginId = imp.StartLogin(loginInfo, deviceInfo);
+            Assert.StartsWith("DS-7604NI-E10420140101CCWR000001", Encoding.ASCII.GetString(deviceInfo.SerialNumber));
+            imp.Logout(loginId);
+
+            loginInfo.Password = "wrong";
+            SdkWrapper.Hik.DeviceInfoV30 ignored;
+            var fromLogin = Assert.ThrowsAny<SdkWrapper.GarvolixVssSdkWrapperException>(() => imp.Login(Address, Port, "admin", "wrong", out ignored));
+            var fromStartLogin = Assert.ThrowsAny<SdkWrapper.GarvolixVssSdkWrapperException>(() => imp.StartLogin(loginInfo, deviceInfo));
+            Assert.Equal(fromLogin.GetType(), fromStartLogin.GetType());
+            Assert.Equal(fromLogin.ErrorNumber, fromStartLogin.ErrorNumber);
+        }
+
+        [Fact]
         public void ALockedAccountIsToldOnAuthorization()
         {
             IDevice device = DeviceManager.Instance.GetDevice(new DeviceSearchInfo(HikFactory.Instance, LockedAddress, Port, null, null, 0, 0, 0, 0, 0, null));

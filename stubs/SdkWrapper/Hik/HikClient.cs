@@ -129,10 +129,10 @@ namespace SdkWrapper.Hik
             }
         }
 
-        /// <summary>The login info names no device: no device answers.</summary>
+        /// <summary>Logs in as Login does, to the device and with the account the login info names.</summary>
         public static int StartLogin(UserLoginInfo loginInfo, DeviceInfoV30 deviceInfo)
         {
-            throw new GarvolixVssSdkWrapperNetworkException("The login info names no device", ErrorNetwork);
+            return Login(loginInfo.DeviceAddress, loginInfo.Port, loginInfo.UserName, loginInfo.Password, deviceInfo);
         }
 
         public static void Logout(int loginId)

@@ -122,9 +122,16 @@ namespace SdkWrapper.Hik
         public byte MultiStream { get; set; }
     }
 
-    /// <summary>Login info for StartLogin, which its caller passes through without filling it.</summary>
+    /// <summary>Login info for StartLogin: the device's address and port and the account.</summary>
     public class UserLoginInfo
     {
+        public string DeviceAddress { get; set; }
+
+        public ushort Port { get; set; }
+
+        public string UserName { get; set; }
+
+        public string Password { get; set; }
     }
 
     [StructLayout(LayoutKind.Sequential)]
