@@ -93,7 +93,9 @@ namespace Entities.Tests
             var result = Authorize(device);
 
             Assert.True(result.IsOnline);
-            Assert.Equal(DeviceStatuses.Connected, device.Status);
+            // The login connection reports Connected once its own handlers have run, which may be
+            // just after AuthorizationCompleted.
+            WaitFor(() => device.Status == DeviceStatuses.Connected, "the Connected status");
             Assert.Contains(DeviceStatuses.Connecting, statuses);
             Assert.Equal(4, device.ChannelNum);
             Assert.Equal(4, device.AlarmInPortNum);

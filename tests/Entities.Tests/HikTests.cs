@@ -118,7 +118,7 @@ namespace Entities.Tests
         {
             IDevice device = AuthorizedDevice();
 
-            Assert.Equal(DeviceStatuses.Connected, device.Status);
+            WaitFor(() => device.Status == DeviceStatuses.Connected, "the Connected status");
             Assert.Equal(4, device.AlarmInPortNum);
             Assert.Equal(1, device.AlarmOutPortNum);
             Assert.StartsWith("DS-7604NI-E10420140101CCWR000001", Encoding.ASCII.GetString(device.Serial));

@@ -114,7 +114,7 @@ namespace Entities.Tests
             IDevice device = AuthorizedDevice();
             try
             {
-                Assert.Equal(DeviceStatuses.Connected, device.Status);
+                Assert.True(WaitFor(() => device.Status == DeviceStatuses.Connected, Timeout), "no Connected status");
                 Assert.Equal("SN-IPR57/41AUDR", device.ModelName);
                 Assert.Equal(1, device.AlarmInPortNum);
                 Assert.Equal(1, device.AlarmOutPortNum);
