@@ -93,8 +93,8 @@ namespace Entities.Tests
             var result = Authorize(device);
 
             Assert.True(result.IsOnline);
-            // The login connection reports Connected once its own handlers have run, which may be
-            // just after AuthorizationCompleted.
+            // The login connection reports its status once the device's handler has run, which may
+            // be just after AuthorizationCompleted.
             WaitFor(() => device.Status == DeviceStatuses.Connected, "the Connected status");
             Assert.Contains(DeviceStatuses.Connecting, statuses);
             Assert.Equal(4, device.ChannelNum);
@@ -126,7 +126,7 @@ namespace Entities.Tests
             Assert.Equal("Wrong password", wrong.Message);
             Assert.True(wrong.IncorrectLoginPassword);
             Assert.False(wrong.DeviceAccountLocked);
-            Assert.Equal(DeviceStatuses.NotAvailable, device.Status);
+            WaitFor(() => device.Status == DeviceStatuses.NotAvailable, "the NotAvailable status");
 
             IDevice locked = DeviceManager.Instance.GetDevice(new DeviceSearchInfo(DahuaFactory.Instance, LockedAddress, Port, null, null, 0, 0, 0, 0, 0, null));
             var refused = Authorize(locked);

@@ -105,7 +105,7 @@ namespace Entities.Tests
             Assert.False(lockedAccount.IsOnline);
             Assert.Equal(-515, lockedAccount.ErrorCode);
             Assert.True(lockedAccount.DeviceAccountLocked);
-            Assert.Equal(DeviceStatuses.NotAvailable, locked.Status);
+            Assert.True(WaitFor(() => locked.Status == DeviceStatuses.NotAvailable, Timeout), "no NotAvailable status");
         }
 
         [Fact]
