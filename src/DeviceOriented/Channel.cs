@@ -126,9 +126,8 @@ namespace Entities.DeviceOriented
             get
             {
                 // The name comes from the database name first, then the device name, then the
-                // generated name. For ChannelNumber 3 the generated name is "Channel3". After a
-                // failed UpdateName the device name is String.Empty, which is not null, so it is
-                // used instead of "Channel3".
+                // generated name. For ChannelNumber 3 the generated name is "Channel3", also after
+                // a failed UpdateName.
                 return (_updateNameInProgress == true)
                            ? _nameStoredInDatabase ?? _nameStoredInDevice ??
                              string.Format("Channel{0}", ChannelNumber)
@@ -228,24 +227,24 @@ namespace Entities.DeviceOriented
         protected void ChangeChannelState(ChannelStatuses channelStatus, string message = null)
         {
     
-            // Asking for the current status, or for one that InitChannelStates did not register,
-            // does nothing. No event is raised and Activate is not called.
-            if (channelStatus == _channelState.ChannelStatus || (_channelStatesDict.ContainsKey(channelStatus)==false)) return;
+            lock (_changeStateSyncObj)
+            {
+                // Asking for the current status, or for one that InitChannelStates did not
+                // register, does nothing. No event is raised and Activate is not called.
+                if (channelStatus == _channelState.ChannelStatus || (_channelStatesDict.ContainsKey(channelStatus)==false)) return;
             
-            Monitor.Enter(_changeStateSyncObj);
-            
-            // The order matters here. The state is swapped first, so ChannelStatusChanged handlers
-            // and the "Status" PropertyChanged already read the new Status. Activate runs last.
-            // Monitor is reentrant, so a state that calls ChangeState while this thread holds the
-            // lock does not block.
-            var oldState = _channelState.ChannelStatus;
-            _channelState = _channelStatesDict[channelStatus];
-            OnChannelStatusChanged(new ChannelStatusChangedEventArgs(_channelState.ChannelStatus, oldState));
+                // The order matters here. The state is swapped first, so ChannelStatusChanged
+                // handlers and the "Status" PropertyChanged already read the new Status. Activate
+                // runs last. The lock is reentrant, so a state that calls ChangeState while this
+                // thread holds it does not block, and it is released even when a handler throws.
+                var oldState = _channelState.ChannelStatus;
+                _channelState = _channelStatesDict[channelStatus];
+                OnChannelStatusChanged(new ChannelStatusChangedEventArgs(_channelState.ChannelStatus, oldState));
 
-            ChannelOnPropertyChanged("Status");
+                ChannelOnPropertyChanged("Status");
 
-            _channelState.Activate();
-            Monitor.Exit(_changeStateSyncObj);
+                _channelState.Activate();
+            }
         }
 
         public void GoToRemovedState()
@@ -256,12 +255,13 @@ namespace Entities.DeviceOriented
         private void CoupledDeviceOnDeviceStatusChanged(object sender, DeviceStatusChangedEventArgs deviceStatusChangedEventArgs)
         {
 
-            Monitor.Enter(_changeStateSyncObj);
             // The state handler runs while the lock is held, so device events and stream events
             // are handled one at a time. A transition it triggers re-enters the same lock on the
             // same thread.
-            _channelState.CoupledDeviceOnStateChanged(deviceStatusChangedEventArgs.DeviceStatus);
-            Monitor.Exit(_changeStateSyncObj);
+            lock (_changeStateSyncObj)
+            {
+                _channelState.CoupledDeviceOnStateChanged(deviceStatusChangedEventArgs.DeviceStatus);
+            }
         }
 
         #endregion
@@ -541,9 +541,10 @@ namespace Entities.DeviceOriented
 
         private void StreamOnStreamStatusChanged(object sender, StreamStatusChangedEventArgs streamStatusChangedEventArgs)
         {
-            Monitor.Enter(_changeStateSyncObj);
-            _channelState.ChildStreamStatusChanged(sender, streamStatusChangedEventArgs);
-            Monitor.Exit(_changeStateSyncObj);
+            lock (_changeStateSyncObj)
+            {
+                _channelState.ChildStreamStatusChanged(sender, streamStatusChangedEventArgs);
+            }
         }
 
 
@@ -571,9 +572,9 @@ namespace Entities.DeviceOriented
             }
             catch (Exception)
             {
-                // On failure the device name becomes empty, the channel goes to Fault, and Message
+                // On failure the device name is dropped, the channel goes to Fault, and Message
                 // shows the error text. The exception does not reach the caller.
-                _nameStoredInDevice = String.Empty;
+                _nameStoredInDevice = null;
                 ChangeChannelState(ChannelStatuses.Fault, "Не удалось запросить имя канала");
                 Message = "Не удалось запросить имя канала";
             }

@@ -13,8 +13,9 @@ using Timer = System.Timers.Timer;
 namespace Entities.DeviceOriented
 {
     /// <summary>
-    /// Serializable base for devices; connections and channels are not serialized and are rebuilt
-    /// empty in OnDeserialized, so a deserialized device must log in again and refill its channels.
+    /// Serializable base for devices; connections, channels, timers and event subscribers are not
+    /// serialized. Connections and channels are rebuilt empty in OnDeserialized, so a deserialized
+    /// device must log in again and refill its channels.
     /// </summary>
     [Serializable]
     public abstract class Device : IDevice, INotifyPropertyChanged
@@ -71,10 +72,12 @@ namespace Entities.DeviceOriented
         [OnDeserialized]
         private void OnDeserialized(StreamingContext streamingContext)
         {
-            // Field initializers do not run on deserialization, so these non-serialized fields
-            // would otherwise stay null.
+            // Field initializers and the constructor do not run on deserialization, so these
+            // non-serialized fields would otherwise stay null.
             _deviceConnections = new List<DeviceConnection>();
             _channels = new ObservableCollection<IChannel>();
+            _reconnectTimer = new Timer { AutoReset = false, Interval = InitialReconnectInterval };
+            _reconnectTimer.Elapsed += ReconnectTimerOnElapsed;
         }
         #endregion
 
@@ -192,7 +195,9 @@ namespace Entities.DeviceOriented
         /// </summary>
         private string _modelNameFromDb;
         private bool _isDeviceInitialized;
+        [NonSerialized]
         private Timer _channelInitializationTimeoutTimer;
+        [NonSerialized]
         private Timer _channelNamesUpdateTimeoutTimer;
         public string ModelName
         {
@@ -368,6 +373,7 @@ namespace Entities.DeviceOriented
             }
             else
             {
+                InitializationCompleted -= DeviceOnInitializationCompleted;
                 InitializationCompleted += DeviceOnInitializationCompleted;
                 StartLogin();
             }
@@ -433,10 +439,13 @@ namespace Entities.DeviceOriented
         /// <summary>
         /// Fires when device authorization completed, no exception produced in case of authorization error
         /// </summary>
+        [field: NonSerialized]
         public event EventHandler<AuthorizationCompletedEventArgs> AuthorizationCompleted;
 
+        [field: NonSerialized]
         protected event EventHandler<InitializationCompletedEventArgs> InitializationCompleted;
 
+        [field: NonSerialized]
         public event EventHandler ChannelNamesUpdated;
 
         protected abstract void GetDeviceSettings();
@@ -473,16 +482,16 @@ namespace Entities.DeviceOriented
                 handler(this, authCompletedEventArgs);
         }
         /// <summary>
-        /// Adds the connection to the list before taking the lock. Handlers are attached only while
-        /// the device is not yet initialized, so reserve connections opened afterwards do not drive
-        /// the device status and do not rerun initialization.
+        /// Adds the connection to the list under the lock that Logout holds. Handlers are attached
+        /// only while the device is not yet initialized, so reserve connections opened afterwards
+        /// do not drive the device status and do not rerun initialization.
         /// </summary>
         public DeviceConnection StartLogin(bool performOnlyOneAttempt = false)
         {
             var connection = Factory.CreateConnection(this);
-            _deviceConnections.Add(connection);
             lock (_deviceInitializationLockObject)
             {
+                _deviceConnections.Add(connection);
                 if (!_isDeviceInitialized)
                 {
                     connection.PropertyChanged += ConnectionOnPropertyChanged;
@@ -531,12 +540,13 @@ namespace Entities.DeviceOriented
             }
             lock (_deviceInitializationLockObject)
             {
-                // When already initialized, success is reported at once, yet initialization below
-                // still runs again.
+                // When already initialized, success is reported at once and initialization does not
+                // run again.
                 if (_isDeviceInitialized)
                 {
                     var authCompletedEventArgs = new AuthorizationCompletedEventArgs(this, true, 0, null, false, false);
                     OnAuthorizationCompleted(authCompletedEventArgs);
+                    return;
                 }
                 FillDeviceAttributesFromConnectionStructures(deviceConnection);
                 deviceConnection.SubscribeToAlarm();
@@ -643,6 +653,7 @@ namespace Entities.DeviceOriented
         private byte _channelNum;
         private byte[] _serial;
         private string _message;
+      [NonSerialized]
       private Thread _channelUpdateThread;
         public void StartUpdateChannelNames()
         {
@@ -679,6 +690,8 @@ namespace Entities.DeviceOriented
         /// </summary>
         public void Close()
         {
+            // A reconnect pending after a lost link would log the closed device in again.
+            _reconnectTimer.Stop();
             Logout();
         }
 
@@ -710,12 +723,12 @@ namespace Entities.DeviceOriented
         /// </summary>
         public void Logout(bool whetherRemoveConnections = false)
         {
-            // Works on a copy so the list can be cleared while iterating.
-            var connections = DeviceConnections.ToList();
             var removeConnections = whetherRemoveConnections;
             // чтобы не было конфликтов при выполнении Login\Logout в разных потоках
             lock (_deviceInitializationLockObject)
             {
+                // Works on a copy so the list can be cleared while iterating.
+                var connections = DeviceConnections.ToList();
                 // Frame reading on active streams is aborted only while the device is Connected.
                 if (Status == DeviceStatuses.Connected)
                     foreach (var channel in Channels)
@@ -723,9 +736,11 @@ namespace Entities.DeviceOriented
                             stream.AbortGettingFrameData();
                 foreach (var deviceConnection in connections)
                 {
+                    deviceConnection.StopReconnectAttempts();
                     // A connection still connecting forces the list to be cleared even when
                     // removal was not requested. Only connected, online connections are logged out
-                    // through the SDK. Every connection is unsubscribed from status changes.
+                    // through the SDK. Every connection is unsubscribed from status changes and
+                    // retries no failed login.
                     if (deviceConnection.Status == DeviceStatuses.Connecting)
                         removeConnections = true;
                     else if (deviceConnection.Status == DeviceStatuses.Connected && deviceConnection.IsOnline)
@@ -759,7 +774,8 @@ namespace Entities.DeviceOriented
         private string _userName;
         private string _password;
         private string _name;
-        private readonly Timer _reconnectTimer;
+        [NonSerialized]
+        private Timer _reconnectTimer;
         private bool _isDisconnected;
 
         public long Id
@@ -790,6 +806,7 @@ namespace Entities.DeviceOriented
             get { return IP; }
         }
 
+        [field: NonSerialized]
         public event EventHandler Disconnect;
 
         protected virtual void OnDisconnect()
@@ -799,6 +816,7 @@ namespace Entities.DeviceOriented
                 handler(this, EventArgs.Empty);
         }
 
+        [field: NonSerialized]
         public event EventHandler Reconnect;
 
         protected virtual void OnReconnect()
@@ -808,6 +826,7 @@ namespace Entities.DeviceOriented
                 handler(this, EventArgs.Empty);
         }
 
+        [field: NonSerialized]
         public event EventHandler VideoStreamLost;
 
         /// <summary>
@@ -820,6 +839,7 @@ namespace Entities.DeviceOriented
                 handler(sender, EventArgs.Empty);
         }
 
+        [field: NonSerialized]
         public event EventHandler VideoStreamRecovery;
 
         /// <summary>
@@ -831,6 +851,7 @@ namespace Entities.DeviceOriented
             if (handler != null) handler(sender, EventArgs.Empty);
         }
 
+        [field: NonSerialized]
         public event EventHandler<DeviceStatusChangedEventArgs> DeviceStatusChanged;
 
         protected virtual void OnDeviceStatusChanged(DeviceStatusChangedEventArgs deviceStatusChangedEventArgs)
@@ -853,6 +874,7 @@ namespace Entities.DeviceOriented
         /// <summary>
         /// This event fires when value of any object member has changed.
         /// </summary>
+        [field: NonSerialized]
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>

@@ -189,9 +189,11 @@ namespace Entities.DeviceOriented
                 ConnectionEstablished -= ConnectionIsEstablished;
                 // Подписываемся на callback, и вызываем его, если прошел запрос на подключении к устройству.
                 ConnectionEstablished += ConnectionIsEstablished; 
-                StartLoginAttempt();
-
+                // Counted before the attempt starts, since its callback can run before the
+                // attempt returns and resets the count after a success.
                 _authAttempts++;
+
+                StartLoginAttempt();
             });
         }
 
@@ -243,23 +245,32 @@ namespace Entities.DeviceOriented
         }
 
         /// <summary>
+        /// Disarms a pending retry of a failed login, so a device logged out is not logged in
+        /// again by it.
+        /// </summary>
+        internal void StopReconnectAttempts()
+        {
+            _timer.Change(-1, -1);
+        }
+
+        /// <summary>
         /// Прослушка тревоги через песочницу.
         /// </summary>
         internal void SubscribeToAlarm()
         {
             // The AlarmService subscription is registered first and undone if the SDK attempt
-            // throws. The exception is not rethrown.
+            // throws. The exception is not rethrown, and listening is marked active only after
+            // the attempt succeeds.
             Imp.AlarmService.SubscribeDeviceConnection(this);
             try
             {
                 SubscribeToAlarmAttempt();
+                _isListenActive = true;
             }
             catch
             {
                 Imp.AlarmService.UnSubscribeDeviceConnection(this);
             }
-
-            _isListenActive = true;
         }
 
 

@@ -155,5 +155,61 @@ namespace Entities.Tests
             device.Close();
             Assert.Equal(DeviceStatuses.Disconnected, device.Status);
         }
+
+        [Fact]
+        public void CloseStopsTheLoginRetriesAndTheReconnect()
+        {
+            // A refused login is retried every second until the device is closed.
+            var device = (Device)AddDevice("Dahua", true);
+            SimulatedDevice camera = Camera("Dahua");
+            device.Password = "wrong";
+            device.AuthAttemptInternal = 1;
+            int refused = 0, authorized = 0;
+            device.AuthorizationCompleted += (sender, e) => Interlocked.Increment(ref refused);
+            device.AuthorizationCompleted += (sender, e) => { if (e.IsOnline) Interlocked.Increment(ref authorized); };
+            device.StartAuthorize();
+            WaitFor(() => refused > 0, "the refused login");
+            device.Close();
+            device.Password = camera.Password;
+            Thread.Sleep(2500);
+            Assert.Equal(0, authorized);
+
+            // A lost link is reconnected 30 s after the loss, unless the device is closed; one
+            // authorization gives one AuthorizationCompleted.
+            Assert.True(Authorize(device).IsOnline);
+            try
+            {
+                camera.SetOnline(false);
+                WaitFor(() => device.Status == DeviceStatuses.NotAvailable, "the lost link");
+                device.Close();
+                camera.SetOnline(true);
+                Thread.Sleep(33000);
+                Assert.NotEqual(DeviceStatuses.Connected, device.Status);
+                Assert.Equal(1, authorized);
+            }
+            finally
+            {
+                camera.SetOnline(true);
+                device.Close();
+            }
+        }
+
+        [Fact]
+        public void ThrowingChannelStatusSubscriberLeavesTheChannelFollowingItsDevice()
+        {
+            IDevice device = AddDevice("Dahua", true);
+            Assert.True(Authorize(device).IsOnline);
+            var channel = (Channel)device.Channels.Last();
+            EventHandler<ChannelStatusChangedEventArgs> throwing = (sender, e) => { throw new InvalidOperationException(); };
+            channel.ChannelStatusChanged += throwing;
+            Assert.Throws<InvalidOperationException>(() => channel.GoToRemovedState());
+            channel.ChannelStatusChanged -= throwing;
+
+            // The device's status change reaches the channel on another thread.
+            var closing = new Thread(() => device.Close()) { IsBackground = true };
+            closing.Start();
+            Assert.True(closing.Join(10000), "Close waits for the channel");
+            Assert.Equal(DeviceStatuses.Disconnected, device.Status);
+        }
     }
 }
