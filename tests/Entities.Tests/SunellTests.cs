@@ -79,6 +79,17 @@ namespace Entities.Tests
 
             Assert.IsType<SunellDevice>(probed);
             Assert.IsType<SunellDevice>(created);
+
+            // A device that is added and dropped is not kept by the SDK's status notices (added
+            // on a thread of its own, whose stack holds nothing after it ends).
+            WeakReference dropped = null;
+            var adding = new Thread(() => dropped = new WeakReference(DeviceManager.Instance.GetDevice(searchResult)));
+            adding.Start();
+            adding.Join();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Assert.False(dropped.IsAlive);
         }
 
         [Fact]

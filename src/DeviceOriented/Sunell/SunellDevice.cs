@@ -18,7 +18,19 @@ namespace Entities.DeviceOriented.Sunell
         public SunellDevice(string ipAddress, int port, string userName, string password, Guid guid)
             : base(ipAddress, port, userName, password, guid)
         {
-            ((SunellSdkImplementor)Imp).DeviceStatusUpdate += OnDeviceStatusUpdate;
+        }
+
+        /// <summary>
+        /// The SDK's shared status notices are listened to only while the device is Connected, the
+        /// one status they act on, so they do not keep a device that is closed or was never
+        /// connected.
+        /// </summary>
+        protected override void OnDeviceStatusChanged(DeviceStatusChangedEventArgs deviceStatusChangedEventArgs)
+        {
+            ((SunellSdkImplementor)Imp).DeviceStatusUpdate -= OnDeviceStatusUpdate;
+            if (deviceStatusChangedEventArgs.DeviceStatus == DeviceStatuses.Connected)
+                ((SunellSdkImplementor)Imp).DeviceStatusUpdate += OnDeviceStatusUpdate;
+            base.OnDeviceStatusChanged(deviceStatusChangedEventArgs);
         }
 
         /// <summary>
