@@ -391,6 +391,9 @@ namespace Entities.Tests
             channel.PtzFastGoTo(0, 400, 0, 300, 300, 150, 300, 150);
             Assert.Equal(4096, ptz.X);
             Assert.Equal(0, ptz.Y);
+            // A 100x100 area dragged from right to left: the frame is twelve times its size.
+            channel.PtzFastGoTo(0, 400, 0, 300, 300, 200, 200, 100);
+            Assert.Equal(12, ptz.Zoom);
             channel.PtzGoToPreset(5);
             Assert.Equal(5, ptz.Preset);
             channel.PtzStartTour(3);

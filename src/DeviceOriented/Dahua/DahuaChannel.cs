@@ -296,7 +296,7 @@ namespace Entities.DeviceOriented.Dahua
                 {
                     // Zoom is the frame area divided by the selection area. Example: a 400x300
                     // frame and a 100x100 selection give 120000 / 10000 = 12.
-                    zoom = ((rightFrameBorederX - leftFrameBorderX) * (bottomFrameBorderY - topFrameBorderY)) / (Math.Abs(wpfPointY2 - wpfPointY1) * (wpfPointX2 - wpfPointX1));
+                    zoom = ((rightFrameBorederX - leftFrameBorderX) * (bottomFrameBorderY - topFrameBorderY)) / (Math.Abs(wpfPointY2 - wpfPointY1) * Math.Abs(wpfPointX2 - wpfPointX1));
                 }
             }
             // The offset from the frame centre is scaled so that the frame width spans 0x4000.
