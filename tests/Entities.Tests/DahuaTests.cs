@@ -111,8 +111,11 @@ namespace Entities.Tests
             WaitFor(() => ((Device)device).DeviceConnections.Count(c => c.IsOnline && c.Status == DeviceStatuses.Connected) == 2, "the reserve connection");
             Assert.Equal(2, ((Device)device).DeviceConnections.Count());
 
+            var connections = ((Device)device).DeviceConnections.Cast<DahuaDeviceConnection>().ToList();
             device.Close();
             Assert.Equal(DeviceStatuses.Disconnected, device.Status);
+            // Logged out: no connection keeps the closed login handle.
+            Assert.All(connections, c => Assert.Equal(0, c.LoginId));
         }
 
         [Fact]

@@ -105,10 +105,11 @@ namespace Entities.DeviceOriented.Dahua
             try
             {
                 Imp.Logout(LoginId);
+                _loginId = 0;
             }
             catch (Exception)
             {
-                // The handle is cleared only when logout throws, and the exception is rethrown.
+                // The handle is cleared when logout throws too, and the exception is rethrown.
                 _loginId = 0;
                 throw;
             }
