@@ -535,8 +535,31 @@ namespace Entities.Tests
 
             completed.Reset();
             record.Download(whole);
+            // A playback of the record's last second ends while the download runs.
+            record.StartPlaybackByTime(IntPtr.Zero, record.NetRecordFileInfo.EndTime.AddSeconds(-1));
             Assert.True(completed.Wait(Timeout));
             Assert.Equal(3600 * SimulatedFrame.RecordedFrameSize, new FileInfo(whole).Length);
+            record.StopPlayBack();
+
+            // Eight days of recording, about 44 MB: the percentage still rises to 100.
+            DateTime recordingStart = Simulated(Address).RecordingStart;
+            Simulated(Address).RecordingStart = DateTime.Now.AddDays(-9);
+            string large = Path.GetTempFileName();
+            try
+            {
+                lock (progress) progress.Clear();
+                completed.Reset();
+                record.DownloadByTime(DateTime.Now.AddDays(-8), DateTime.Now, large);
+                Assert.True(completed.Wait(Timeout));
+                Assert.True(new FileInfo(large).Length > 43000000);
+                Assert.Equal(progress.OrderBy(p => p), progress);
+                Assert.Equal(100u, progress.Last());
+            }
+            finally
+            {
+                Simulated(Address).RecordingStart = recordingStart;
+                File.Delete(large);
+            }
             device.Close();
         }
 

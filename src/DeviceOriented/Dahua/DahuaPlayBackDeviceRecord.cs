@@ -352,6 +352,12 @@ namespace Entities.DeviceOriented.Dahua
 
         private void DownloadPosCallBack(int playHandle, uint totalSize, uint downloadedSize, IntPtr userData)
         {
+            // Playback reports its position here too; only the current download's reports count.
+            if (playHandle != _downloadId)
+            {
+                return;
+            }
+
             // A downloaded size of 0xFFFFFFFF is treated as the completion signal rather than as a
             // byte count. The download handle is released before completion is announced, so
             // handlers see no active download.
@@ -363,8 +369,9 @@ namespace Entities.DeviceOriented.Dahua
             }
             
             // Progress is reported as a whole percentage of totalSize, using unsigned integer
-            // division that truncates. For example, 750 of 1000 bytes gives 75.
-            OnDownloadProgressUpdated(new DownloadProgressUpdatedEventArgs(downloadedSize*100/totalSize));
+            // division that truncates. For example, 750 of 1000 bytes gives 75. The product is
+            // taken in 64 bits, as 32 bits wrap past about 43 MB.
+            OnDownloadProgressUpdated(new DownloadProgressUpdatedEventArgs((uint)((ulong)downloadedSize*100/totalSize)));
         }
     }
 }
