@@ -50,7 +50,7 @@ namespace Entities.DeviceOriented.Dahua
         /// </summary>
         private IntPtr _anaHandle;
         /// <summary>
-        /// Guards _playbackId between the control thread and the native data callback.
+        /// Guards _playbackId and the analyzer between the control thread and the native data callback.
         /// </summary>
         private object _playLockObject = new object();
 
@@ -155,26 +155,28 @@ namespace Entities.DeviceOriented.Dahua
             // therefore keep matching until the lock below resets the id.
             Imp.StopPlayBack(_playbackId);
 
+            // The analyzer is released under the same lock, so a callback still using it
+            // finishes first.
             lock (_playLockObject)
             {
                 _playbackId = 0;
+
+                FrameInfo frameNull;
+                // Leftover frames are drained and discarded so the analyzer is empty before it is
+                // cleared and destroyed.
+                while (DhStreamAnalyzer.GetMediaFrame(_anaHandle, out frameNull) != GetMediaFrameResult.Null)
+                {
+
+                }
+
+                DhStreamAnalyzer.ClearBuffer(_anaHandle);
+
+
+                DhStreamAnalyzer.Destroy(_anaHandle);
+                // The handle is reset so a later PreparePlayBack creates a fresh analyzer instead of
+                // reusing a destroyed one.
+                _anaHandle = IntPtr.Zero;
             }
-
-            FrameInfo frameNull;
-            // Leftover frames are drained and discarded so the analyzer is empty before it is
-            // cleared and destroyed.
-            while (DhStreamAnalyzer.GetMediaFrame(_anaHandle, out frameNull) != GetMediaFrameResult.Null)
-            {
-
-            }
-
-            DhStreamAnalyzer.ClearBuffer(_anaHandle);
-
-
-            DhStreamAnalyzer.Destroy(_anaHandle);
-            // The handle is reset so a later PreparePlayBack creates a fresh analyzer instead of
-            // reusing a destroyed one.
-            _anaHandle = IntPtr.Zero;
         }
 
         /// <summary>
@@ -304,6 +306,8 @@ namespace Entities.DeviceOriented.Dahua
 
         private void DownloadDataCallBack(int playId, uint dataType, IntPtr buffer, uint bufferSize, IntPtr dwUser)
         {
+            // The lock is held while the analyzer is used, so StopPlayBack cannot destroy it
+            // meanwhile.
             lock (_playLockObject)
             {
                 // Data that arrives for a playback id other than the current one is dropped. After
@@ -313,40 +317,40 @@ namespace Entities.DeviceOriented.Dahua
                 {
                     return;
                 }
-            }
 
-            // Raw data is forwarded before the analyzer runs, so subscribers still get every
-            // buffer even if frame parsing throws below.
-            OnNewFrameData(new FrameDataEventArgs(buffer, bufferSize, 0));
+                // Raw data is forwarded before the analyzer runs, so subscribers still get every
+                // buffer even if frame parsing throws below.
+                OnNewFrameData(new FrameDataEventArgs(buffer, bufferSize, 0));
 
-            try
-            {
-                DhStreamAnalyzer.InputData(_anaHandle, buffer, (int)bufferSize);
-                FrameInfo frameInfo;
-                FrameInfoEventArgs frameInfoEventArgs = null;
-                // All complete frames buffered so far are drained on each call. One input buffer
-                // may yield zero, one or several frames.
-                while (DhStreamAnalyzer.GetMediaFrame(_anaHandle, out frameInfo) != GetMediaFrameResult.Null)
+                try
                 {
-                    if (frameInfo.nType == MediaType.Video)
+                    DhStreamAnalyzer.InputData(_anaHandle, buffer, (int)bufferSize);
+                    FrameInfo frameInfo;
+                    FrameInfoEventArgs frameInfoEventArgs = null;
+                    // All complete frames buffered so far are drained on each call. One input buffer
+                    // may yield zero, one or several frames.
+                    while (DhStreamAnalyzer.GetMediaFrame(_anaHandle, out frameInfo) != GetMediaFrameResult.Null)
                     {
-                        if (frameInfo.nSubType == FrameSubType.VIDEO_I_FRAME || frameInfo.nSubType == FrameSubType.VIDEO_P_FRAME || frameInfo.nSubType == FrameSubType.VIDEO_B_FRAME || frameInfo.nSubType == FrameSubType.VIDEO_JPEG_FRAME || frameInfo.nSubType == FrameSubType.VIDEO_S_FRAME)
+                        if (frameInfo.nType == MediaType.Video)
                         {
-                            // Frames with a zero year carry no usable timestamp and are skipped,
-                            // so no DateTime is built from them. A non-zero but out-of-range field
-                            // makes the DateTime constructor throw, and the catch below swallows
-                            // it.
-                            if (frameInfo.nYear != 0)
+                            if (frameInfo.nSubType == FrameSubType.VIDEO_I_FRAME || frameInfo.nSubType == FrameSubType.VIDEO_P_FRAME || frameInfo.nSubType == FrameSubType.VIDEO_B_FRAME || frameInfo.nSubType == FrameSubType.VIDEO_JPEG_FRAME || frameInfo.nSubType == FrameSubType.VIDEO_S_FRAME)
                             {
-                                frameInfoEventArgs = new FrameInfoEventArgs(new DateTime((int)frameInfo.nYear, (int)frameInfo.nMonth, (int)frameInfo.nDay, (int)frameInfo.nHour, (int)frameInfo.nMinute, (int)frameInfo.nSecond, (int)frameInfo.nMSecond));
-                                OnNewFrameInfo(frameInfoEventArgs);
+                                // Frames with a zero year carry no usable timestamp and are skipped,
+                                // so no DateTime is built from them. A non-zero but out-of-range field
+                                // makes the DateTime constructor throw, and the catch below swallows
+                                // it.
+                                if (frameInfo.nYear != 0)
+                                {
+                                    frameInfoEventArgs = new FrameInfoEventArgs(new DateTime((int)frameInfo.nYear, (int)frameInfo.nMonth, (int)frameInfo.nDay, (int)frameInfo.nHour, (int)frameInfo.nMinute, (int)frameInfo.nSecond, (int)frameInfo.nMSecond));
+                                    OnNewFrameInfo(frameInfoEventArgs);
+                                }
                             }
                         }
                     }
                 }
-            }
-            catch
-            {
+                catch
+                {
+                }
             }
         }
 
