@@ -570,7 +570,12 @@ namespace Entities.DeviceOriented.Dahua
 
             var port = Imp.BindHwndToPort(hWnd);
 
-            _portDictionary.Add(hWnd, port);
+            // The data callback enumerates the dictionary on the SDK thread, so it is changed
+            // under the same lock.
+            lock (_portDictionary)
+            {
+                _portDictionary.Add(hWnd, port);
+            }
         }
 
         public override bool CanUnsignGettingVideoData
@@ -595,7 +600,10 @@ namespace Entities.DeviceOriented.Dahua
                 // The entry is removed before the port is released, so the callback's loop no
                 // longer feeds this port.
                 var port = _portDictionary[hWnd];
-                _portDictionary.Remove(hWnd);
+                lock (_portDictionary)
+                {
+                    _portDictionary.Remove(hWnd);
+                }
                 Imp.UnbindHwndFromPort(port);
             }
         }
@@ -698,11 +706,14 @@ namespace Entities.DeviceOriented.Dahua
             // play port.
             OnNewFrameData(new FrameDataEventArgs(buffer, bufferSize, 0));
             OnKeepAliveData();
-            foreach (var keyValuePair in _portDictionary)
+            lock (_portDictionary)
             {
-                // Every bound window gets the same data, so one network stream can be shown in
-                // several windows.
-                Imp.InputData(keyValuePair.Value, buffer, bufferSize);
+                foreach (var keyValuePair in _portDictionary)
+                {
+                    // Every bound window gets the same data, so one network stream can be shown in
+                    // several windows.
+                    Imp.InputData(keyValuePair.Value, buffer, bufferSize);
+                }
             }
         }
 
