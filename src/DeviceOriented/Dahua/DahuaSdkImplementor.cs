@@ -108,7 +108,8 @@ namespace Entities.DeviceOriented.Dahua
             catch
             {
                 // On any failure the caller still gets exactly channelCount entries, all empty, so
-                // index-by-channel code keeps working.
+                // index-by-channel code keeps working; names added before the failure are dropped.
+                result.Clear();
                 for (int i = 0; i < channelCount; i++)
                 {
                     result.Add(string.Empty);
