@@ -35,7 +35,7 @@ namespace Entities.DeviceOriented.Dahua
 
         /// <summary>
         /// Opens the file if needed because the SDK reports duration only for an open port; the
-        /// file stays open afterwards.
+        /// file stays open afterwards, until Stop.
         /// </summary>
         public override TimeSpan FileTimeSpan
         {
@@ -160,6 +160,11 @@ namespace Entities.DeviceOriented.Dahua
         {
             if (!_playInProgress)
             {
+                // A file opened only to read its length is closed and its port released.
+                if (_fileIsOpened)
+                {
+                    CloseFile();
+                }
                 return;
             }
 
