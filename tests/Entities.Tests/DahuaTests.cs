@@ -111,8 +111,11 @@ namespace Entities.Tests
             WaitFor(() => ((Device)device).DeviceConnections.Count(c => c.IsOnline && c.Status == DeviceStatuses.Connected) == 2, "the reserve connection");
             Assert.Equal(2, ((Device)device).DeviceConnections.Count());
 
+            var connections = ((Device)device).DeviceConnections.Cast<DahuaDeviceConnection>().ToList();
             device.Close();
             Assert.Equal(DeviceStatuses.Disconnected, device.Status);
+            // Logged out: no connection keeps the closed login handle.
+            Assert.All(connections, c => Assert.Equal(0, c.LoginId));
         }
 
         [Fact]
@@ -391,6 +394,9 @@ namespace Entities.Tests
             channel.PtzFastGoTo(0, 400, 0, 300, 300, 150, 300, 150);
             Assert.Equal(4096, ptz.X);
             Assert.Equal(0, ptz.Y);
+            // A 100x100 area dragged from right to left: the frame is twelve times its size.
+            channel.PtzFastGoTo(0, 400, 0, 300, 300, 200, 200, 100);
+            Assert.Equal(12, ptz.Zoom);
             channel.PtzGoToPreset(5);
             Assert.Equal(5, ptz.Preset);
             channel.PtzStartTour(3);
@@ -529,8 +535,31 @@ namespace Entities.Tests
 
             completed.Reset();
             record.Download(whole);
+            // A playback of the record's last second ends while the download runs.
+            record.StartPlaybackByTime(IntPtr.Zero, record.NetRecordFileInfo.EndTime.AddSeconds(-1));
             Assert.True(completed.Wait(Timeout));
             Assert.Equal(3600 * SimulatedFrame.RecordedFrameSize, new FileInfo(whole).Length);
+            record.StopPlayBack();
+
+            // Eight days of recording, about 44 MB: the percentage still rises to 100.
+            DateTime recordingStart = Simulated(Address).RecordingStart;
+            Simulated(Address).RecordingStart = DateTime.Now.AddDays(-9);
+            string large = Path.GetTempFileName();
+            try
+            {
+                lock (progress) progress.Clear();
+                completed.Reset();
+                record.DownloadByTime(DateTime.Now.AddDays(-8), DateTime.Now, large);
+                Assert.True(completed.Wait(Timeout));
+                Assert.True(new FileInfo(large).Length > 43000000);
+                Assert.Equal(progress.OrderBy(p => p), progress);
+                Assert.Equal(100u, progress.Last());
+            }
+            finally
+            {
+                Simulated(Address).RecordingStart = recordingStart;
+                File.Delete(large);
+            }
             device.Close();
         }
 
