@@ -373,6 +373,11 @@ namespace Entities.Tests
             record.StartPlaybackByTime(IntPtr.Zero, start.AddMinutes(10));
             WaitFor(() => played >= start.AddMinutes(10) && played < start.AddMinutes(11), "the playback from the time");
             record.StopPlayBack();
+
+            // Playing the file again reports times from the file's start, not the time asked before.
+            record.StartPlaybackByFile(IntPtr.Zero);
+            WaitFor(() => played < start.AddMinutes(1), "the playback from the file's start again");
+            record.StopPlayBack();
         }
 
         // Job 10
@@ -411,7 +416,8 @@ namespace Entities.Tests
         [Fact]
         public void AStoppedDownloadEndsWithoutCompleting()
         {
-            IChannel channel = ChannelOf(AuthorizedDevice(), 1);
+            IDevice device = AuthorizedDevice();
+            IChannel channel = ChannelOf(device, 1);
             PlayBackDeviceRecord record = channel.QueryRecordFiles(DateTime.Now.AddHours(-3), DateTime.Now.AddHours(-2))[0];
             string file = Path.GetTempFileName();
             int progressed = 0, completed = 0;
@@ -427,7 +433,19 @@ namespace Entities.Tests
             Assert.Equal(0, completed);
             Assert.Equal(length, new FileInfo(file).Length);
             Assert.InRange(length, 1, record.NetRecordFileInfo.Size - 1);
+
+            // A download that the lost link ends (a network error) lets the next one start.
+            record.Download(file);
+            WaitFor(() => new FileInfo(file).Length > 0, "the download");
+            Camera.SetOnline(false);
+            WaitFor(() => device.Status == DeviceStatuses.NotAvailable, "the lost link");
+            Camera.SetOnline(true);
+            WaitFor(() => device.Status == DeviceStatuses.Connected, "the return");
+            string next = Path.GetTempFileName();
+            WaitFor(() => { record.Download(next); return new FileInfo(next).Length > 0; }, "a download after the failed one");
+            WaitFor(() => completed == 1, "the download after the failed one");
             File.Delete(file);
+            File.Delete(next);
         }
 
         // Job 11

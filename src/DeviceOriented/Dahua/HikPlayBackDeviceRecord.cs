@@ -35,8 +35,8 @@ namespace Entities.DeviceOriented.Dahua
 
 		public HikPlayBackDeviceRecord(INetRecordFileInfo netRecordFileInfo, Channel coupledChannel) : base(netRecordFileInfo, coupledChannel)
 		{
-			// Reported position is an offset in seconds from this time, so it starts at the file's
-			// recorded start and is replaced when playback starts by time.
+			// Reported position is an offset in seconds from this time: the file's recorded start,
+			// or the requested time of a playback by time.
 			_timeStart = new DateTime((int)((HikNetRecordFileInfo)NetRecordFileInfo).Struct.struStartTime.dwYear, (int)((HikNetRecordFileInfo)NetRecordFileInfo).Struct.struStartTime.dwMonth, (int)((HikNetRecordFileInfo)NetRecordFileInfo).Struct.struStartTime.dwDay,
 				(int)((HikNetRecordFileInfo)NetRecordFileInfo).Struct.struStartTime.dwHour, (int)((HikNetRecordFileInfo)NetRecordFileInfo).Struct.struStartTime.dwMinute, (int)((HikNetRecordFileInfo)NetRecordFileInfo).Struct.struStartTime.dwSecond);
 		}
@@ -90,6 +90,8 @@ namespace Entities.DeviceOriented.Dahua
 			// The position timer starts only after the start command, so the first position query
 			// runs on a running playback.
 			HikClient.PlayBackControl_V40(_playbackHandle, PlayBackCode.EnumPbStart);
+
+			_timeStart = NetRecordFileInfo.StartTime;
 
 			StartFilePositionTimer();
 		}
@@ -321,8 +323,9 @@ namespace Entities.DeviceOriented.Dahua
 					StopDownload();
 					OnDownloadCompleted();
 					break;
-				// Network error or other
+				// Network error or other: the download is stopped, so a later one can start
 				case 200:
+					StopDownload();
 					break;
 				// Still downloading
 				default:
@@ -331,6 +334,9 @@ namespace Entities.DeviceOriented.Dahua
 						OnDownloadProgressUpdated(new DownloadProgressUpdatedEventArgs((uint)downloadPosition));
 						_downloadPositionTimer.Change(FilePositionTimerDueTime, Timeout.Infinite);
 					}
+					// A failed query (negative) ends the download the same way
+					else
+						StopDownload();
 					break;
 			}
 		}

@@ -501,7 +501,10 @@ namespace SdkWrapper.Hik
             }
         }
 
-        /// <summary>Progress of a download in percent; 100 once the whole file is written.</summary>
+        /// <summary>
+        /// Progress of a download in percent; 100 once the whole file is written, 200 once the
+        /// link to the device was lost (a network error: the download goes no further).
+        /// </summary>
         public static int GetDownloadPos(int fileHandle)
         {
             lock (Sync)
@@ -513,6 +516,16 @@ namespace SdkWrapper.Hik
                 }
                 return download.Progress;
             }
+        }
+
+        private static void FailDownloads(SimulatedDevice device)
+        {
+            List<Download> downloads;
+            lock (Sync)
+            {
+                downloads = Downloads.Values.Where(download => download.Device == device).ToList();
+            }
+            downloads.ForEach(download => download.Fail());
         }
 
         public static void StopGetFile(int fileHandle)
@@ -539,6 +552,7 @@ namespace SdkWrapper.Hik
             private FileStream _file;
             private int _written;
             private bool _finished;
+            private bool _failed;
 
             public Download(SimulatedDevice device, byte[] data, string fileName)
             {
@@ -554,8 +568,21 @@ namespace SdkWrapper.Hik
                 {
                     lock (this)
                     {
-                        return _finished ? 100 : Math.Min(99, (int)(_written * 100L / Math.Max(_data.Length, 1)));
+                        return _failed ? 200 : _finished ? 100 : Math.Min(99, (int)(_written * 100L / Math.Max(_data.Length, 1)));
                     }
+                }
+            }
+
+            public SimulatedDevice Device
+            {
+                get { return _device; }
+            }
+
+            public void Fail()
+            {
+                lock (this)
+                {
+                    _failed = !_finished;
                 }
             }
 
@@ -576,7 +603,7 @@ namespace SdkWrapper.Hik
             {
                 lock (this)
                 {
-                    if (_file == null || _finished || !_device.Online)
+                    if (_file == null || _finished || _failed || !_device.Online)
                     {
                         return;
                     }

@@ -511,7 +511,8 @@ namespace SdkWrapper.Hik
         /// <summary>The alarm channels lose and regain their link with the device.</summary>
         private static void OnDeviceOnlineChanged(SimulatedDevice device, bool online)
         {
-            // The logins and their alarm channels stay; the live videos end with the link.
+            // The logins and their alarm channels stay; the live videos end with the link, and the
+            // downloads with a network error.
             if (!online)
             {
                 List<int> loginIds;
@@ -520,6 +521,7 @@ namespace SdkWrapper.Hik
                     loginIds = Logins.Where(login => login.Value == device).Select(login => login.Key).ToList();
                 }
                 loginIds.ForEach(StopLiveVideo);
+                FailDownloads(device);
             }
             var messageType = online ? HikExceptionMessageTypes.AlarmChannelReconnected : HikExceptionMessageTypes.AlarmChannelReconnecting;
             foreach (KeyValuePair<int, int> alarmChannel in AlarmChannelsOf(device))
