@@ -144,30 +144,27 @@ namespace Entities.DeviceOriented
                 if (timer == null)
                     return;
                 IDevice device = null;
-                // The device map is walked here outside the lock, while the callback can add
-                // entries inside it at the same moment.
-                foreach (var deviceAndDictionary in _alarmInputDict)
-                {
-                    var dict = deviceAndDictionary.Value;
-                    var pair = dict.FirstOrDefault(kvPair => kvPair.Value == timer);
-                    // FirstOrDefault returns a default pair with a null Value when nothing
-                    // matches, so this test tells a real match from no match.
-                    if (pair.Value != timer)
-                        continue;
-                    device = deviceAndDictionary.Key;
-                    OnDeviceAlarmInput(new DeviceAlarmInputEventArgs(device, false, pair.Key));
-                    timer.Stop();
-                    timer.Close();
-                    lock (_alarmInputLockObj)
-                    {
-                        _alarmInputDict[deviceAndDictionary.Key].Remove(pair.Key);
-                    }
-                    break;
-                }
-                if (device == null)
-                    return;
+                // The device map is walked under the lock, so the callback cannot add entries to
+                // it meanwhile, and a signal cannot come between the end event and the removal.
                 lock (_alarmInputLockObj)
                 {
+                    foreach (var deviceAndDictionary in _alarmInputDict)
+                    {
+                        var dict = deviceAndDictionary.Value;
+                        var pair = dict.FirstOrDefault(kvPair => kvPair.Value == timer);
+                        // FirstOrDefault returns a default pair with a null Value when nothing
+                        // matches, so this test tells a real match from no match.
+                        if (pair.Value != timer)
+                            continue;
+                        device = deviceAndDictionary.Key;
+                        OnDeviceAlarmInput(new DeviceAlarmInputEventArgs(device, false, pair.Key));
+                        timer.Stop();
+                        timer.Close();
+                        _alarmInputDict[deviceAndDictionary.Key].Remove(pair.Key);
+                        break;
+                    }
+                    if (device == null)
+                        return;
                     // Removes a device once its last input has ended, so the next signal from it
                     // builds a new map.
                     if (_alarmInputDict[device].Count == 0)
@@ -190,17 +187,17 @@ namespace Entities.DeviceOriented
                 var timer = sender as Timer;
                 if (timer == null)
                     return;
-                // First throws when the timer is not in the map; the catch below logs that and no
-                // end event is raised.
-                var pair = _motionDetectDict.First(kvPair => kvPair.Value == timer);
-                var channel = pair.Key;
-                // The end event is raised before the entry is removed, so a signal arriving at
-                // that moment restarts this timer and not a new one.
-                OnChannelAlarm(new ChannelAlarmEventArgs(ChannelAlarmTypes.MotionDetect, channel, false));
-                timer.Stop();
-                timer.Close();
                 lock (_motionLockObj)
                 {
+                    // First throws when the timer is not in the map; the catch below logs that and
+                    // no end event is raised.
+                    var pair = _motionDetectDict.First(kvPair => kvPair.Value == timer);
+                    var channel = pair.Key;
+                    // The end event and the removal are made under the lock, so a signal after the
+                    // end event finds no entry and raises a new start.
+                    OnChannelAlarm(new ChannelAlarmEventArgs(ChannelAlarmTypes.MotionDetect, channel, false));
+                    timer.Stop();
+                    timer.Close();
                     _motionDetectDict.Remove(channel);
                 }
             }
