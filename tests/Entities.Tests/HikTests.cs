@@ -97,6 +97,10 @@ namespace Entities.Tests
         {
             IDevice tested = AddDevice();
             Assert.IsType<HikDevice>(tested);
+            // The test login leaves its connection online, with the device's facts.
+            var testConnection = (HikDeviceConnection)tested.DeviceConnections.Single();
+            Assert.True(testConnection.IsOnline);
+            Assert.StartsWith("DS-7604NI-E10420140101CCWR000001", Encoding.ASCII.GetString(testConnection.DeviceInfo.SerialNumber));
 
             IDevice fromFactory = DeviceManager.Instance.GetDevice(new DeviceSearchInfo(HikFactory.Instance, Address, Port, "DS-7604NI-E1", null, 4, 0, 0, 0, 0, null));
             _devices.Add(fromFactory);
@@ -134,6 +138,7 @@ namespace Entities.Tests
             Assert.Contains(device.DeviceConnections, c => c.Status == DeviceStatuses.Connected);
             device.Close();
             Assert.All(device.DeviceConnections, c => Assert.Equal(DeviceStatuses.Disconnected, c.Status));
+            Assert.All(device.DeviceConnections, c => Assert.Equal(-1, ((HikDeviceConnection)c).LoginId));
         }
 
         [Fact]

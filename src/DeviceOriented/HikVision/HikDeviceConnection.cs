@@ -149,18 +149,16 @@ namespace Entities.DeviceOriented.HikVision
         /// </summary>
         protected override void LogoutAttempt()
         {
-            // If logout throws, the login id is dropped before the exception is rethrown, so a
-            // failed logout is never retried with the old id. After a successful logout the id is
-            // kept.
+            // The login id is dropped whether the logout succeeds or throws, so it is never used
+            // again, nor matched to the SDK's messages for a later login.
             _isOnline = false;
             try
             {
                 ((HikSdkImplementor)Imp).Logout(LoginId);
             }
-            catch (Exception)
+            finally
             {
                 _loginId = InvalidLoginId;
-                throw;
             }
         }
 
