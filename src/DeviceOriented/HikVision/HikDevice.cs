@@ -180,9 +180,8 @@ namespace Entities.DeviceOriented.HikVision
 
         protected override int GetChannelNumberBySuccessionOrder(int orderNum)
         {
-            // First throws when no connection is online, so the null check below never catches
-            // that case.
-            var conn = (HikDeviceConnection) DeviceConnections.First(connection => connection.IsOnline);
+            // With no connection online the channel number is -1, as for a position out of range.
+            var conn = (HikDeviceConnection) DeviceConnections.FirstOrDefault(connection => connection.IsOnline);
             if (conn == null)
                 return -1;
             var chanNum = conn.DeviceInfo.ChanNum;
