@@ -141,7 +141,7 @@ namespace Entities.DeviceOriented.HikVision
                 case 43:
                     return new ImageSize(1920, 1456);
                 case 44:
-                    return new ImageSize(2593, 2048);
+                    return new ImageSize(2592, 2048);
                 case 45:
                     return new ImageSize(3296, 2472);
                 case 46:
@@ -300,8 +300,9 @@ namespace Entities.DeviceOriented.HikVision
         {
             if (dataType == 1U)
             {
-                _initBytes = new byte[bufferSize];
-                Marshal.Copy(buffer, _initBytes, 0, _initBytes.Length);
+                var initBytes = new byte[bufferSize];
+                Marshal.Copy(buffer, initBytes, 0, initBytes.Length);
+                _initBytes = initBytes;
             }
 
             OnNewFrameData(new FrameDataEventArgs(buffer, bufferSize, dataType));
