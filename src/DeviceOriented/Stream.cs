@@ -911,6 +911,14 @@ namespace Entities.DeviceOriented
                 if (_deviceIsConnected)
                     ChangeState(StreamStatuses.Inactive);
             }
+
+            /// <summary>
+            /// A subscriber came while disconnected: playback starts once the device is back.
+            /// </summary>
+            internal override void StartGettingFrameData()
+            {
+                ChangeState(StreamStatuses.DisconnectedAlreadySubscribed);
+            }
         }
 
         /// <summary>
@@ -968,6 +976,14 @@ namespace Entities.DeviceOriented
             internal override void RestartGettingFrameData()
             {
                 ChangeState(StreamStatuses.AttemptingToGetVideo);
+            }
+
+            /// <summary>
+            /// The last subscriber left while disconnected: playback does not resume on reconnect.
+            /// </summary>
+            internal override void StopGettingFrameData()
+            {
+                ChangeState(StreamStatuses.DisconnectedNonSubscribed);
             }
         }
 
@@ -1069,8 +1085,8 @@ namespace Entities.DeviceOriented
             }
 
             /// <summary>
-            /// Only the Inactive state starts playback; in other states StartGettingFrameData does
-            /// nothing.
+            /// Only the Inactive state starts playback; DisconnectedNonSubscribed waits for the
+            /// device instead, and in other states StartGettingFrameData does nothing.
             /// </summary>
             internal override void StartGettingFrameData()
             {

@@ -155,5 +155,45 @@ namespace Entities.Tests
             device.Close();
             Assert.Equal(DeviceStatuses.Disconnected, device.Status);
         }
+
+        /// <summary>The Hik camera keeps its login and returns at once; the stream's rules are the same for every vendor.</summary>
+        [Fact]
+        public void SubscribingOrLeavingWhileTheLinkIsDownHoldsOnReturn()
+        {
+            IDevice device = AddDevice("HikVision", false);
+            Assert.True(Authorize(device).IsOnline);
+            SimulatedDevice camera = Camera("HikVision");
+            IStream stream = device.Channels.First().Streams.First();
+            int frames = 0;
+            EventHandler<FrameDataEventArgs> onFrame = (sender, e) => Interlocked.Increment(ref frames);
+            try
+            {
+                // The last subscriber leaves while the link is down: the video does not come back.
+                stream.NewFrameData += onFrame;
+                WaitFor(() => stream.Status == StreamStatuses.Active, "live video");
+                camera.SetOnline(false);
+                WaitFor(() => device.Status == DeviceStatuses.NotAvailable, "the lost link");
+                stream.NewFrameData -= onFrame;
+                camera.SetOnline(true);
+                WaitFor(() => device.Status == DeviceStatuses.Connected && (stream.Status == StreamStatuses.Inactive || stream.Status == StreamStatuses.Active), "the return");
+                Assert.Equal(StreamStatuses.Inactive, stream.Status);
+
+                // A subscriber that comes while the link is down gets the video on return.
+                camera.SetOnline(false);
+                WaitFor(() => device.Status == DeviceStatuses.NotAvailable && stream.Status == StreamStatuses.DisconnectedNonSubscribed, "the lost link");
+                stream.NewFrameData += onFrame;
+                camera.SetOnline(true);
+                WaitFor(() => device.Status == DeviceStatuses.Connected && (stream.Status == StreamStatuses.Inactive || stream.Status == StreamStatuses.Active), "the return");
+                Assert.Equal(StreamStatuses.Active, stream.Status);
+                int resumed = frames;
+                WaitFor(() => frames > resumed + 5, "live frames");
+            }
+            finally
+            {
+                camera.SetOnline(true);
+                stream.NewFrameData -= onFrame;
+            }
+            device.Close();
+        }
     }
 }
