@@ -642,6 +642,10 @@ namespace Entities.DeviceOriented
             /// </summary>
             private void VideoDataTimeoutTimerOnElapsed(object state)//истек таймер ожидания видеоданных
             {
+                // The timer may fire after the state was left (stopped); then it does nothing.
+                if (!IsActive)
+                    return;
+
                 ParentStream.KeepAliveData -= ParentStreamOnKeepAliveData;
                 DisposeTimers();
                 try
@@ -683,6 +687,7 @@ namespace Entities.DeviceOriented
                 if (IsActive && (deviceStatus == DeviceStatuses.NotAvailable || deviceStatus == DeviceStatuses.Connecting))
                 {
                     DisposeTimers();
+                    ParentStream.KeepAliveData -= ParentStreamOnKeepAliveData;
                     ChangeState(StreamStatuses.DisconnectedAlreadySubscribed);
                 }
             }
@@ -706,6 +711,7 @@ namespace Entities.DeviceOriented
                 try
                 {
                     DisposeTimers();
+                    ParentStream.KeepAliveData -= ParentStreamOnKeepAliveData;
                     try
                     {
                         ParentStream.RealPlayStop();
@@ -732,7 +738,13 @@ namespace Entities.DeviceOriented
             {
                 DisposeTimers();
                 ParentStream.KeepAliveData -= ParentStreamOnKeepAliveData;
-                ParentStream.RealPlayStop();
+                try
+                {
+                    ParentStream.RealPlayStop();
+                }
+                catch
+                {
+                }
 
                 ChangeState(StreamStatuses.DisconnectedAlreadySubscribed);
             }
@@ -855,6 +867,7 @@ namespace Entities.DeviceOriented
                 try
                 {
                     StopTimer();
+                    ParentStream.KeepAliveData -= ParentStreamOnKeepAliveData;
                     try
                     {
                         ParentStream.RealPlayStop();
@@ -1015,6 +1028,10 @@ namespace Entities.DeviceOriented
             /// </summary>
             private void ReconnectAttemptTimeoutTimerOnElapsed(object state)
             {
+                // The timer may fire after the state was left (stopped); then it does nothing.
+                if (!IsActive)
+                    return;
+
                 if (ParentStream.CoupledChannel.CoupledDevice.Status == DeviceStatuses.Connected)
                 {
                     ChangeState(StreamStatuses.AttemptingToGetVideo);
