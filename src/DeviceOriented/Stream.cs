@@ -642,6 +642,10 @@ namespace Entities.DeviceOriented
             /// </summary>
             private void VideoDataTimeoutTimerOnElapsed(object state)//истек таймер ожидания видеоданных
             {
+                // The timer may fire after the state was left (stopped); then it does nothing.
+                if (!IsActive)
+                    return;
+
                 ParentStream.KeepAliveData -= ParentStreamOnKeepAliveData;
                 DisposeTimers();
                 try
@@ -683,6 +687,7 @@ namespace Entities.DeviceOriented
                 if (IsActive && (deviceStatus == DeviceStatuses.NotAvailable || deviceStatus == DeviceStatuses.Connecting))
                 {
                     DisposeTimers();
+                    ParentStream.KeepAliveData -= ParentStreamOnKeepAliveData;
                     ChangeState(StreamStatuses.DisconnectedAlreadySubscribed);
                 }
             }
@@ -706,6 +711,7 @@ namespace Entities.DeviceOriented
                 try
                 {
                     DisposeTimers();
+                    ParentStream.KeepAliveData -= ParentStreamOnKeepAliveData;
                     try
                     {
                         ParentStream.RealPlayStop();
@@ -732,7 +738,13 @@ namespace Entities.DeviceOriented
             {
                 DisposeTimers();
                 ParentStream.KeepAliveData -= ParentStreamOnKeepAliveData;
-                ParentStream.RealPlayStop();
+                try
+                {
+                    ParentStream.RealPlayStop();
+                }
+                catch
+                {
+                }
 
                 ChangeState(StreamStatuses.DisconnectedAlreadySubscribed);
             }
@@ -855,6 +867,7 @@ namespace Entities.DeviceOriented
                 try
                 {
                     StopTimer();
+                    ParentStream.KeepAliveData -= ParentStreamOnKeepAliveData;
                     try
                     {
                         ParentStream.RealPlayStop();
@@ -910,6 +923,14 @@ namespace Entities.DeviceOriented
             {
                 if (_deviceIsConnected)
                     ChangeState(StreamStatuses.Inactive);
+            }
+
+            /// <summary>
+            /// A subscriber came while disconnected: playback starts once the device is back.
+            /// </summary>
+            internal override void StartGettingFrameData()
+            {
+                ChangeState(StreamStatuses.DisconnectedAlreadySubscribed);
             }
         }
 
@@ -969,6 +990,14 @@ namespace Entities.DeviceOriented
             {
                 ChangeState(StreamStatuses.AttemptingToGetVideo);
             }
+
+            /// <summary>
+            /// The last subscriber left while disconnected: playback does not resume on reconnect.
+            /// </summary>
+            internal override void StopGettingFrameData()
+            {
+                ChangeState(StreamStatuses.DisconnectedNonSubscribed);
+            }
         }
 
         /// <summary>
@@ -999,6 +1028,10 @@ namespace Entities.DeviceOriented
             /// </summary>
             private void ReconnectAttemptTimeoutTimerOnElapsed(object state)
             {
+                // The timer may fire after the state was left (stopped); then it does nothing.
+                if (!IsActive)
+                    return;
+
                 if (ParentStream.CoupledChannel.CoupledDevice.Status == DeviceStatuses.Connected)
                 {
                     ChangeState(StreamStatuses.AttemptingToGetVideo);
@@ -1069,8 +1102,8 @@ namespace Entities.DeviceOriented
             }
 
             /// <summary>
-            /// Only the Inactive state starts playback; in other states StartGettingFrameData does
-            /// nothing.
+            /// Only the Inactive state starts playback; DisconnectedNonSubscribed waits for the
+            /// device instead, and in other states StartGettingFrameData does nothing.
             /// </summary>
             internal override void StartGettingFrameData()
             {
