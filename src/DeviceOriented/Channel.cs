@@ -237,9 +237,9 @@ namespace Entities.DeviceOriented
                 // handlers and the "Status" PropertyChanged already read the new Status. Activate
                 // runs last. The lock is reentrant, so a state that calls ChangeState while this
                 // thread holds it does not block, and it is released even when a handler throws.
-                var oldState = _channelState.ChannelStatus;
+                var oldStatus = _channelState.ChannelStatus;
                 _channelState = _channelStatesDict[channelStatus];
-                OnChannelStatusChanged(new ChannelStatusChangedEventArgs(_channelState.ChannelStatus, oldState));
+                OnChannelStatusChanged(new ChannelStatusChangedEventArgs(_channelState.ChannelStatus, oldStatus));
 
                 ChannelOnPropertyChanged("Status");
 

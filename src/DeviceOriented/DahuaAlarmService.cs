@@ -134,22 +134,22 @@ namespace Entities.DeviceOriented
             // true for rising from zero and false for falling to zero. Example: previous [0,1,1],
             // now [1,1,0] gives [true, null, false].
             var activities = new Nullable<bool>[bufLen];
-            byte[] mess = new byte[bufLen]; //строим необходимый массив данных
-            Marshal.Copy(buf, mess, 0, (int)bufLen);
-            for (int i = 0; i < mess.Length; i++)
+            byte[] currentBytes = new byte[bufLen]; //строим необходимый массив данных
+            Marshal.Copy(buf, currentBytes, 0, (int)bufLen);
+            for (int i = 0; i < currentBytes.Length; i++)
             {
                 activities[i] = null;
-                if (mess[i] > 0 && previousBytes[i] == 0)
+                if (currentBytes[i] > 0 && previousBytes[i] == 0)
                 {
                     activities[i] = true;
                 }
-                if (mess[i] == 0 && previousBytes[i] > 0)
+                if (currentBytes[i] == 0 && previousBytes[i] > 0)
                 {
                     activities[i] = false;
                 }
             }
             // The current mask becomes the previous one for the next callback with the same login.
-            Array.Copy(mess, previousBytes, mess.Length);
+            Array.Copy(currentBytes, previousBytes, currentBytes.Length);
             return activities;
         }
     }

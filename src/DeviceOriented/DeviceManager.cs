@@ -55,7 +55,7 @@ namespace Entities.DeviceOriented
             else
             {
                 // Иначе создаем устройсвто из нужной фабрики
-                device = TestDevice(deviceSearchInfo.Factory, deviceSearchInfo);
+                device = CreateDevice(deviceSearchInfo.Factory, deviceSearchInfo);
             }
             return device;
         }
@@ -69,22 +69,22 @@ namespace Entities.DeviceOriented
             // 4) После всех неудач - ошибка.
             // Для устройств, добавляемых вручную - срабатывает только пункт 2
 
-            VendorFactory manualVendorFactory = null;
+            VendorFactory portVendorFactory = null;
             // Any other port leaves no preferred vendor, and all three are tried in list order.
             switch (deviceSearchInfo.Port)
             {
                 // ReSharper disable once LocalizableElement
                 case HikDefaultPort:
-                    manualVendorFactory = HikFactory.Instance;
+                    portVendorFactory = HikFactory.Instance;
                     break;
                 case SunellDefaultPort:
-                    manualVendorFactory = SunellFactory.Instance;
+                    portVendorFactory = SunellFactory.Instance;
                     break;
                 case DahuaDefaultPort:
-                    manualVendorFactory = DahuaFactory.Instance;
+                    portVendorFactory = DahuaFactory.Instance;
                     break;
             }
-            if (manualVendorFactory != null)
+            if (portVendorFactory != null)
             {
                 // An authentication failure ends the whole search at once. Any other wrapper error
                 // falls through to the loop, and exceptions outside the wrapper hierarchy
@@ -92,7 +92,7 @@ namespace Entities.DeviceOriented
                 try
                 {
                     // Первая попытка
-                    return TestManualDevice(manualVendorFactory, deviceSearchInfo);
+                    return TestManualDevice(portVendorFactory, deviceSearchInfo);
                 }
                 catch (GarvolixVssSdkWrapperAuthenticationException ex)
                 {
@@ -107,7 +107,7 @@ namespace Entities.DeviceOriented
             // Except drops the port-based vendor so it is not tried twice. When none was chosen,
             // the list holds only null and nothing is removed. Example: port 8000 tries HikVision
             // first, then Dahua, then Sunell.
-            foreach (VendorFactory vendorFactory in _vendorFactories.Except(new List<VendorFactory>{manualVendorFactory}))
+            foreach (VendorFactory vendorFactory in _vendorFactories.Except(new List<VendorFactory>{portVendorFactory}))
             {
                 // Network and other wrapper errors move on to the next vendor. Authentication
                 // errors stop the loop.
@@ -136,7 +136,7 @@ namespace Entities.DeviceOriented
         /// The device is not connection-tested here, so a wrong address or credentials surface only
         /// when the caller uses it.
         /// </summary>
-        private static Device TestDevice(VendorFactory factory, DeviceSearchInfo deviceSearchInfo)
+        private static Device CreateDevice(VendorFactory factory, DeviceSearchInfo deviceSearchInfo)
         {
             Device device = factory.CreateDevice(deviceSearchInfo.IpAddress, deviceSearchInfo.Port, deviceSearchInfo.UserName ?? DefaultUserName, deviceSearchInfo.Password ?? DefaultPassword, Guid.Empty);
             return device;

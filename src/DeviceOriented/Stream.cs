@@ -630,7 +630,7 @@ namespace Entities.DeviceOriented
                 _videoDataTimeoutTimer.Change(ParentStream.VideoTimeoutWhenActiveInterval, -1);
             }
 
-            private void DisposeTimers()
+            private void StopTimers()
             {
                 StopKeepAliveTimer();
                 StopDataTimeoutTimer();
@@ -647,7 +647,7 @@ namespace Entities.DeviceOriented
                     return;
 
                 ParentStream.KeepAliveData -= ParentStreamOnKeepAliveData;
-                DisposeTimers();
+                StopTimers();
                 try
                 {
                     ParentStream.RealPlayStop();
@@ -686,7 +686,7 @@ namespace Entities.DeviceOriented
             {
                 if (IsActive && (deviceStatus == DeviceStatuses.NotAvailable || deviceStatus == DeviceStatuses.Connecting))
                 {
-                    DisposeTimers();
+                    StopTimers();
                     ParentStream.KeepAliveData -= ParentStreamOnKeepAliveData;
                     ChangeState(StreamStatuses.DisconnectedAlreadySubscribed);
                 }
@@ -710,7 +710,7 @@ namespace Entities.DeviceOriented
             {
                 try
                 {
-                    DisposeTimers();
+                    StopTimers();
                     ParentStream.KeepAliveData -= ParentStreamOnKeepAliveData;
                     try
                     {
@@ -736,7 +736,7 @@ namespace Entities.DeviceOriented
             /// </summary>
             internal override void AbortGettingFrameData()
             {
-                DisposeTimers();
+                StopTimers();
                 ParentStream.KeepAliveData -= ParentStreamOnKeepAliveData;
                 try
                 {
@@ -940,7 +940,7 @@ namespace Entities.DeviceOriented
         private class DisconnectedAlreadySubscribedStreamState : StreamState
         {
             private bool _deviceIsConnected;
-            private bool _selectedStreamIsConnected;
+            private bool _selectedConnectionIsConnected;
 
             public DisconnectedAlreadySubscribedStreamState(Stream parentStream) : base(parentStream)
             {
@@ -954,7 +954,7 @@ namespace Entities.DeviceOriented
             protected override void OnStateActivated()
             {
                 _deviceIsConnected = false;
-                _selectedStreamIsConnected = false;
+                _selectedConnectionIsConnected = false;
             }
 
             internal override void CoupledDeviceOnStateChanged(DeviceStatuses deviceStatus)
@@ -971,7 +971,7 @@ namespace Entities.DeviceOriented
                 // Playback resumes only when both the device and the selected connection have
                 // reported Connected since this state was entered; a selected connection the
                 // device dropped (authorizing again) is not waited for.
-                if (_deviceIsConnected && (_selectedStreamIsConnected || ParentStream.SelectedConnection == null))
+                if (_deviceIsConnected && (_selectedConnectionIsConnected || ParentStream.SelectedConnection == null))
                 {
                     ChangeState(StreamStatuses.AttemptingToGetVideo);
                 }
@@ -981,7 +981,7 @@ namespace Entities.DeviceOriented
             {
                 if (IsActive && connectionStatus == DeviceStatuses.Connected)
                 {
-                    _selectedStreamIsConnected = true;
+                    _selectedConnectionIsConnected = true;
                     CheckAndResumeGettingFrameData();
                 }
             }

@@ -36,8 +36,8 @@ namespace Entities.DeviceOriented.Dahua
         {
             // All settings calls go through the device's first connection; a device with no
             // connection throws here.
-            var dahuaDeviceSettings = ((DahuaSdkImplementor)Imp);
-            return dahuaDeviceSettings.GetChannelSettings(CoupledDevice.DeviceConnections.First(), ChannelNumber);
+            var dahuaSdkImplementor = ((DahuaSdkImplementor)Imp);
+            return dahuaSdkImplementor.GetChannelSettings(CoupledDevice.DeviceConnections.First(), ChannelNumber);
         }
 
         /// <summary>
@@ -46,8 +46,8 @@ namespace Entities.DeviceOriented.Dahua
         /// <param name="channelCfg">Структура с информацией о настройках канала</param>
         internal void SetChannelCfg(DhdevChannelCfg channelCfg)
         {
-            var dahuaDeviceSettings = ((DahuaSdkImplementor)Imp);
-            dahuaDeviceSettings.SetChannelSettings(CoupledDevice.DeviceConnections.First(), ChannelNumber, channelCfg);
+            var dahuaSdkImplementor = ((DahuaSdkImplementor)Imp);
+            dahuaSdkImplementor.SetChannelSettings(CoupledDevice.DeviceConnections.First(), ChannelNumber, channelCfg);
         }
 
         /// <summary>
@@ -97,8 +97,8 @@ namespace Entities.DeviceOriented.Dahua
         /// <returns>Структура настроек наложения водяного знака</returns>
         private DhdevWatermarkCfg GetWatermarkSettings()
         {
-            var dahuaDeviceSettings = ((DahuaSdkImplementor)Imp);
-            return dahuaDeviceSettings.GetWatermarkSettings(CoupledDevice.DeviceConnections.First(), ChannelNumber);
+            var dahuaSdkImplementor = ((DahuaSdkImplementor)Imp);
+            return dahuaSdkImplementor.GetWatermarkSettings(CoupledDevice.DeviceConnections.First(), ChannelNumber);
         }
 
         /// <summary>
@@ -107,8 +107,8 @@ namespace Entities.DeviceOriented.Dahua
         /// <param name="watermarkCfg">Структура настроек наложения водяного знака</param>
         private void SetWatermarkSettings(DhdevWatermarkCfg watermarkCfg)
         {
-            var dahuaDeviceSettings = ((DahuaSdkImplementor)Imp);
-            dahuaDeviceSettings.SetWatermarkSettings(CoupledDevice.DeviceConnections.First(), ChannelNumber, watermarkCfg);
+            var dahuaSdkImplementor = ((DahuaSdkImplementor)Imp);
+            dahuaSdkImplementor.SetWatermarkSettings(CoupledDevice.DeviceConnections.First(), ChannelNumber, watermarkCfg);
         }
 
         /// <summary>
@@ -195,9 +195,9 @@ namespace Entities.DeviceOriented.Dahua
                 // change on the device is not seen.
                 if (!_watermarkAbility.HasValue)
                 {
-                    var dahuaDeviceSettings = ((DahuaSdkImplementor)Imp);
+                    var dahuaSdkImplementor = ((DahuaSdkImplementor)Imp);
                     //кэшируем 
-                    _watermarkAbility = dahuaDeviceSettings.GetWatermarkAbility(CoupledDevice.DeviceConnections.First()).isSupportWM == 1;
+                    _watermarkAbility = dahuaSdkImplementor.GetWatermarkAbility(CoupledDevice.DeviceConnections.First()).isSupportWM == 1;
                 }
                 return (_watermarkAbility.Value);
             }

@@ -99,9 +99,9 @@ namespace Entities.DeviceOriented.Dahua
                 {
                     // Names are decoded as windows-1251, and the padding NUL bytes of each 32-byte
                     // slot are stripped so short names come out without trailing characters.
-                    var x = _rusEncoding.GetString(buffer, 32*i,
+                    var channelName = _rusEncoding.GetString(buffer, 32*i,
                                                    32).Replace("\0", "");
-                    result.Add(x);
+                    result.Add(channelName);
                 }
 
             }
@@ -465,20 +465,20 @@ namespace Entities.DeviceOriented.Dahua
                 // The find handle must always be closed, hence the inner finally; any failure,
                 // including in FindFile itself, yields whatever files were collected so far,
                 // possibly an empty list.
-                int handler = DhClient.FindFile(((DahuaDeviceConnection)deviceConnection).LoginId,
+                int findHandle = DhClient.FindFile(((DahuaDeviceConnection)deviceConnection).LoginId,
                     channelId, RecordFileTypes.All, IntPtr.Zero, (NetTime)timeStart, (NetTime)timeEnd);
 
                 var netRecordFileInfo = new DhNetRecordFileInfo();
                 try
                 {
-                    while (DhClient.FindNextFile(handler, out netRecordFileInfo))
+                    while (DhClient.FindNextFile(findHandle, out netRecordFileInfo))
                     {
                         result.Add(Factory.CreateNetRecordFileInfo(netRecordFileInfo));
                     }
                 }
                 finally
                 {
-                    DhClient.FindClose(handler);
+                    DhClient.FindClose(findHandle);
                 }
             }
             catch
@@ -758,11 +758,11 @@ namespace Entities.DeviceOriented.Dahua
             if (deviceNetInfoEx.ipVersion != 4 || deviceNetInfoEx.port == 0 || deviceNetInfoEx.deviceType == "PC-NVR")
                 return;
 
-            var abc = new DeviceSearchInfo(Factory, deviceNetInfoEx.ipAddress, deviceNetInfoEx.port, 
+            var deviceSearchInfo = new DeviceSearchInfo(Factory, deviceNetInfoEx.ipAddress, deviceNetInfoEx.port, 
                 deviceNetInfoEx.deviceType, deviceNetInfoEx.serialNo, deviceNetInfoEx.videoInputCh, 
                 deviceNetInfoEx.remoteVideoInputCh, deviceNetInfoEx.videoOutputCh, 
                 deviceNetInfoEx.alarmInputCh, deviceNetInfoEx.alarmOutputCh, deviceNetInfoEx.mac);
-            var e = new SearchDevicesEventArgs(abc);
+            var e = new SearchDevicesEventArgs(deviceSearchInfo);
             // The callback runs on whatever thread the native search uses; it assumes
             // StartSearchDevices has set _onNewDevice and that StopSearchDevices has not yet
             // cleared it.

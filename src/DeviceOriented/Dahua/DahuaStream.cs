@@ -256,25 +256,25 @@ namespace Entities.DeviceOriented.Dahua
             {
                 var list = new List<ImageSize>();
 
-                SdkWrapper.Dahua.SupportedImageSizes imageSizeId;
+                SdkWrapper.Dahua.SupportedImageSizes imageSizeMask;
                 switch (StreamType)
                 {
                     case StreamTypes.MainStream:
                         // The main stream uses ImageSizeMask; extra streams 1 to 3 use
                         // ImageSizeMaskAssi slots 0 to 2.
-                        imageSizeId = GetDspEncodeCap().ImageSizeMask;
+                        imageSizeMask = GetDspEncodeCap().ImageSizeMask;
                         break;
 
                     case StreamTypes.ExtraStream1:
-                        imageSizeId = GetDspEncodeCap().ImageSizeMaskAssi[0];
+                        imageSizeMask = GetDspEncodeCap().ImageSizeMaskAssi[0];
                         break;
 
                     case StreamTypes.ExtraStream2:
-                        imageSizeId = GetDspEncodeCap().ImageSizeMaskAssi[1];
+                        imageSizeMask = GetDspEncodeCap().ImageSizeMaskAssi[1];
                         break;
 
                     case StreamTypes.ExtraStream3:
-                        imageSizeId = GetDspEncodeCap().ImageSizeMaskAssi[2];
+                        imageSizeMask = GetDspEncodeCap().ImageSizeMaskAssi[2];
                         break;
 
                     default:
@@ -287,7 +287,7 @@ namespace Entities.DeviceOriented.Dahua
 
                     // Going through uint then long keeps bit 31 from sign-extending; for i = 31
                     // both sides are negative ints widened to long, so they still compare equal.
-                    if (((long)(uint)imageSizeId & size) == size) // в *_Encodecap обозначены как 1<<X
+                    if (((long)(uint)imageSizeMask & size) == size) // в *_Encodecap обозначены как 1<<X
                     {
                         // A bit with no known size gives ImageSize.Invalid, so the list can hold
                         // Invalid entries.
@@ -336,18 +336,18 @@ namespace Entities.DeviceOriented.Dahua
             }
             set
             {
-                var encodeMode = false;
+                var isKnownMode = false;
                 // Compares by byte value, so an out-of-range cast such as (AudioEncodeModes)200 is
                 // rejected here and not by the device.
                 foreach (AudioEncodeModes mode in Enum.GetValues(typeof(AudioEncodeModes)))
                 {
                     if ((byte)value == (byte)mode)
                     {
-                        encodeMode = true;
+                        isKnownMode = true;
                     }
                 }
 
-                if (!encodeMode)
+                if (!isKnownMode)
                 {
                     throw new EntitiesDeviceException("Не удалось задать параметр " + System.Reflection.MethodBase.GetCurrentMethod().Name + ", т.к. он не является допустимым значением", this.CoupledChannel.CoupledDevice.IP, this.CoupledChannel.CoupledDevice.Port);
                 }

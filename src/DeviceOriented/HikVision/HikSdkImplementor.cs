@@ -488,10 +488,10 @@ namespace Entities.DeviceOriented.HikVision
                 var findHandle = HikClient.FindFile_V30(((HikDeviceConnection)deviceConnection).LoginId, condition);
                 try
                 {
-                    var flag = true;
+                    var moreRecords = true;
                     // Reads records until FindNextFile_V30 returns anything other than Success or
                     // SuccessWithFilter.
-                    while (flag)
+                    while (moreRecords)
                     {
                         var netDvrFile = new NetDvrFindDataV30();
                         FindNextFileResult result = HikClient.FindNextFile_V30(findHandle, ref netDvrFile);
@@ -506,7 +506,7 @@ namespace Entities.DeviceOriented.HikVision
                         }
                         else
                         {
-                            flag = false;
+                            moreRecords = false;
                         }
                     }
                 }

@@ -329,14 +329,13 @@ namespace Entities.DeviceOriented.Sunell
             SunellClient.RemoteCamera3SetAvDateCallback(nHandle, (FAvData)cbRealDataCallBack);
         }
 
-        // ReSharper disable once UnusedParameter.Global
-        public void StopRealDataCallBack(int playId)
+        public void StopRealDataCallBack(int nHandle)
         {
             // Teardown reverses SetRealDataCallBack: the frame callback is detached first, then
-            // audio stops and the camera closes. The argument is used as the connection handle.
-            SunellClient.RemoteCamera3SetAvDateCallback(playId, null);
-            SunellClient.RemoteCamera3StopAudio(playId);
-            SunellClient.RemoteCamera3Close(playId);
+            // audio stops and the camera closes.
+            SunellClient.RemoteCamera3SetAvDateCallback(nHandle, null);
+            SunellClient.RemoteCamera3StopAudio(nHandle);
+            SunellClient.RemoteCamera3Close(nHandle);
         }
 
         public override void SetFileEndCallBack(int nPort, Delegate cbFileEnd)

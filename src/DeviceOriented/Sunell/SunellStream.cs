@@ -14,7 +14,7 @@ namespace Entities.DeviceOriented.Sunell
         /// Created once and reused, so the delegate given to the SDK stays referenced for as long
         /// as the stream exists.
         /// </summary>
-        private FAvData _cvFAvData;
+        private FAvData _cbAvData;
         /// <summary>
         /// Read once in the constructor, so a later change of the device's stream id is not seen.
         /// The constructor needs an online connection; First throws InvalidOperationException when
@@ -147,12 +147,12 @@ namespace Entities.DeviceOriented.Sunell
         protected override void RegisterDataCallBack()
         {
             // Reuses the delegate from an earlier registration rather than creating a new one.
-            if (_cvFAvData == null)
+            if (_cbAvData == null)
             {
-                _cvFAvData = RealDataCb;
+                _cbAvData = RealDataCb;
             }
             // ReSharper disable once PossibleNullReferenceException
-            ((SunellSdkImplementor) Imp).SetRealDataCallBack(SelectedConnection, _cvFAvData, _streamId);
+            ((SunellSdkImplementor) Imp).SetRealDataCallBack(SelectedConnection, _cbAvData, _streamId);
         }
 
         protected override void UnRegisterDataCallBack()
