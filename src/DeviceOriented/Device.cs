@@ -39,7 +39,7 @@ namespace Entities.DeviceOriented
             // generated.
             _guid = guid == Guid.Empty
                         //the case when the device is created when applying user settings and has not yet been saved in DB
-                        ? _guid = Guid.NewGuid()
+                        ? Guid.NewGuid()
                         //the case when the device is loaded from the DB and it was stored there with some specific GUID, to  be used further along all the deployed system if needed
                         : guid;
             _ip = ipAddress;
@@ -345,8 +345,7 @@ namespace Entities.DeviceOriented
             catch (Exception ex)
             {
                 Message = ex.Message;
-                var authCompletedEventArgs = new AuthorizationCompletedEventArgs(this, false, 0, null, false, false);
-                OnAuthorizationCompleted(authCompletedEventArgs);
+                OnAuthorizationCompleted(new AuthorizationCompletedEventArgs(this, false, 0, null, false, false));
             }
         }
 
@@ -544,8 +543,7 @@ namespace Entities.DeviceOriented
                 // run again.
                 if (_isDeviceInitialized)
                 {
-                    var authCompletedEventArgs = new AuthorizationCompletedEventArgs(this, true, 0, null, false, false);
-                    OnAuthorizationCompleted(authCompletedEventArgs);
+                    OnAuthorizationCompleted(new AuthorizationCompletedEventArgs(this, true, 0, null, false, false));
                     return;
                 }
                 FillDeviceAttributesFromConnectionStructures(deviceConnection);
@@ -612,7 +610,7 @@ namespace Entities.DeviceOriented
             for (var i = 0; i < ChannelNum; i++)
             {
                 if (!ChannelIsEnabled(i)) continue;
-                var channel = (Channel)Factory.CreateChannel(this, GetChannelNumberBySuccessionOrder(i), Guid.Empty, StreamTypes.MainStream);
+                var channel = Factory.CreateChannel(this, GetChannelNumberBySuccessionOrder(i), Guid.Empty, StreamTypes.MainStream);
                 // The collection is changed on the UI thread, but Init runs at once on the calling
                 // thread, possibly before the channel appears in the collection.
                 DispatcherHelper.CheckBeginInvokeOnUI(() => _channels.Add(channel));

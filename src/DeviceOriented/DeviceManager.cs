@@ -138,8 +138,7 @@ namespace Entities.DeviceOriented
         /// </summary>
         private static Device CreateDevice(VendorFactory factory, DeviceSearchInfo deviceSearchInfo)
         {
-            Device device = factory.CreateDevice(deviceSearchInfo.IpAddress, deviceSearchInfo.Port, deviceSearchInfo.UserName ?? DefaultUserName, deviceSearchInfo.Password ?? DefaultPassword, Guid.Empty);
-            return device;
+            return factory.CreateDevice(deviceSearchInfo.IpAddress, deviceSearchInfo.Port, deviceSearchInfo.UserName ?? DefaultUserName, deviceSearchInfo.Password ?? DefaultPassword, Guid.Empty);
         }
 
         // ReSharper disable once RedundantAssignment

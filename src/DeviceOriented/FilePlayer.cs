@@ -80,9 +80,7 @@ namespace Entities.DeviceOriented
                 time = time.Replace('-', ':');
 
                 // Parsed with the current culture.
-                DateTime startTime = DateTime.Parse(date + " " + time);
-
-                return startTime;
+                return DateTime.Parse(date + " " + time);
             }
         }
 

@@ -407,10 +407,10 @@ namespace Entities.DeviceOriented
 
             // The returned length, not the buffer size, decides how many octets are formatted. For
             // example, six bytes give "00:1a:2b:3c:4d:5e".
-            var str = new string[(int)macAddrLen];
+            var str = new string[macAddrLen];
             for (int i = 0; i < macAddrLen; i++)
             {
-                str[i] = ((int)macAddr[i]).ToString("x2");
+                str[i] = macAddr[i].ToString("x2");
             }
 
             return string.Join(":", str);

@@ -384,7 +384,6 @@ namespace Entities.DeviceOriented
 
         private void RealPlayStart()
         {
-            DeviceConnection selectedConnection;
             if (SelectedConnection == null)
             {
                 // The free connection choice is made under a lock shared by the channel, so two
@@ -408,7 +407,7 @@ namespace Entities.DeviceOriented
             // An offline connection also throws, so the callback is registered only on an online
             // one.
             if (SelectedConnection.IsOnline)
-                lock (selectedConnection = SelectedConnection)
+                lock (SelectedConnection)
                 {
                     RegisterDataCallBack();
                 }

@@ -56,8 +56,7 @@ namespace Entities.DeviceOriented.Dahua
         /// <returns>Имя канала</returns>
         protected override string GetName()
         {
-            var chName = Imp.BytesToString(GetChannelCfg().ChName);
-            return chName;
+            return Imp.BytesToString(GetChannelCfg().ChName);
         }
 
         /// <summary>
@@ -259,8 +258,7 @@ namespace Entities.DeviceOriented.Dahua
         /// <param name="dateTime">Дата</param>
         public override IEnumerable<byte> SlowMonthQueryCheckRecords(DateTime dateTime)
         {
-            var result = new List<byte>();
-            return result;
+            return new List<byte>();
         }
 
         /// <summary>

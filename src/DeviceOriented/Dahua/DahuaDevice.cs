@@ -195,8 +195,7 @@ namespace Entities.DeviceOriented.Dahua
 
         protected override string GetModelName()
         {
-            string modelType = Imp.BytesToString(_systemAttrCfg.DevModelType);
-            return modelType;
+            return Imp.BytesToString(_systemAttrCfg.DevModelType);
         }
 
         /// <summary>

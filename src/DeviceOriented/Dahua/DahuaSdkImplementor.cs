@@ -338,9 +338,7 @@ namespace Entities.DeviceOriented.Dahua
         public int Login(string ip, ushort port, string userName, string password,
                           out NetDeviceInfo netDeviceInfo)
         {
-            var r = DhClient.Login(ip, port, userName, password, out netDeviceInfo);
-
-            return r; 
+            return DhClient.Login(ip, port, userName, password, out netDeviceInfo);
         }
 
         public int StartLogin(string ipAddress, ushort port, string userName, string password, FHaveLogin cbHaveLogin)
@@ -468,7 +466,7 @@ namespace Entities.DeviceOriented.Dahua
                 int findHandle = DhClient.FindFile(((DahuaDeviceConnection)deviceConnection).LoginId,
                     channelId, RecordFileTypes.All, IntPtr.Zero, (NetTime)timeStart, (NetTime)timeEnd);
 
-                var netRecordFileInfo = new DhNetRecordFileInfo();
+                DhNetRecordFileInfo netRecordFileInfo;
                 try
                 {
                     while (DhClient.FindNextFile(findHandle, out netRecordFileInfo))

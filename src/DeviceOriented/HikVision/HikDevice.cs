@@ -205,7 +205,7 @@ namespace Entities.DeviceOriented.HikVision
         public override List<string> GetChannelNames()
         {
             var childList = new List<string>();
-            foreach (var channel in (IEnumerable<IChannel>) Channels)
+            foreach (var channel in Channels)
             {
                 string chanName;
                 try

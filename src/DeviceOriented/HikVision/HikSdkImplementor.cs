@@ -188,8 +188,7 @@ namespace Entities.DeviceOriented.HikVision
             deviceInfo = new DeviceInfoV30();
             // The SDK fills the DeviceInfoV30 object that is passed in. The returned login id is
             // used for every later per-device call.
-            var loginId = HikClient.Login(ip, port, userName, password, deviceInfo);
-            return loginId;
+            return HikClient.Login(ip, port, userName, password, deviceInfo);
         }
 
         /// <summary>
@@ -359,9 +358,8 @@ namespace Entities.DeviceOriented.HikVision
             };
             // Last argument 1 is passed to RealPlayV30 unchanged. The caller must keep the
             // callback delegate alive for as long as the play id is in use.
-            var playId = HikClient.RealPlayV30(((HikDeviceConnection)deviceConnection).LoginId, ref clientInfo,
+            return HikClient.RealPlayV30(((HikDeviceConnection)deviceConnection).LoginId, ref clientInfo,
                 cbRealDataCallBack, IntPtr.Zero, 1);
-            return playId;
         }
 
         public override void RealPlayPause(int nPort, bool pause)

@@ -315,8 +315,7 @@ namespace Entities.DeviceOriented.HikVision
         /// </summary>
         protected override void InsertInitData(EventHandler<FrameDataEventArgs> handler)
         {
-            var handlerTemp = handler;
-            if (handlerTemp == null
+            if (handler == null
                 ||
                 _initBytes == null)
                 return;
@@ -329,7 +328,7 @@ namespace Entities.DeviceOriented.HikVision
                 // not keep the pointer.
                 unsafeBuffer = Marshal.AllocHGlobal(_initBytes.Length);
                 Marshal.Copy(_initBytes, 0, unsafeBuffer, _initBytes.Length);
-                handlerTemp(this, new FrameDataEventArgs(unsafeBuffer, (uint)_initBytes.Length, 1U));
+                handler(this, new FrameDataEventArgs(unsafeBuffer, (uint)_initBytes.Length, 1U));
             }
             finally
             {

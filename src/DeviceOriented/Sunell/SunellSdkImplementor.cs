@@ -493,8 +493,7 @@ namespace Entities.DeviceOriented.Sunell
                     0,
                     0,
                     string.Empty);
-                SearchDevicesEventArgs e = new SearchDevicesEventArgs(deviceInfo);
-                _onNewDevice.Invoke(e);
+                _onNewDevice.Invoke(new SearchDevicesEventArgs(deviceInfo));
             return 0;
         }
 
