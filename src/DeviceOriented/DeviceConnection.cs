@@ -51,7 +51,7 @@ namespace Entities.DeviceOriented
             _device = device;
             // Due time and period of -1 create the timer disarmed. It is armed only after a failed
             // login.
-            _timer = new Timer(TimerConnectionCallback, null, -1, -1);
+            _timer = new Timer(TimerConnectionCallback, null, Timeout.Infinite, Timeout.Infinite);
         }
 
         /// <summary>
@@ -179,7 +179,7 @@ namespace Entities.DeviceOriented
 
                 // Disarms any pending retry so the timer cannot start a second login during this
                 // one.
-                _timer.Change(-1, -1);
+                _timer.Change(Timeout.Infinite, Timeout.Infinite);
 
                 Status = DeviceStatuses.Connecting;
 
@@ -217,14 +217,14 @@ namespace Entities.DeviceOriented
                         // This is a one-shot timer, with the interval given in seconds. For
                         // example, 5 gives a due time of 5000 ms and no period. Each firing calls
                         // StartLogin again.
-                        _timer.Change(CoupledDevice.AuthAttemptInternal * 1000, -1);
+                        _timer.Change(CoupledDevice.AuthAttemptInternal * 1000, Timeout.Infinite);
                     }
                     catch (ObjectDisposedException)
                     {
                         // If the timer has been disposed, a new disarmed timer is created and then
                         // armed the same way.
-                        _timer = new Timer(TimerConnectionCallback, null, -1, -1);
-                        _timer.Change(CoupledDevice.AuthAttemptInternal * 1000, -1);
+                        _timer = new Timer(TimerConnectionCallback, null, Timeout.Infinite, Timeout.Infinite);
+                        _timer.Change(CoupledDevice.AuthAttemptInternal * 1000, Timeout.Infinite);
                     }
                 }
             }
@@ -250,7 +250,7 @@ namespace Entities.DeviceOriented
         /// </summary>
         internal void StopReconnectAttempts()
         {
-            _timer.Change(-1, -1);
+            _timer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         /// <summary>

@@ -605,28 +605,28 @@ namespace Entities.DeviceOriented
             {
                 // Both timers are created stopped (-1) and are one-shot; each Start arms them for
                 // a single period.
-                _keepAliveTimer = new Timer(KeepAliveTimerOnElapsed, null, -1, -1);
-                _videoDataTimeoutTimer = new Timer(VideoDataTimeoutTimerOnElapsed, null, -1, -1);
+                _keepAliveTimer = new Timer(KeepAliveTimerOnElapsed, null, Timeout.Infinite, Timeout.Infinite);
+                _videoDataTimeoutTimer = new Timer(VideoDataTimeoutTimerOnElapsed, null, Timeout.Infinite, Timeout.Infinite);
             }
 
             private void StopKeepAliveTimer()
             {
-                _keepAliveTimer.Change(-1, -1);
+                _keepAliveTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
 
             private void StopDataTimeoutTimer()
             {
-                _videoDataTimeoutTimer.Change(-1, -1);
+                _videoDataTimeoutTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
 
             private void StartKeepAliveTimer()
             {
-                _keepAliveTimer.Change(ParentStream.KeepAliveTimerInterval, -1);
+                _keepAliveTimer.Change(ParentStream.KeepAliveTimerInterval, Timeout.Infinite);
             }
 
             private void StartDataTimeoutTimer()
             {
-                _videoDataTimeoutTimer.Change(ParentStream.VideoTimeoutWhenActiveInterval, -1);
+                _videoDataTimeoutTimer.Change(ParentStream.VideoTimeoutWhenActiveInterval, Timeout.Infinite);
             }
 
             private void StopTimers()
@@ -759,17 +759,17 @@ namespace Entities.DeviceOriented
 
             public AttemptingToGetVideoStreamState(Stream parentStream) : base(parentStream)
             {
-                _videoDataTimeoutTimer = new Timer(VideoDataTimeoutTimerOnElapsed, null, -1, -1);
+                _videoDataTimeoutTimer = new Timer(VideoDataTimeoutTimerOnElapsed, null, Timeout.Infinite, Timeout.Infinite);
             }
 
             private void StartTimer()
             {
-                _videoDataTimeoutTimer.Change(ParentStream.VideoTimeoutWhenAttemptingToGetVideo, -1);
+                _videoDataTimeoutTimer.Change(ParentStream.VideoTimeoutWhenAttemptingToGetVideo, Timeout.Infinite);
             }
             
             private void StopTimer()
             {
-                _videoDataTimeoutTimer.Change(-1, -1);
+                _videoDataTimeoutTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
 
             internal override StreamStatuses StreamStatus
@@ -1008,17 +1008,17 @@ namespace Entities.DeviceOriented
 
             public VideoTimeoutFaultStreamState(Stream parentStream) : base(parentStream)
             {
-                _reconnectAttemptTimeoutTimer = new Timer(ReconnectAttemptTimeoutTimerOnElapsed, null, -1, -1);
+                _reconnectAttemptTimeoutTimer = new Timer(ReconnectAttemptTimeoutTimerOnElapsed, null, Timeout.Infinite, Timeout.Infinite);
             }
 
             private void StartTimer()
             {
-                _reconnectAttemptTimeoutTimer.Change(ParentStream.ReconnectTimeout, -1);
+                _reconnectAttemptTimeoutTimer.Change(ParentStream.ReconnectTimeout, Timeout.Infinite);
             }
 
             private void StopTimer()
             {
-                _reconnectAttemptTimeoutTimer.Change(-1, -1);
+                _reconnectAttemptTimeoutTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
 
             /// <summary>

@@ -132,13 +132,13 @@ namespace Entities.DeviceOriented.Dahua
 
         public DhdevSystemAttrCfg GetDeviceSettings(DeviceConnection deviceConnection)
         {
-            // Channel -1 is passed for device-wide settings; per-channel getters pass the channel
-            // number instead. Reads use a 2000 ms timeout, writes 1000 ms.
+            // InvalidChannel (-1) is passed for device-wide settings; per-channel getters pass the
+            // channel number instead. Reads use a 2000 ms timeout, writes 1000 ms.
             var structure = GetStructure<DhdevSystemAttrCfg>((ptr, structSize) =>
                                                              DhClient.GetDevConfig(
                                                                  ((DahuaDeviceConnection) deviceConnection).LoginId,
                                                                  DevConfigCommand.DevDevcieSetting,
-                                                                 -1,
+                                                                 InvalidChannel,
                                                                  ptr, (uint) structSize, 2000));
             return structure;
         }
@@ -149,7 +149,7 @@ namespace Entities.DeviceOriented.Dahua
                                                           DhClient.GetDevConfig(
                                                               ((DahuaDeviceConnection) deviceConnection).LoginId,
                                                               DevConfigCommand.DevMachineCfg,
-                                                              -1, ptr, (uint) structSize, 2000));
+                                                              InvalidChannel, ptr, (uint) structSize, 2000));
             return structure;
         }
 
@@ -160,7 +160,7 @@ namespace Entities.DeviceOriented.Dahua
                                                       DhClient.GetDevConfig(
                                                           ((DahuaDeviceConnection) deviceConnection).LoginId,
                                                           DevConfigCommand.DevNetCfg,
-                                                          -1, ptr, (uint) structSize, 2000));
+                                                          InvalidChannel, ptr, (uint) structSize, 2000));
             return structure;
         }
 
@@ -173,7 +173,7 @@ namespace Entities.DeviceOriented.Dahua
             // the error code from this call is not checked, so a failed fetch surfaces only as
             // whatever ParseData produces from the buffer.
             DhClient.GetNewDevConfig(((DahuaDeviceConnection)deviceConnection).LoginId, "Network",
-                -1, outBuffer, ref errorCode);//net work
+                InvalidChannel, outBuffer, ref errorCode);//net work
             var structure = GetStructure<CfgNetworkInfo>((ptr, structSize) =>
                                                       {
                                                           int retLen = 0;
@@ -196,7 +196,7 @@ namespace Entities.DeviceOriented.Dahua
                                                       DhClient.GetDevConfig(
                                                           ((DahuaDeviceConnection) deviceConnection).LoginId,
                                                           DevConfigCommand.DevDnsCfg,
-                                                          -1, ptr, (uint) structSize, 2000));
+                                                          InvalidChannel, ptr, (uint) structSize, 2000));
             return structure;
         }
 
@@ -206,7 +206,7 @@ namespace Entities.DeviceOriented.Dahua
                                                        DhClient.GetDevConfig(
                                                            ((DahuaDeviceConnection) deviceConnection).LoginId,
                                                            DevConfigCommand.DevRtspPort,
-                                                           -1, ptr, (uint) structSize, 2000));
+                                                           InvalidChannel, ptr, (uint) structSize, 2000));
             return structure;
         }
 
@@ -216,7 +216,7 @@ namespace Entities.DeviceOriented.Dahua
                                                                 DhClient.GetDevConfig(
                                                                     ((DahuaDeviceConnection) deviceConnection).LoginId,
                                                                     DevConfigCommand.DevDownloadStrategy,
-                                                                    -1, ptr, (uint) structSize, 2000));
+                                                                    InvalidChannel, ptr, (uint) structSize, 2000));
             return structure;
         }
 
@@ -244,7 +244,7 @@ namespace Entities.DeviceOriented.Dahua
             SetStructure(machineCfg, (ptr, structSize) =>
                                    DhClient.SetDevConfig(((DahuaDeviceConnection) deviceConnection).LoginId,
                                                          DevConfigCommand.DevMachineCfg,
-                                                         -1, ptr, (uint) structSize, 1000));
+                                                         InvalidChannel, ptr, (uint) structSize, 1000));
         }
 
         public void SetNetworkSettings(DeviceConnection deviceConnection, DhdevNetCfg netCfg)
@@ -252,7 +252,7 @@ namespace Entities.DeviceOriented.Dahua
             SetStructure(netCfg, (ptr, structSize) =>
                                    DhClient.SetDevConfig(((DahuaDeviceConnection) deviceConnection).LoginId,
                                                          DevConfigCommand.DevNetCfg,
-                                                         -1, ptr, (uint) structSize, 1000));
+                                                         InvalidChannel, ptr, (uint) structSize, 1000));
         }
 
         public bool SetJsonNetworkSettings(DeviceConnection deviceConnection, CfgNetworkInfo cfgNetworkInfo)
@@ -271,7 +271,7 @@ namespace Entities.DeviceOriented.Dahua
                 if (isPackageSuccessfull)
                     DhClient.SetNewDevConfig(((DahuaDeviceConnection) deviceConnection).LoginId,
                                              "Network",
-                                             -1, outBuffer, ref err, ref restart);
+                                             InvalidChannel, outBuffer, ref err, ref restart);
                 // Success requires both packing and a zero error code from the device; the restart
                 // flag is ignored. Any exception is turned into false instead of propagating.
                 return isPackageSuccessfull && (err == 0);
@@ -287,7 +287,7 @@ namespace Entities.DeviceOriented.Dahua
             SetStructure(dnsCfg, (ptr, structSize) =>
                                    DhClient.SetDevConfig(((DahuaDeviceConnection) deviceConnection).LoginId,
                                                          DevConfigCommand.DevDnsCfg,
-                                                         -1, ptr, (uint) structSize, 1000));
+                                                         InvalidChannel, ptr, (uint) structSize, 1000));
         }
 
         public void SetRtspPortSettings(DeviceConnection deviceConnection, DhdevRtspCfg dhdevRtspCfg)
@@ -295,7 +295,7 @@ namespace Entities.DeviceOriented.Dahua
             SetStructure(dhdevRtspCfg, (ptr, structSize) =>
                                    DhClient.SetDevConfig(((DahuaDeviceConnection) deviceConnection).LoginId,
                                                          DevConfigCommand.DevRtspPort,
-                                                         -1, ptr, (uint) structSize, 1000));
+                                                         InvalidChannel, ptr, (uint) structSize, 1000));
         }
 
         public void SetDownloadStrategySettings(DeviceConnection deviceConnection, DhdevDownloadStrategy downloadStrategy)
@@ -303,7 +303,7 @@ namespace Entities.DeviceOriented.Dahua
             SetStructure(downloadStrategy, (ptr, structSize) =>
                                    DhClient.SetDevConfig(((DahuaDeviceConnection)deviceConnection).LoginId,
                                                          DevConfigCommand.DevDownloadStrategy,
-                                                         -1, ptr, (uint)structSize, 1000));
+                                                         InvalidChannel, ptr, (uint)structSize, 1000));
         }
 
         public DhdevWatermarkCfg GetWatermarkSettings(DeviceConnection deviceConnection, int channelNumber)
