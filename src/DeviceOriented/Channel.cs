@@ -128,11 +128,8 @@ namespace Entities.DeviceOriented
                 // The name comes from the database name first, then the device name, then the
                 // generated name. For ChannelNumber 3 the generated name is "Channel3", also after
                 // a failed UpdateName.
-                return (_updateNameInProgress == true)
-                           ? _nameStoredInDatabase ?? _nameStoredInDevice ??
-                             string.Format("Channel{0}", ChannelNumber)
-                           : _nameStoredInDatabase ?? _nameStoredInDevice ??
-                             string.Format("Channel{0}", ChannelNumber);
+                return _nameStoredInDatabase ?? _nameStoredInDevice ??
+                       string.Format("Channel{0}", ChannelNumber);
             }
             set
             {
@@ -150,8 +147,8 @@ namespace Entities.DeviceOriented
 
         protected virtual void OnChannelStatusChanged(ChannelStatusChangedEventArgs eventArgs)
         {
-            // The handler is copied to a local for the same reason: an unsubscribe between the
-            // check and the call does not matter.
+            // The handler is copied to a local, so an unsubscribe between the check and the call
+            // does not matter.
             EventHandler<ChannelStatusChangedEventArgs> handler = ChannelStatusChanged;
             if (handler != null) handler(this, eventArgs);
         }
@@ -528,7 +525,7 @@ namespace Entities.DeviceOriented
             {
                 // A stream type that already has a stream is skipped, so calling Init again does
                 // not duplicate streams or subscriptions.
-                if (Streams != null && !Streams.All(stream => stream.StreamType != streamType)) continue;
+                if (Streams != null && Streams.Any(stream => stream.StreamType == streamType)) continue;
                 var stream = CoupledDevice.Factory.CreateStream(this, streamType);
                 stream.StreamStatusChanged += StreamOnStreamStatusChanged;
                 _streams.Add(stream);

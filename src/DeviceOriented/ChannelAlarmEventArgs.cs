@@ -57,9 +57,9 @@ namespace Entities.DeviceOriented
             {
                 if (IsActive)
                 {
-                    return string.Format(Resources.MotionDetectionSourceMessage);
+                    return Resources.MotionDetectionSourceMessage;
                 }
-                return string.Format(Resources.MotionDetectionSourceMessageStop);
+                return Resources.MotionDetectionSourceMessageStop;
             }
         }
 
